@@ -439,13 +439,13 @@ namespace EAGetMail
             folder.m_serverpath = strNewFullPath;
         }
 
-        private static string BuildResponsePath(string strOp, string fieldName)
+        private string BuildResponsePath(string strOp, string fieldName)
         {
             string s = "s:Body/m:" + strOp + @"Response/m:ResponseMessages/m:" + strOp + @"ResponseMessage/" + fieldName;
             return s;
         }
 
-        private static string BuildServiceUrl(MailServer oServer)
+        private string BuildServiceUrl(MailServer oServer)
         {
             string strUrl = oServer.Server;
             if (strUrl.IndexOf("/") == -1)
@@ -462,7 +462,7 @@ namespace EAGetMail
             return strUrl;
         }
 
-        private static string BuildOwaUrl(MailServer oServer)
+        private string BuildOwaUrl(MailServer oServer)
         {
             string strUrl = oServer.Server;
             if (strUrl.IndexOf("/") == -1)

@@ -931,7 +931,7 @@ namespace EAGetMail
             pipe.WriteBytes(header, 0, header.Length);
             pipe.WriteBytes(bytes, 0, bytes.Length);
             pk = pipe.ReadMessage();
-            pk.header.kind = NamedPipeClient.MessageKind.Complete;
+            pk.header.Type = NamedPipeClient.MessageKind.Complete;
             pipe.WriteMessage(pk);
             pipe.Close();
         }

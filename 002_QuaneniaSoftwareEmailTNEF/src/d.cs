@@ -4,11 +4,11 @@ using System.Collections;
 namespace EAGetMail
 {
     /// <summary>
-    ///	Class MimePartList used to hold MimePart objects.
+    ///	Class PartList used to hold MimePart objects.
     /// </summary>
-    internal class MimePartList : ArrayList
+    internal class PartList : ArrayList
     {
-        public MimePartList() : base()
+        public PartList() : base()
         {
         }
 

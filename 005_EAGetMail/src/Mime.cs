@@ -111,7 +111,12 @@ public enum SSLConnectType
 	/// <summary>
 	/// Negotiate SSL/TLS as soon as the connection is established
 	/// </summary>
-	ConnectSSL = 1
+	ConnectSSL = 1,
+
+	/// <summary>
+	/// Same as ConnectSSLAuto
+	/// </summary>
+	SSLAutoSelect = ConnectSSLAuto
 };		
 
 	/// <summary>
@@ -137,7 +142,12 @@ public enum SSLConnectType
 		/// <summary>
 		/// Use Webdav service
 		/// </summary>
-        ExchangeWebDAV
+        ExchangeWebDAV,
+
+		/// <summary>
+		/// Same as Pop3
+		/// </summary>
+		POP3 = Pop3
 	};
 
 	/// <summary>

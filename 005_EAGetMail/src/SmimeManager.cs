@@ -105,7 +105,7 @@ using System.Security.Cryptography.Pkcs;
 			int cnt = content.Length > 512 ? 512: content.Length;
 			byte[] buf = new byte[cnt];
 			Buffer.BlockCopy(content, 0, buf, 0, cnt);
-			a headerBlock = (a)buf;		
+			ByteCursor headerBlock = (ByteCursor)buf;		
 			int start = 0, end = 0;
 			string val = "";
 			string[] arHeaders = {"Received", "Reply-To", "Message-ID", "From", "To", "Cc", "Date", "Subject"};
@@ -113,7 +113,7 @@ using System.Security.Cryptography.Pkcs;
 			HeaderCollection headers = mail.Headers;
 			for(int i=0; i<nCount; i++)
 			{
-				if( aq.xx(headerBlock, arHeaders[i], ref val, ref start, ref end) == true)
+				if( MimeCodec.TryReadHeaderField(headerBlock, arHeaders[i], ref val, ref start, ref end) == true)
 					continue;
 
 				val = headers.GetValueOfKey(arHeaders[i]).Trim(" \r\n\t".ToCharArray());
@@ -164,7 +164,7 @@ using System.Security.Cryptography.Pkcs;
 
 				// Export message header
 				StringBuilder sb = new StringBuilder();
-				a headerBlock = (a)content;		
+				ByteCursor headerBlock = (ByteCursor)content;		
 				int start = 0, end = 0;
 				string val = "";
 
@@ -173,7 +173,7 @@ using System.Security.Cryptography.Pkcs;
 				HeaderCollection headers = mail.Headers;
 				for(int i=0; i<nCount; i++)
 				{
-					if( aq.xx(headerBlock, arHeaders[i], ref val, ref start, ref end) == true)
+					if( MimeCodec.TryReadHeaderField(headerBlock, arHeaders[i], ref val, ref start, ref end) == true)
 						continue;
 
 					val = headers.GetValueOfKey(arHeaders[i]).Trim(" \r\n\t".ToCharArray());
@@ -202,7 +202,7 @@ using System.Security.Cryptography.Pkcs;
 				if(sc.SignerInfos.Count > 0 && sc.SignerInfos[0].Certificate != null)
 				{
 					// retrieve certificate handle
-					signer.Handle = sc.SignerInfos[0].Certificate.Handle;
+					signer.Context = sc.SignerInfos[0].Certificate.Handle;
 					SignerCertificate = signer;
 				}
 				else
@@ -225,11 +225,11 @@ using System.Security.Cryptography.Pkcs;
 			Attachment signature = attachments[attachments.Length - 1];
 
 			// Create a SignedCMS for Multipart/signed
-			a entity = (a)mail.Content;
-			entity = a.cq(entity, mail.BH);
+			ByteCursor entity = (ByteCursor)mail.Content;
+			entity = ByteCursor.Advance(entity, mail.bodyIndex);
 			int offset = entity.Index;
-			a fEntity;
-			fEntity = entity.ct();
+			ByteCursor fEntity;
+			fEntity = entity.SkipLine();
 			if(fEntity != null)
 			{
 				offset = fEntity.Index;
@@ -256,7 +256,7 @@ using System.Security.Cryptography.Pkcs;
 			if(sc.SignerInfos.Count > 0 && sc.SignerInfos[0].Certificate != null)
 			{
 				// retrieve certificate handle
-				signer.Handle = sc.SignerInfos[0].Certificate.Handle;
+				signer.Context = sc.SignerInfos[0].Certificate.Handle;
 				SignerCertificate = signer;
 			}
 			else

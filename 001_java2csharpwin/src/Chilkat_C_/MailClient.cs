@@ -17,7 +17,15 @@ namespace EAGetMail
 			None = 0,
 			Connected = 1,
 			SendDataStream = 2,
-			ReceiveDataStream = 4
+			ReceiveDataStream = 4,
+			Connect = None,
+			Normal = None,
+			Login = Connected,
+			Upload = SendDataStream,
+			Download = ReceiveDataStream,
+			ms_exchange_2007 = None,
+			ms_exchange_2007_upload = SendDataStream,
+			ms_webdav_dasl = ReceiveDataStream
 		}
 
 

@@ -65,7 +65,8 @@ namespace EAGetMail
 			Text    = 1,
 			Binary  = 2,
 			Command = 3,
-			Reply   = 4
+			Reply   = 4,
+			Complete = 5
 		}
 
         public NamedPipeClient()

@@ -4,31 +4,10 @@ using System.Threading;
 
 namespace EAGetMail
 {
-    internal enum ErrorCode
-    {
-        Success = 0,
-        Warning,
-        Failure,
-        Timeout,
-        InvalidArgument,
-        NotFound,
-        AccessDenied,
-        Busy,
-        Closed = 10,
-        Cancelled,
-        Unsupported = 13,
-        Incomplete = 20,
-        Overflow = 30,
-        InvalidFormat = 31,
-        Authentication = 64,
-        Connection = 72,
-        Unknown = 258,		
-    }    
-
     internal enum TransferEncoding
     {
         None = 0,
-        SevenBit,
+        Unknown,
         EncodingQuotedPrintable,
         EncodingBase64
     }
@@ -49,15 +28,15 @@ namespace EAGetMail
 
     internal enum ContentKind
     {
-        Normal = 0,
-        Inline,
-        Attachment
+        AddrSpecMessageID = 0,
+        MD5MessageID,
+        Uid
     };
 
     internal enum ParseState
     {
-        Idle = 0,
-        Reading,
+        Mail = 0,
+        Header,
         Done
     };
 
@@ -67,6 +46,8 @@ namespace EAGetMail
         Normal = 2,
         High = 3,
         Urgent,
-        Critical
+        Critical,
+        Root = Normal,
+        Recipient = Urgent
     }    
 }

@@ -551,9 +551,9 @@ namespace EAGetMail
 					IntPtr ptf = System.Runtime.InteropServices.Marshal.AllocHGlobal(c.Length);
 					System.Runtime.InteropServices.Marshal.Copy(c,0,ptf,c.Length);
 					startTime = (TnefDateParts) System.Runtime.InteropServices.Marshal.PtrToStructure(ptf,typeof(TnefDateParts));
-					if( startTime.Day > 0)
+					if( startTime.day > 0)
 					{	
-						startTime.Day--;
+						startTime.day--;
 					}
 					System.Runtime.InteropServices.Marshal.FreeHGlobal(ptf);
 					m_tnefbuffer = ByteCursor.Advance(m_tnefbuffer,l);
@@ -574,9 +574,9 @@ namespace EAGetMail
 					System.Runtime.InteropServices.Marshal.Copy(c,0,ptf2,c.Length);
 					endTime =  (TnefDateParts) System.Runtime.InteropServices.Marshal.PtrToStructure(ptf2,typeof(TnefDateParts));
 					System.Runtime.InteropServices.Marshal.FreeHGlobal(ptf2);
-					if( endTime.Day > 0)
+					if( endTime.day > 0)
 					{	
-						endTime.Day --;
+						endTime.day --;
 					}
 					m_tnefbuffer = ByteCursor.Advance(m_tnefbuffer,l);
 				}
@@ -1535,13 +1535,13 @@ namespace EAGetMail
 
         public struct TnefDateParts
         {
-            public short Year;
-            public short Month;
+            public short year;
+            public short month;
             public short DayOfWeek;
-            public short Day;
-            public short Hour;
-            public short Minute;
-            public short Second;
+            public short day;
+            public short hour;
+            public short minute;
+            public short second;
         }
 
         #endregion

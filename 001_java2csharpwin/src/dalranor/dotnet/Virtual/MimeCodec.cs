@@ -12,6 +12,12 @@ namespace EAGetMail
 {
 	internal sealed class MimeCodec
 	{
+		// legacy charsets (windows-1252, gb2312, iso-8859-2, ...) come from the code-page provider
+		static MimeCodec()
+		{
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
+
 		public static int LineLength = 76;
 		public static string NewLine = "\r\n";
 		public static string LineBreakWithTab = "\r\n\t";
