@@ -127,6 +127,7 @@ namespace EAGetMail
         private byte[] pendingBytes = new byte[0];
         private MailServer m_server = new MailServer("", "", "", ServerProtocol.Pop3);
         private string m_previousCommand = "";
+        private string apopTimestamp = "";
         private int commandCounter = 1;
         private bool folderSelected2 = false;
         private bool headersOnly = false;
@@ -830,7 +831,7 @@ namespace EAGetMail
             
             if (server.Protocol == ServerProtocol.Pop3)
             {
-                byte[] digest = SecureMailCrypto.ComputeCryptoHash(0u, Encoding.Default.GetBytes(server.Password), null);
+                byte[] digest = SecureMailCrypto.ComputeCryptoHash(0u, Encoding.Default.GetBytes(apopTimestamp + server.Password), null);
                 StringBuilder md5pass = new StringBuilder();
 
                 for (int i = 0; i < digest.Length; i++)

@@ -183,6 +183,8 @@ namespace EAGetMail
 			string status = "";
 			string error_message = "";
 			this.ReadResponse("*", ref status, ref error_message);
+			int stampStart = error_message.IndexOf('<');
+			this.apopTimestamp = (stampStart == -1) ? "" : error_message.Substring(stampStart, error_message.IndexOf('>', stampStart) - stampStart + 1);
 			if (this.m_server.Protocol == ServerProtocol.POP3)
 			{
 				if (status[0] != '+')
