@@ -1001,7 +1001,7 @@ namespace EAGetMail
                     if (ulUSize == RtfUncompressedMagic)
                     {
                         abAttach = new byte[ulCompressed];
-                        Buffer.BlockCopy(buf.Buffer, buf.Index - 12, abAttach, 0, (int)ulCompressed);                        
+                        Buffer.BlockCopy(buf.Buffer, buf.Index, abAttach, 0, (int)ulCompressed);                        
                     }
                     else if (ulUSize == RtfCompressedMagic)
                     {

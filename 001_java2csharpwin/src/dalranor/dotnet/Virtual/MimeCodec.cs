@@ -12,8 +12,10 @@ namespace EAGetMail
 {
 	internal sealed class MimeCodec
 	{
-		// legacy charsets (windows-1252, gb2312, iso-8859-2, ...) come from the code-page provider
-		static MimeCodec()
+		// legacy charsets (windows-1252, gb2312, iso-8859-2, ...) come from the code-page provider,
+		// registered once when the assembly loads
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void RegisterCodePages()
 		{
 			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 		}
