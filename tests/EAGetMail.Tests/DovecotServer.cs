@@ -23,6 +23,7 @@ namespace EAGetMail.Tests
         private readonly string dir = Path.Combine(Path.GetTempPath(), "eagetmail-dovecot-" + Guid.NewGuid().ToString("N"));
         private readonly string conf;
         private int userCount = 0;
+        private ProxyServers proxies;
 
         public DovecotServer()
         {
@@ -39,6 +40,20 @@ namespace EAGetMail.Tests
             Run("dovecot", "-c " + conf, null);
             WaitForPort(Host, ImapPort);
             WaitForPort(Host, Pop3Port);
+        }
+
+        /// <summary>The proxies in front of this server, started on first use.</summary>
+        public ProxyServers Proxies
+        {
+            get
+            {
+                lock (this)
+                {
+                    if (proxies == null)
+                        proxies = new ProxyServers(this);
+                    return proxies;
+                }
+            }
         }
 
         internal static int FreePort()
@@ -106,6 +121,8 @@ namespace EAGetMail.Tests
 
         public void Dispose()
         {
+            if (proxies != null)
+                proxies.Dispose();
             try { Run("doveadm", "-c " + conf + " stop", null); } catch (Exception) { }
             try { Directory.Delete(dir, true); } catch (Exception) { }
         }

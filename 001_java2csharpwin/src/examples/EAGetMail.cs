@@ -801,6 +801,8 @@ namespace EAGetMail
 						
 			// Check connection, if it closed after last response, then reconnect
 			int n_temp = _hds.SearchKey("Proxy-Connection");
+			if( n_temp == -1)
+				n_temp = _hds.SearchKey("Connection");
 			if( n_temp != -1)
 			{
 				string proxy_conn_str = ((HeaderItem)_hds[n_temp]).HeaderValue.Trim(":; \r\n\t".ToCharArray());
