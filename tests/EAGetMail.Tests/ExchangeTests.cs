@@ -1,0 +1,166 @@
+using System;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using EAGetMail;
+using Xunit;
+
+namespace EAGetMail.Tests
+{
+    public class ExchangeTests
+    {
+        private static byte[] Mail(string subject, string from)
+        {
+            return MailClientTests.SimpleMail(subject, from);
+        }
+
+        private static ExchangeStandIn Seeded(bool forms = false)
+        {
+            return new ExchangeStandIn(forms, Mail("alpha report", "ann@example.org"), Mail("beta notes", "bob@example.org"), Mail("gamma report", "bob@example.org"));
+        }
+
+        private static Imap4Folder Find(MailClient client, string name)
+        {
+            return Imap4Folder.Find(client.Imap4Folders, name);
+        }
+
+        [Theory]
+        [InlineData(ServerProtocol.ExchangeEWS)]
+        public void ConnectListsFoldersAndMail(ServerProtocol protocol)
+        {
+            using (ExchangeStandIn exchange = Seeded())
+            {
+                MailClient client = exchange.Connect(protocol);
+                Assert.True(client.Connected);
+                Assert.NotNull(Find(client, "Inbox"));
+                Assert.NotNull(Find(client, "Sent Items"));
+                MailInfo[] infos = client.GetMailInfos();
+                Assert.Equal(3, infos.Length);
+                Assert.Equal(3, client.GetMailCount());
+                Assert.Equal("beta notes", client.GetMail(infos[1]).Subject);
+                Mail header = new Mail("TryIt");
+                header.Load(client.GetMailHeader(infos[0]));
+                Assert.Equal("alpha report", header.Subject);
+                Assert.Equal("ann@example.org", header.From.Address);
+                client.Quit();
+            }
+        }
+
+        [Theory]
+        [InlineData(ServerProtocol.ExchangeEWS)]
+        public void WrongPasswordRaisesAnError(ServerProtocol protocol)
+        {
+            using (ExchangeStandIn exchange = Seeded())
+            {
+                MailServer server = exchange.Server(protocol);
+                server.Password = "wrong";
+                Assert.ThrowsAny<Exception>(() => new MailClient("TryIt").Connect(server));
+            }
+        }
+
+        [Theory]
+        [InlineData(ServerProtocol.ExchangeEWS)]
+        public void FiltersBySenderSubjectDateAndReadState(ServerProtocol protocol)
+        {
+            using (ExchangeStandIn exchange = Seeded())
+            {
+                MailClient client = exchange.Connect(protocol);
+                client.MarkAsRead(client.GetMailInfos()[0], true);
+                GetMailInfosParamType p = client.GetMailInfosParam;
+                p.SenderContains = "bob";
+                p.SubjectContains = "report";
+                MailInfo[] infos = client.GetMailInfos();
+                Assert.Single(infos);
+                Assert.Equal("gamma report", client.GetMail(infos[0]).Subject);
+                p.SenderContains = "";
+                p.SubjectContains = "";
+                p.GetMailInfosOptions = GetMailInfosOptionType.NewOnly;
+                Assert.Equal(2, client.GetMailInfos().Length);
+                p.GetMailInfosOptions = GetMailInfosOptionType.DateRange;
+                p.DateRange.SINCE = DateTime.Now.AddDays(1);
+                Assert.Empty(client.GetMailInfos());
+                p.DateRange.SINCE = DateTime.Now.AddDays(-1);
+                Assert.Equal(3, client.GetMailInfos().Length);
+                client.Quit();
+            }
+        }
+
+        [Theory]
+        [InlineData(ServerProtocol.ExchangeEWS)]
+        public void DeleteMoveCopyAndAppend(ServerProtocol protocol)
+        {
+            using (ExchangeStandIn exchange = Seeded())
+            {
+                MailClient client = exchange.Connect(protocol);
+                Imap4Folder sent = Find(client, "Sent Items");
+                MailInfo[] infos = client.GetMailInfos();
+                client.Delete(infos[0]);
+                client.Move(infos[1], sent);
+                client.Copy(infos[2], sent);
+                client.Append(Find(client, "Inbox"), Mail("appended", "carl@example.org"));
+                client.RefreshMailInfos();
+                infos = client.GetMailInfos();
+                Assert.Equal(2, infos.Length);
+                Assert.Equal("appended", client.GetMail(infos[1]).Subject);
+                client.SelectFolder(sent);
+                Assert.Equal(2, client.GetMailInfos().Length);
+                client.Quit();
+            }
+        }
+
+        [Theory]
+        [InlineData(ServerProtocol.ExchangeEWS)]
+        public void CreateRenameAndDeleteFolders(ServerProtocol protocol)
+        {
+            using (ExchangeStandIn exchange = Seeded())
+            {
+                MailClient client = exchange.Connect(protocol);
+                Imap4Folder projects = client.CreateFolder(null, "Projects");
+                Assert.True(client.ExistFolder(projects));
+                client.RenameFolder(projects, "Archive");
+                client.RefreshFolders();
+                Imap4Folder archive = Find(client, "Archive");
+                Assert.NotNull(archive);
+                Assert.Null(Find(client, "Projects"));
+                client.DeleteFolder(archive);
+                client.RefreshFolders();
+                Assert.Null(Find(client, "Archive"));
+                client.Quit();
+            }
+        }
+
+        [Fact]
+        public void EwsPublicFoldersAreListed()
+        {
+            using (ExchangeStandIn exchange = Seeded())
+            {
+                MailClient client = exchange.Connect(ServerProtocol.ExchangeEWS);
+                Imap4Folder[] folders = client.QueryEWSPublicFolders();
+                Assert.Equal("Public Share", Assert.Single(folders).Name);
+                Assert.True(folders[0].EWSPublicFolder);
+                client.Quit();
+            }
+        }
+
+        [Theory]
+        [InlineData(ServerProtocol.ExchangeEWS)]
+        public void WaitNewEmailSeesArrivingMail(ServerProtocol protocol)
+        {
+            using (ExchangeStandIn exchange = Seeded())
+            {
+                MailClient client = exchange.Connect(protocol);
+                client.GetMailInfos();
+                Task delivery = Task.Run(() =>
+                {
+                    Thread.Sleep(1500);
+                    MailClient sender = exchange.Connect(protocol);
+                    sender.Append(Imap4Folder.Find(sender.Imap4Folders, "Inbox"), Mail("arrived", "dora@example.org"));
+                });
+                Assert.True(client.WaitNewEmail(30000));
+                delivery.Wait();
+                Assert.Equal(4, client.GetMailInfos().Length);
+                client.Quit();
+            }
+        }
+    }
+}
