@@ -834,7 +834,7 @@ namespace EAGetMail
                         {
                             respheaders.Add(oRecvState.response.Headers.GetKey(i), oRecvState.response.Headers.Get(i));
                         }
-                        respheaders.Add(String.Format("HTTP-Response-Code: {0}", oRecvState.response.StatusCode));
+                        respheaders.Add(String.Format("HTTP-Response-Code: {0}", (int)oRecvState.response.StatusCode));
                     }
                     oRecvState.response.Close();
                     oRecvState.response = null;

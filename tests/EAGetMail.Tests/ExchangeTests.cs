@@ -26,6 +26,7 @@ namespace EAGetMail.Tests
 
         [Theory]
         [InlineData(ServerProtocol.ExchangeEWS)]
+        [InlineData(ServerProtocol.ExchangeWebDAV)]
         public void ConnectListsFoldersAndMail(ServerProtocol protocol)
         {
             using (ExchangeStandIn exchange = Seeded())
@@ -48,6 +49,7 @@ namespace EAGetMail.Tests
 
         [Theory]
         [InlineData(ServerProtocol.ExchangeEWS)]
+        [InlineData(ServerProtocol.ExchangeWebDAV)]
         public void WrongPasswordRaisesAnError(ServerProtocol protocol)
         {
             using (ExchangeStandIn exchange = Seeded())
@@ -60,6 +62,7 @@ namespace EAGetMail.Tests
 
         [Theory]
         [InlineData(ServerProtocol.ExchangeEWS)]
+        [InlineData(ServerProtocol.ExchangeWebDAV)]
         public void FiltersBySenderSubjectDateAndReadState(ServerProtocol protocol)
         {
             using (ExchangeStandIn exchange = Seeded())
@@ -87,6 +90,7 @@ namespace EAGetMail.Tests
 
         [Theory]
         [InlineData(ServerProtocol.ExchangeEWS)]
+        [InlineData(ServerProtocol.ExchangeWebDAV)]
         public void DeleteMoveCopyAndAppend(ServerProtocol protocol)
         {
             using (ExchangeStandIn exchange = Seeded())
@@ -110,6 +114,7 @@ namespace EAGetMail.Tests
 
         [Theory]
         [InlineData(ServerProtocol.ExchangeEWS)]
+        [InlineData(ServerProtocol.ExchangeWebDAV)]
         public void CreateRenameAndDeleteFolders(ServerProtocol protocol)
         {
             using (ExchangeStandIn exchange = Seeded())
@@ -130,6 +135,23 @@ namespace EAGetMail.Tests
         }
 
         [Fact]
+        public void WebDavLogsInThroughOwaFormsOn440()
+        {
+            using (ExchangeStandIn exchange = Seeded(true))
+            {
+                MailClient client = exchange.Connect(ServerProtocol.ExchangeWebDAV);
+                MailInfo[] infos = client.GetMailInfos();
+                Assert.Equal(3, infos.Length);
+                Assert.Equal("alpha report", client.GetMail(infos[0]).Subject);
+                client.Quit();
+
+                MailServer server = exchange.Server(ServerProtocol.ExchangeWebDAV);
+                server.Password = "wrong";
+                Assert.ThrowsAny<Exception>(() => new MailClient("TryIt").Connect(server));
+            }
+        }
+
+        [Fact]
         public void EwsPublicFoldersAreListed()
         {
             using (ExchangeStandIn exchange = Seeded())
@@ -144,6 +166,7 @@ namespace EAGetMail.Tests
 
         [Theory]
         [InlineData(ServerProtocol.ExchangeEWS)]
+        [InlineData(ServerProtocol.ExchangeWebDAV)]
         public void WaitNewEmailSeesArrivingMail(ServerProtocol protocol)
         {
             using (ExchangeStandIn exchange = Seeded())
