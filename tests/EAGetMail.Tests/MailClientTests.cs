@@ -55,6 +55,26 @@ namespace EAGetMail.Tests
             Assert.False(client.Connected);
         }
 
+        [Fact]
+        public void SessionControlCommandsAndLog()
+        {
+            string user = UserWithMail("one");
+            string log = System.IO.Path.GetTempFileName();
+            MailClient client = new MailClient("TryIt");
+            client.LogFileName = log;
+            client.Connect(dovecot.Server(user, ServerProtocol.Imap4));
+            Assert.Contains("CAPABILITY", client.execCommand("CAPABILITY"));
+            Assert.Throws<MailServerException>(() => client.execCommand("BOGUS"));
+            Assert.Contains("LOGIN", client.Conversation);
+            client.Close();
+            Assert.False(client.Connected);
+            client.ReConnect();
+            Assert.Single(client.GetMailInfos());
+            client.Logout();
+            Assert.Contains("LOGOUT", System.IO.File.ReadAllText(log));
+            System.IO.File.Delete(log);
+        }
+
         [Theory]
         [InlineData(ServerProtocol.Pop3)]
         [InlineData(ServerProtocol.Imap4)]
@@ -101,7 +121,12 @@ namespace EAGetMail.Tests
             MailClient client = dovecot.Connect(user, ServerProtocol.Imap4);
             client.MarkAsRead(client.GetMailInfos()[0], true);
 
-            Assert.Equal(2, client.SearchMail("ALL SUBJECT \"report\"").Length);
+            MailInfo[] found = client.SearchMail("ALL SUBJECT \"report\"");
+            Assert.Equal(2, found.Length);
+            Mail envelope = new Mail("TryIt");
+            envelope.Load(MailClient.EnvelopeToMailData(client.u_GetMailInfos()[2].Envelope));
+            Assert.Equal("gamma report", envelope.Subject);
+            Assert.Equal("bob@example.org", envelope.From.Address);
 
             GetMailInfosParamType p = client.GetMailInfosParam;
             p.GetMailInfosOptions = GetMailInfosOptionType.NewOnly;
