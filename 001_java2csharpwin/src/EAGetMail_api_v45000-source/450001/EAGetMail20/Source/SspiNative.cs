@@ -53,7 +53,7 @@ namespace EAGetMail
 		public const uint sw = SEC_I_CONTINUE_NEEDED;
 		public const uint sy = SEC_I_COMPLETE_NEEDED;
 		public const uint sx = SEC_I_COMPLETE_AND_CONTINUE;
-		public static readonly uint sz = SEC_E_INCOMPLETE_MESSAGE;
+		public static readonly uint sz = SEC_E_INCOMPLETE_MESSAGE; // not const: callers cast it to int
 		public const uint ta = SEC_I_INCOMPLETE_CREDENTIALS;
 		public const uint sg = SECPKG_CRED_OUTBOUND;
 		public const uint tg = SECURITY_NATIVE_DREP;
