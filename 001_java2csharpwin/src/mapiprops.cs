@@ -186,7 +186,7 @@ namespace EAGetMail
 
 			// access end time
             string end = EndTime;
-            szVCalendar += FoldContentLine(end);
+            szVCalendar += end;
 
             string szDescription = "DESCRIPTION:";
             szDescription += description;
@@ -1015,7 +1015,7 @@ namespace EAGetMail
 
         private byte[] DecompressRtf(ByteCursor buf, uint ulCompressedDataLen)
         {
-            byte[] dummy = System.Text.Encoding.Default.GetBytes("{\\rtf1\\ansi\\mac\\deff0\\deftab720{\\fonttbl;}{\\f0\\fnil \\froman \\fswiss \\fmodern \\fscript \\fdecor MS Sans SerifSymbolArialTimes New RomanCourier{\\colortbl\\red0\\green0\\blue0\n\r\\par \\pard\\plain\\f0\\fs20\\b\\i\\u\\tab\\tx");
+            byte[] dummy = System.Text.Encoding.Default.GetBytes("{\\rtf1\\ansi\\mac\\deff0\\deftab720{\\fonttbl;}{\\f0\\fnil \\froman \\fswiss \\fmodern \\fscript \\fdecor MS Sans SerifSymbolArialTimes New RomanCourier{\\colortbl\\red0\\green0\\blue0\r\n\\par \\pard\\plain\\f0\\fs20\\b\\i\\u\\tab\\tx");
             int nDummySize = dummy.Length;            
             int offset = 0;
             byte flags = 0;

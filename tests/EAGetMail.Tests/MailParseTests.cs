@@ -90,6 +90,8 @@ namespace EAGetMail.Tests
             Assert.Equal(new string[] { "carl@example.org", "dora@example.org" }, Array.ConvertAll(mail.Cc, a => a.Address));
             Assert.Equal("Škoda česká software", mail.TextBody.Trim());
             Assert.Equal(new DateTime(2026, 12, 2, 12, 14, 15, DateTimeKind.Utc), mail.SentDate.ToUniversalTime());
+            Assert.Equal(new DateTime(2026, 12, 8, 13, 5, 9, DateTimeKind.Utc),
+                Load("From: a@example.org\r\nDate: Tue, 08 Dec 2026 07:05:09 CST\r\n\r\nx\r\n").SentDate.ToUniversalTime());
             Assert.Equal(MailPriority.High, mail.Priority);
             Assert.Equal("custom value", mail.Headers.GetValueOfKey("x-custom"));
             Assert.Equal("", mail.Headers.GetValueOfKey("X-Missing"));
@@ -178,6 +180,30 @@ namespace EAGetMail.Tests
         }
 
         [Fact]
+        public void UpdateHeaderAndUpdateKeepTheEditsOfAWindows1252Mail()
+        {
+            string eml = "From: Ann <ann@example.org>\r\nTo: bob@example.org\r\nSubject: Caf\u00e9\r\nX-Old: old\r\nMIME-Version: 1.0\r\n" +
+                "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n--b\r\n" +
+                "Content-Type: text/plain; charset=windows-1252\r\n\r\nCaf\u00e9 au lait\r\n--b--\r\n";
+            Mail mail = new Mail("TryIt");
+            mail.Load(Encoding.GetEncoding("windows-1252").GetBytes(eml));
+            mail.Headers.ReplaceHeader("Subject", "Changed");
+            mail.Headers.Add("X-New", "new");
+            mail.Headers.RemoveKey("X-Old");
+            mail.UpdateHeader();
+            Assert.Equal("Changed", mail.Subject);
+            Assert.Equal("new", mail.Headers.GetValueOfKey("X-New"));
+            Assert.Equal("", mail.Headers.GetValueOfKey("X-Old"));
+            Assert.Equal("Caf\u00e9 au lait", mail.TextBody.Trim());
+
+            Mail fresh = new Mail("TryIt");
+            fresh.Load(Encoding.GetEncoding("windows-1252").GetBytes(eml));
+            fresh.Update();
+            Assert.Equal("ann@example.org", fresh.From.Address);
+            Assert.Equal("Caf\u00e9 au lait", fresh.TextBody.Trim());
+        }
+
+        [Fact]
         public void DeliveryReportsAreRead()
         {
             Mail dsn = Load(
@@ -197,6 +223,16 @@ namespace EAGetMail.Tests
             Assert.Equal("nobody@example.net", report.OriginalRecipient);
             Assert.Contains("550 5.1.1 User unknown", report.ErrDescription);
             Assert.Equal("Lunch", report.OriginalSubject);
+
+            MailReport qmail = Load(
+                "From: MAILER-DAEMON@mx.example.org\r\nTo: sender@example.org\r\nSubject: failure notice\r\n\r\n" +
+                "Hi. This is the qmail-send program at mx.example.org.\r\n" +
+                "I'm afraid I wasn't able to deliver your message to the following addresses.\r\n\r\n" +
+                "<nobody@example.net>:\r\n192.0.2.25 does not like recipient.\r\n" +
+                "Remote host said: 550 5.1.1 <nobody@example.net>... User unknown\r\nGiving up on 192.0.2.25.\r\n\r\n" +
+                "--- Below this line is a copy of the message.\r\n").GetReport();
+            Assert.Equal("550 5.1.1 <nobody@example.net>... User unknown", qmail.ErrDescription);
+            Assert.Equal("550", qmail.ErrCode);
 
             Mail receipt = Load(
                 "From: reader@example.org\r\nTo: sender@example.org\r\nSubject: Read: Lunch\r\n" +
@@ -240,6 +276,8 @@ namespace EAGetMail.Tests
             signed.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "data", "signed.eml"), false);
             Assert.True(signed.IsSigned);
             Assert.False(signed.IsEncrypted);
+            if (!OperatingSystem.IsWindows())
+                Assert.Throws<DllNotFoundException>(() => signed.VerifySignature()); // reaches crypt32
 
             Mail encrypted = new Mail("TryIt");
             encrypted.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "data", "encrypted.eml"), false);

@@ -32,7 +32,8 @@ namespace EAGetMail.Tests
             w.Write((ushort)sum);
         }
 
-        // MAPI property list; values are int (PT_LONG) or byte[] (PT_BINARY) or string (PT_STRING8)
+        // MAPI property list; values are int (PT_LONG) or byte[] (PT_BINARY) or string (PT_STRING8);
+        // an id above 0xFFFF is the named property with that id's low word as its LID
         private static byte[] MapiProps(params object[] idAndValue)
         {
             MemoryStream ms = new MemoryStream();
@@ -41,9 +42,16 @@ namespace EAGetMail.Tests
             for (int i = 0; i < idAndValue.Length; i += 2)
             {
                 object v = idAndValue[i + 1];
+                int id = (int)idAndValue[i];
                 byte[] data = v is string ? Encoding.ASCII.GetBytes((string)v + "\0") : v as byte[];
                 w.Write((ushort)(v is int ? 3 : v is string ? 30 : 258));
-                w.Write((ushort)(int)idAndValue[i]);
+                w.Write((ushort)(id > 0xFFFF ? 0x8000 : id));
+                if (id > 0xFFFF)
+                {
+                    w.Write(new byte[16]);
+                    w.Write(0);
+                    w.Write(id & 0xFFFF);
+                }
                 if (v is int)
                 {
                     w.Write((int)v);
@@ -57,27 +65,40 @@ namespace EAGetMail.Tests
             return ms.ToArray();
         }
 
-        internal static byte[] Winmail()
+        // PR_RTF_COMPRESSED: sizes, "MELA" (stored) or "LZFu" (compressed), CRC, data
+        private static byte[] RtfCompressed(int magic, int rawSize, byte[] data)
         {
-            byte[] rtf = Encoding.ASCII.GetBytes(Rtf);
             MemoryStream compressed = new MemoryStream();
             BinaryWriter c = new BinaryWriter(compressed);
-            c.Write(rtf.Length + 12);
-            c.Write(rtf.Length);
-            c.Write(0x414C454D); // "MELA": stored uncompressed
+            c.Write(data.Length + 12);
+            c.Write(rawSize);
+            c.Write(magic);
             c.Write(0);
-            c.Write(rtf);
+            c.Write(data);
+            return compressed.ToArray();
+        }
 
+        private static byte[] Tnef(Action<BinaryWriter> attributes)
+        {
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);
             w.Write(0x223E9F78);
             w.Write((ushort)1);
-            Attribute(w, 1, 0x9003, 6, MapiProps(0x1009, compressed.ToArray(), 0x0037, "Meeting notes"));
-            Attribute(w, 2, 0x9002, 6, new byte[14]);
-            Attribute(w, 2, 0x8010, 1, Encoding.ASCII.GetBytes("notes.txt\0"));
-            Attribute(w, 2, 0x800F, 6, Encoding.ASCII.GetBytes("attached text"));
-            Attribute(w, 2, 0x9005, 6, MapiProps(0x3705, 1, 0x3707, "notes.txt"));
+            attributes(w);
             return ms.ToArray();
+        }
+
+        internal static byte[] Winmail()
+        {
+            byte[] rtf = Encoding.ASCII.GetBytes(Rtf);
+            return Tnef(w =>
+            {
+                Attribute(w, 1, 0x9003, 6, MapiProps(0x1009, RtfCompressed(0x414C454D, rtf.Length, rtf), 0x0037, "Meeting notes"));
+                Attribute(w, 2, 0x9002, 6, new byte[14]);
+                Attribute(w, 2, 0x8010, 1, Encoding.ASCII.GetBytes("notes.txt\0"));
+                Attribute(w, 2, 0x800F, 6, Encoding.ASCII.GetBytes("attached text"));
+                Attribute(w, 2, 0x9005, 6, MapiProps(0x3705, 1, 0x3707, "notes.txt"));
+            });
         }
 
         [Fact]
@@ -89,17 +110,23 @@ namespace EAGetMail.Tests
             Assert.Equal(Rtf, Encoding.ASCII.GetString(atts[1].Content));
         }
 
-        [Fact]
-        public void DecodeTnefTurnsWinmailDatIntoAttachmentAndBody()
+        private static Mail WinmailMail(byte[] winmail, string to)
         {
             string eml =
-                "From: a@example.org\r\nTo: b@example.org\r\nSubject: winmail\r\nMIME-Version: 1.0\r\n" +
+                "From: a@example.org\r\nTo: " + to + "\r\nSubject: winmail\r\nMIME-Version: 1.0\r\n" +
                 "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n" +
                 "--b\r\nContent-Type: application/ms-tnef; name=\"winmail.dat\"\r\n" +
                 "Content-Disposition: attachment; filename=\"winmail.dat\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
-                Convert.ToBase64String(Winmail()) + "\r\n--b--\r\n";
+                Convert.ToBase64String(winmail) + "\r\n--b--\r\n";
             Mail mail = new Mail("TryIt");
             mail.Load(Encoding.ASCII.GetBytes(eml));
+            return mail;
+        }
+
+        [Fact]
+        public void DecodeTnefTurnsWinmailDatIntoAttachmentAndBody()
+        {
+            Mail mail = WinmailMail(Winmail(), "b@example.org");
             mail.DecodeTNEF();
 
             Assert.Single(mail.Attachments);
@@ -109,6 +136,58 @@ namespace EAGetMail.Tests
 
             Mail converted = mail.TNEFToMail(Winmail());
             Assert.Equal("notes.txt", converted.Attachments[0].Name);
+        }
+
+        [Fact]
+        public void TnefDateSentBecomesTheMailDate()
+        {
+            // year, month, day, hour, minute, second, day of week
+            short[] sent = { 2026, 12, 7, 15, 35, 30, 1 };
+            byte[] date = new byte[14];
+            Buffer.BlockCopy(sent, 0, date, 0, date.Length);
+            Mail converted = WinmailMail(Winmail(), "b@example.org").TNEFToMail(Tnef(w => Attribute(w, 1, 0x8005, 3, date)));
+            Assert.Equal(new DateTime(2026, 12, 7, 15, 35, 30, DateTimeKind.Utc), converted.SentDate.ToUniversalTime());
+        }
+
+        [Fact]
+        public void TnefBodiesComeFromCompressedRtfAndPrHtml()
+        {
+            // LZFu: 8 literals, then 12 bytes of the preset dictionary at 168 ("\r\n\par \pard"), then 3 literals
+            MemoryStream lz = new MemoryStream();
+            lz.WriteByte(0);
+            lz.Write(Encoding.ASCII.GetBytes("{\\rtf1 A"));
+            lz.WriteByte(1);
+            lz.WriteByte(168 >> 4);
+            lz.WriteByte((168 & 15) << 4 | (12 - 2));
+            lz.Write(Encoding.ASCII.GetBytes(" B}"));
+            byte[] winmail = Tnef(w => Attribute(w, 1, 0x9003, 6, MapiProps(
+                0x1009, RtfCompressed(0x75465A4C, 23, lz.ToArray()), 0x1013, Encoding.ASCII.GetBytes("<p>Html body</p>"))));
+
+            Attachment[] atts = Mail.ParseTNEF(winmail, true);
+            Assert.Equal("{\\rtf1 A\r\n\\par \\pard B}", Encoding.ASCII.GetString(atts[0].Content));
+            Assert.Equal("BODY000.HTM", atts[1].Name);
+            Assert.Contains("<p>Html body</p>", Encoding.ASCII.GetString(atts[1].Content));
+        }
+
+        [Fact]
+        public void MeetingRequestBecomesICalendarWithOneLinePerAttendee()
+        {
+            byte[] winmail = Tnef(w =>
+            {
+                Attribute(w, 1, 0x8008, 1, Encoding.ASCII.GetBytes("IPM.Schedule.Meeting.Request\0"));
+                Attribute(w, 1, 0x9003, 6, MapiProps(0x10003, new byte[] { 4, 0, 0, 0x82 }, 0x0070, "Planning"));
+            });
+            Mail mail = WinmailMail(winmail, "\"Bob Builder\" <bob@example.org>, Carol <carol@example.org>");
+            mail.DecodeTNEF();
+
+            string calendar = null;
+            foreach (Attachment att in mail.Attachments)
+                if (att.ContentType.StartsWith("text/calendar"))
+                    calendar = Encoding.UTF8.GetString(att.Content);
+            Assert.NotNull(calendar);
+            Assert.Contains("\r\nATTENDEE;ROLE=REQ-PARTICIPANT;PARTSTAT=NEEDS-ACTION;RSVP=TRUE;CN=Bob Builde\r\n r:MAILTO:bob@example.org\r\n", calendar);
+            Assert.Contains("\r\nATTENDEE;ROLE=REQ-PARTICIPANT;PARTSTAT=NEEDS-ACTION;RSVP=TRUE;CN=Carol:MAIL\r\n TO:carol@example.org\r\nDESCRIPTION:", calendar);
+            Assert.DoesNotContain("\\n", calendar);
         }
 
         [Fact]

@@ -565,12 +565,12 @@ namespace EAGetMail
 				}
 				else if( ByteCursor.CompareBytesIgnoreCaseUpTo(cursor, "CDT", "CDT".Length) == 0 )
 				{
-					localdate = localdate.AddHours(-5);
+					localdate = localdate.AddHours(5);
 					nMinute = -300;
 				}
 				else if( ByteCursor.CompareBytesIgnoreCaseUpTo(cursor, "CST", "CST".Length) == 0 )
 				{
-					localdate = localdate.AddHours(-6);
+					localdate = localdate.AddHours(6);
 					nMinute = -360;
 				}
 				else
@@ -1553,7 +1553,7 @@ namespace EAGetMail
 					status = "DECLINED";  
 				}
 		
-				strMethod = string.Format("ATTENDEE;PARTSTAT={0};CN={1}:MAILTO:{2}",status,email,name);
+				strMethod = MapiPropsReader.FoldContentLine(string.Format("ATTENDEE;PARTSTAT={0};CN={1}:MAILTO:{2}",status,email,name));
 
 				return strMethod;
 			}
@@ -1628,7 +1628,7 @@ namespace EAGetMail
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
 			sb.Append("From: ");
-			sb.Append(p_from.ToEncodedString(HeaderEncodingType.EncodingAuto,"utf-8"));
+			sb.Append(From.ToEncodedString(HeaderEncodingType.EncodingAuto,"utf-8"));
 			sb.Append("\r\n");
 
 			int count = p_to.Count;
@@ -2842,7 +2842,7 @@ namespace EAGetMail
 
 				if( xxx != -1 )
 				{
-					strErrMsg = strErrMsg.Substring(xxx+1);
+					strErrMsg = strErrMsg.Substring(0, xxx);
 				}
 			}
 
@@ -3399,9 +3399,9 @@ namespace EAGetMail
 		/// </summary>
 		public void UpdateHeader()
 		{
-			LoadBody();
-
 			string headervalue = Headers.ToString();
+
+			LoadBody();
 
 			byte[] header_bytes = Encoding.Default.GetBytes(headervalue);
 
@@ -3804,7 +3804,7 @@ namespace EAGetMail
 			m_hasPlain = false;
 			m_hasHtml = false;
 			
-			bodyIndex = -1;
+			bodyIndex = l_alternatives.Count > 0 ? (l_alternatives[0] as MimePart).m_startIndex : -1;
 
 			//get body in l_alternatives recursively
 			GetBody(l_alternatives);

@@ -326,7 +326,7 @@ namespace EAGetMail
 					strStatus = "DECLINED";
 				}
 				
-                this.attendeeLines = string.Format("ATTENDEE;PARTSTAT={0};CN={1}:MAILTO:{2}",strStatus,sendername,senderaddress);
+                this.attendeeLines = MapiPropsReader.FoldContentLine(string.Format("ATTENDEE;PARTSTAT={0};CN={1}:MAILTO:{2}",strStatus,sendername,senderaddress));
 
 				return attendeeLines;
 			}
@@ -551,10 +551,6 @@ namespace EAGetMail
 					IntPtr ptf = System.Runtime.InteropServices.Marshal.AllocHGlobal(c.Length);
 					System.Runtime.InteropServices.Marshal.Copy(c,0,ptf,c.Length);
 					startTime = (TnefDateParts) System.Runtime.InteropServices.Marshal.PtrToStructure(ptf,typeof(TnefDateParts));
-					if( startTime.day > 0)
-					{	
-						startTime.day--;
-					}
 					System.Runtime.InteropServices.Marshal.FreeHGlobal(ptf);
 					m_tnefbuffer = ByteCursor.Advance(m_tnefbuffer,l);
 				}
@@ -574,10 +570,6 @@ namespace EAGetMail
 					System.Runtime.InteropServices.Marshal.Copy(c,0,ptf2,c.Length);
 					endTime =  (TnefDateParts) System.Runtime.InteropServices.Marshal.PtrToStructure(ptf2,typeof(TnefDateParts));
 					System.Runtime.InteropServices.Marshal.FreeHGlobal(ptf2);
-					if( endTime.day > 0)
-					{	
-						endTime.day --;
-					}
 					m_tnefbuffer = ByteCursor.Advance(m_tnefbuffer,l);
 				}
 					break;
@@ -1393,7 +1385,7 @@ namespace EAGetMail
 					m_ar.Add(rtf_body);
 				}
 
-				byte[] html_data = this.properties.GetEntryId();
+				byte[] html_data = this.properties.GetBytes(PropertyTag.Html);
 				if ( html_data != null )
 				{
 					Attachment html_body = new Attachment();
@@ -1537,11 +1529,11 @@ namespace EAGetMail
         {
             public short year;
             public short month;
-            public short DayOfWeek;
             public short day;
             public short hour;
             public short minute;
             public short second;
+            public short DayOfWeek;
         }
 
         #endregion
