@@ -813,10 +813,7 @@ namespace EAGetMail
             string envelop = retValues[3].Trim("() \t".ToCharArray());
             retValues = SplitArguments(envelop);
             envelop = retValues[9].Trim("() \t".ToCharArray());
-            retValues = SplitArguments(envelop);
-            envelop = retValues[5].Trim("() \t".ToCharArray());
-            retValues = SplitArguments(envelop);
-            return null;
+            return EnvelopeToMailData(envelop);
         }
 
         /// <summary>

@@ -255,7 +255,7 @@ namespace ExchangeServer
                     foreach (KeyValuePair<string, string> h in item.Headers())
                     {
                         if (h.Key != "From" && h.Key != "To" && h.Key != "Cc")
-                            sb.Append("<t:InternetMessageHeader HeaderName=\"" + SecurityElement.Escape(h.Key) + "\">" + SecurityElement.Escape(h.Value) + "</t:InternetMessageHeader>");
+                            sb.Append("<t:InternetMessageHeader HeaderName=\"" + SecurityElement.Escape(h.Key) + "\">" + SecurityElement.Escape(Item.Decode(h.Value)) + "</t:InternetMessageHeader>");
                     }
                     sb.Append("</t:InternetMessageHeaders>");
                     foreach (MailAddress a in item.Addresses("From"))

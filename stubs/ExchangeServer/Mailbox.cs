@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Mail;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace ExchangeServer
 {
@@ -52,23 +53,44 @@ namespace ExchangeServer
             FileName = Id + ".EML";
         }
 
-        /// <summary>The value of a header of the MIME content, unfolded; "" when absent.</summary>
+        /// <summary>The value of a header of the MIME content, unfolded and decoded; "" when absent.</summary>
         public string Header(string name)
         {
             foreach (KeyValuePair<string, string> h in Headers())
                 if (string.Compare(h.Key, name, true) == 0)
-                    return h.Value;
+                    return Decode(h.Value);
             return "";
         }
 
+        /// <summary>Decodes the RFC 2047 encoded words (=?charset?B|Q?text?=) of a header value.</summary>
+        public static string Decode(string value)
+        {
+            value = Regex.Replace(value, "(\\?=)\\s+(=\\?)", "$1$2");
+            return Regex.Replace(value, "=\\?([^?]+)\\?([BbQq])\\?([^?]*)\\?=", m =>
+            {
+                try
+                {
+                    string text = m.Groups[3].Value;
+                    byte[] bytes = char.ToUpper(m.Groups[2].Value[0]) == 'B' ? Convert.FromBase64String(text)
+                        : Encoding.Latin1.GetBytes(Regex.Replace(text.Replace('_', ' '), "=([0-9A-Fa-f]{2})", h => ((char)Convert.ToByte(h.Groups[1].Value, 16)).ToString()));
+                    return Encoding.GetEncoding(m.Groups[1].Value).GetString(bytes);
+                }
+                catch (Exception)
+                {
+                    return m.Value;
+                }
+            });
+        }
+
+        /// <summary>The headers of the MIME content, unfolded, as they stand; CRLF or LF line ends.</summary>
         public List<KeyValuePair<string, string>> Headers()
         {
             List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
-            string text = Encoding.UTF8.GetString(Mime);
-            int end = text.IndexOf("\r\n\r\n");
+            string text = Encoding.UTF8.GetString(Mime).Replace("\r\n", "\n");
+            int end = text.IndexOf("\n\n");
             if (end != -1)
                 text = text.Substring(0, end);
-            foreach (string line in text.Replace("\r\n ", " ").Replace("\r\n\t", " ").Split("\r\n"))
+            foreach (string line in text.Replace("\n ", " ").Replace("\n\t", " ").Split('\n'))
             {
                 int colon = line.IndexOf(':');
                 if (colon > 0)

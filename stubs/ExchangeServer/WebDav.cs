@@ -60,9 +60,14 @@ namespace ExchangeServer
                     break;
                 case "GET": Program.Reply(response, 200, "message/rfc822", item.Mime); break;
                 case "DELETE":
+                    if (item == null && (folder.Parent == null || folder == box.Inbox))
+                    {
+                        Program.Reply(response, 403, "text/plain", "Forbidden");
+                        break;
+                    }
                     if (item != null)
                         folder.Items.Remove(item);
-                    else if (folder.Parent != null && folder != box.Inbox)
+                    else
                         folder.Parent.Children.Remove(folder);
                     Program.Reply(response, 200, "text/plain", "OK");
                     break;

@@ -91,6 +91,34 @@ namespace EAGetMail.Tests
         [Theory]
         [InlineData(ServerProtocol.ExchangeEWS)]
         [InlineData(ServerProtocol.ExchangeWebDAV)]
+        public void EncodedHeadersAreMatchedAndReturnedDecoded(ServerProtocol protocol)
+        {
+            byte[] encoded = Encoding.ASCII.GetBytes("From: =?UTF-8?B?SsO8cmdlbg==?= <juergen@example.org>\nSubject: =?UTF-8?B?S8O2bG4gdHJpcCBwbGFubmluZyBmb3IgdGhlIHdob2xlIHRlYW0gaW4gRGVjZW1iZXI=?=\n\nLF only\n");
+            using (ExchangeStandIn exchange = new ExchangeStandIn(false, Mail("plain", "ann@example.org"), encoded))
+            {
+                MailClient client = exchange.Connect(protocol);
+                GetMailInfosParamType p = client.GetMailInfosParam;
+                p.SubjectContains = "K\u00f6ln";
+                MailInfo found = Assert.Single(client.GetMailInfos());
+                p.SubjectContains = "";
+                p.SenderContains = "J\u00fcrgen";
+                Assert.Equal(found.UIDL, Assert.Single(client.GetMailInfos()).UIDL);
+                Mail header = new Mail("TryIt");
+                header.Load(client.GetMailHeader(found));
+                Assert.Equal("K\u00f6ln trip planning for the whole team in December", header.Subject);
+                Assert.Equal("juergen@example.org", header.From.Address);
+                if (protocol == ServerProtocol.ExchangeWebDAV)
+                {
+                    Exception e = Record.Exception(() => client.DeleteFolder(Find(client, "Inbox")));
+                    Assert.True(e is MailServerException || e is System.Net.WebException);
+                }
+                client.Quit();
+            }
+        }
+
+        [Theory]
+        [InlineData(ServerProtocol.ExchangeEWS)]
+        [InlineData(ServerProtocol.ExchangeWebDAV)]
         public void DeleteMoveCopyAndAppend(ServerProtocol protocol)
         {
             using (ExchangeStandIn exchange = Seeded())

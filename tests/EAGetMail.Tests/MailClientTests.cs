@@ -120,17 +120,24 @@ namespace EAGetMail.Tests
             dovecot.Deliver(user, SimpleMail("gamma report", "bob@example.org"));
             MailClient client = dovecot.Connect(user, ServerProtocol.Imap4);
             client.MarkAsRead(client.GetMailInfos()[0], true);
+            client.Delete(client.GetMailInfos()[2]);
 
             MailInfo[] found = client.SearchMail("ALL SUBJECT \"report\"");
-            Assert.Equal(2, found.Length);
+            Assert.Equal(new bool[] { true, false }, Array.ConvertAll(found, i => i.Read));
+            Assert.Equal(new bool[] { false, true }, Array.ConvertAll(found, i => i.Deleted));
             Mail envelope = new Mail("TryIt");
             envelope.Load(MailClient.EnvelopeToMailData(client.u_GetMailInfos()[2].Envelope));
             Assert.Equal("gamma report", envelope.Subject);
             Assert.Equal("bob@example.org", envelope.From.Address);
+            envelope.Load(client.GetEnvelope());
+            Assert.Equal("alpha report", envelope.Subject);
+            Assert.Equal("ann@example.org", envelope.From.Address);
 
             GetMailInfosParamType p = client.GetMailInfosParam;
             p.GetMailInfosOptions = GetMailInfosOptionType.NewOnly;
             Assert.Equal(2, client.GetMailInfos().Length);
+            p.GetMailInfosOptions = GetMailInfosOptionType.ReadOnly;
+            Assert.True(Assert.Single(client.GetMailInfos()).Read);
             p.GetMailInfosOptions = GetMailInfosOptionType.SeqRange;
             p.SeqRange = "2:3";
             Assert.Equal(new string[] { "2", "3" }, Array.ConvertAll(client.GetMailInfos(), i => i.UIDL));
@@ -224,9 +231,15 @@ namespace EAGetMail.Tests
         [Fact]
         public void FolderManagement()
         {
-            string user = dovecot.NewUser();
+            string user = UserWithMail("inbox mail");
             MailClient client = dovecot.Connect(user, ServerProtocol.Imap4);
             Imap4Folder projects = client.CreateFolder(null, "Projects");
+            client.Append(projects, SimpleMail("projects mail"));
+            MailInfo inboxMail = client.GetMailInfos()[0];
+            client.GetImap4FolderUID(projects);
+            Assert.Equal("inbox mail", client.GetMail(inboxMail).Subject);
+            client.RefreshFolderUID(projects);
+            Assert.Equal("inbox mail", client.GetMail(inboxMail).Subject);
             Imap4Folder sub = client.CreateFolder(projects, "Old");
             client.RenameFolder(sub, "Archived");
             client.SubscribeFolder(projects);

@@ -868,7 +868,7 @@ namespace EAGetMail
 					_outBuffer               = Marshal.AllocHGlobal((int)_maxToken);
 					SspiNative.FreeContextBuffer(_SecurityFunctionTableA);
 					SspiNative.AuthIdentity _authIdentity = new SspiNative.AuthIdentity();
-					_authIdentity.Flags = (uint)SspiNative.SEC_WINNT_AUTH_IDENTITY_ANSI;
+					_authIdentity.Flags = (uint)SspiNative.SEC_WINNT_AUTH_IDENTITY_UNICODE;
 
 					string _proxyUser        = server.SocksProxyUser;
 					string _proxyPassword    = server.SocksProxyPassword;

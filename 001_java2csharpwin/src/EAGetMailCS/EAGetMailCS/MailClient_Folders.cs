@@ -403,6 +403,7 @@ namespace EAGetMail
                 throw new MailServerException("0", untag);
 
             string uid = "";
+            folderSelected = false;
             folderSelected2 = false;
             int pos = untag.IndexOf("UIDVALIDITY");
             if (pos == -1)

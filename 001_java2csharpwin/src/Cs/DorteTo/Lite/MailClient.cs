@@ -257,6 +257,8 @@ namespace EAGetMail
                             miTmp.m_imap4flags = String.Format("({0})", flags);
                         }
                     }
+                    miTmp.Read = miTmp.m_imap4flags.ToUpper().IndexOf("\\SEEN") != -1;
+                    miTmp.Deleted = miTmp.m_imap4flags.ToUpper().IndexOf("\\DELETED") != -1;
                     miTmp.Index = num;
                     num++;
 
@@ -1041,6 +1043,8 @@ namespace EAGetMail
             {
                 throw new MailServerException("0", responseText);
             }
+            folderSelected = false;
+            folderSelected2 = false;
 
             string sResponseUpperCase = responseText.ToUpper();
             int index = sResponseUpperCase.IndexOf("UIDVALIDITY " );
