@@ -360,7 +360,7 @@ namespace EAGetMail
 
 		public string ConvertToHtml(byte[] data)
 		{
-			this.Parse(this.nodes, (MimeBody)data);
+			this.Parse(this.nodes, (ByteCursor)data);
 			if (this.nodes.Count != 1)
 			{
 				return "";
@@ -1020,7 +1020,7 @@ namespace EAGetMail
 		{
 			string contentId = Guid.NewGuid().ToString("D");
 			string fileName = string.Format("{0}{1}", contentId, extension);
-			string encodedName = MimeEncoder.EncodeFileName(fileName, "utf-8", HeaderEncodingType.EncodingAuto);
+			string encodedName = MimeCodec.EncodeFileName(fileName, "utf-8", HeaderEncodingType.EncodingAuto);
 			string header;
 			if (data.Length == 0)
 			{
@@ -1029,10 +1029,10 @@ namespace EAGetMail
 				array[1] = 10;
 				data = array;
 			}
-			header = string.Format("Content-Type: {0};\r\n\tname=\"{1}\"\r\n", MimeEncoder.GetContentTypebyFileName(fileName), encodedName);
+			header = string.Format("Content-Type: {0};\r\n\tname=\"{1}\"\r\n", MimeCodec.GetContentTypebyFileName(fileName), encodedName);
 			header += "Content-Transfer-Encoding: base64\r\n";
 			header += string.Format("Content-ID: <{0}>\r\n\r\n", contentId);
-			byte[] body = MimeEncoder.EncodeBase64(data, 76, "\r\n");
+			byte[] body = MimeCodec.EncodeBase64(data, 76, "\r\n");
 			byte[] headerBytes = Encoding.UTF8.GetBytes(header);
 			byte[] content = new byte[headerBytes.Length + body.Length];
 			Buffer.BlockCopy(headerBytes, 0, content, 0, headerBytes.Length);
@@ -1049,36 +1049,36 @@ namespace EAGetMail
 		private HeaderCollection ParseHeaders(byte[] data, int offset)
 		{
 			HeaderCollection m_headers = new HeaderCollection();
-			MimeBody body = (MimeBody)data;
-			body = MimeBody.cr(body, offset);
-			MimeBody headerEnd = body.cw();
+			ByteCursor body = (ByteCursor)data;
+			body = ByteCursor.Advance(body, offset);
+			ByteCursor headerEnd = body.FindBodyStart();
 			byte[] array = null;
 			int maxLength = 1048576;
 			if (headerEnd != null)
 			{
-				int length = MimeBody.ct(headerEnd, body);
+				int length = ByteCursor.Distance(headerEnd, body);
 				if (length >= maxLength)
 				{
 					length = maxLength;
 				}
 				array = new byte[length];
 				Buffer.BlockCopy(data, body.Index, array, 0, length);
-				body = (MimeBody)array;
+				body = (ByteCursor)array;
 			}
-			if (body.Length > maxLength)
+			if (body.Remaining > maxLength)
 			{
 				array = new byte[maxLength];
 				Buffer.BlockCopy(body.Buffer, body.Index, array, 0, maxLength);
-				body = (MimeBody)array;
+				body = (ByteCursor)array;
 			}
-			MimeBody lineStart = body.Copy();
-			MimeBody lineEnd = lineStart.Copy();
-			while ((lineEnd = lineEnd.DB()) != null)
+			ByteCursor lineStart = body.Copy();
+			ByteCursor lineEnd = lineStart.Copy();
+			while ((lineEnd = lineEnd.SkipLine()) != null)
 			{
-				if (lineEnd.bar != 32 &&
-					lineEnd.bar != 9)
+				if (lineEnd.CurrentByte != 32 &&
+					lineEnd.CurrentByte != 9)
 				{
-					string line = lineStart.ToString(MimeBody.ct(lineEnd, lineStart)).Trim("\r\n \t".ToCharArray());
+					string line = lineStart.ToString(ByteCursor.Distance(lineEnd, lineStart)).Trim("\r\n \t".ToCharArray());
 					if (line.Length > 0)
 					{
 						int colon = line.IndexOf(":");
@@ -1457,15 +1457,15 @@ namespace EAGetMail
 			}
 		}
 
-		private void Parse(RtfNodeList list, MimeBody data)
+		private void Parse(RtfNodeList list, ByteCursor data)
 		{
-			MimeBody cursor = data.Copy();
-			for (MimeBody next; (next = cursor.IndexOf('{')) != null; cursor = next.Copy())
+			ByteCursor cursor = data.Copy();
+			for (ByteCursor next; (next = cursor.IndexOf('{')) != null; cursor = next.Copy())
 			{
 				RtfNode node = new RtfNode();
 				node.kind = RtfNodeKind.Group;
 				list.Add(node);
-				next = MimeBody.cq(next);
+				next = ByteCursor.Next(next);
 				next = this.ParseGroup(node.children, next);
 				if (next == null)
 				{
@@ -1474,42 +1474,42 @@ namespace EAGetMail
 			}
 		}
 
-		private MimeBody ParseGroup(RtfNodeList list, MimeBody data)
+		private ByteCursor ParseGroup(RtfNodeList list, ByteCursor data)
 		{
-			MimeBody cursor = data.Copy();
+			ByteCursor cursor = data.Copy();
 			byte[] delimiters = new byte[]
 			{
 				92,
 				123,
 				125
 			};
-			MimeBody start;
-			for (MimeBody next; (next = cursor.IndexOfAny(delimiters)) != null; cursor = next.Copy())
+			ByteCursor start;
+			for (ByteCursor next; (next = cursor.IndexOfAny(delimiters)) != null; cursor = next.Copy())
 			{
 				start = cursor.Copy();
 				while (start < next)
 				{
-					if (start.bar != 13 && start.bar != 10)
+					if (start.CurrentByte != 13 && start.CurrentByte != 10)
 					{
 						break;
 					}
-					start = MimeBody.cq(start);
+					start = ByteCursor.Next(start);
 				}
-				MimeBody end = next.Copy();
+				ByteCursor end = next.Copy();
 				if (end > start)
 				{
-					end = MimeBody.cs(end);
+					end = ByteCursor.Previous(end);
 					while (end > start)
 					{
-						if (end.bar != 13 && end.bar != 10)
+						if (end.CurrentByte != 13 && end.CurrentByte != 10)
 						{
 							break;
 						}
-						end = MimeBody.cs(end);
+						end = ByteCursor.Previous(end);
 					}
-					end = MimeBody.cq(end);
+					end = ByteCursor.Next(end);
 				}
-				int length = MimeBody.ct(end, start);
+				int length = ByteCursor.Distance(end, start);
 				if (length > 0)
 				{
 					RtfNode textNode = new RtfNode();
@@ -1518,12 +1518,12 @@ namespace EAGetMail
 					textNode.m_data = new byte[length];
 					Buffer.BlockCopy(start.Buffer, start.Index, textNode.m_data, 0, length);
 				}
-				if (next.bar == 123)
+				if (next.CurrentByte == 123)
 				{
 					RtfNode group = new RtfNode();
 					group.kind = RtfNodeKind.Group;
 					list.Add(group);
-					next = MimeBody.cq(next);
+					next = ByteCursor.Next(next);
 					next = this.ParseGroup(group.children, next);
 					if (next == null)
 					{
@@ -1532,31 +1532,31 @@ namespace EAGetMail
 				}
 				else
 				{
-					if (next.bar == 125)
+					if (next.CurrentByte == 125)
 					{
-						next = MimeBody.cq(next);
+						next = ByteCursor.Next(next);
 						return next;
 					}
-					if (next.bar == 92)
+					if (next.CurrentByte == 92)
 					{
 						RtfNode control = new RtfNode();
 						control.kind = RtfNodeKind.Control;
 						list.Add(control);
-						next = MimeBody.cq(next);
-						if (next.bar == 123 || next.bar == 92 || next.bar == 125)
+						next = ByteCursor.Next(next);
+						if (next.CurrentByte == 123 || next.CurrentByte == 92 || next.CurrentByte == 125)
 						{
 							control.kind = RtfNodeKind.Text;
 							control.m_data = new byte[1];
-							control.m_data[0] = next.bar;
-							next = MimeBody.cq(next);
+							control.m_data[0] = next.CurrentByte;
+							next = ByteCursor.Next(next);
 						}
 						else
 						{
 							cursor = next.Copy();
 							next = cursor.Copy();
-							while (!next.bap)
+							while (!next.IsAtEnd)
 							{
-								byte value = next.bar;
+								byte value = next.CurrentByte;
 								if ((value >= 97 && value <= 122) ||
 									(value >= 65 && value <= 90) ||
 									(value >= 48 && value <= 57) ||
@@ -1564,33 +1564,33 @@ namespace EAGetMail
 									(value == 39 && next.Index == cursor.Index) ||
 									(value == 126 && next.Index == cursor.Index))
 								{
-									next = MimeBody.cq(next);
+									next = ByteCursor.Next(next);
 								}
 								else if (value == 45 && next.Index == cursor.Index + 1)
 								{
-									next = MimeBody.cq(next);
+									next = ByteCursor.Next(next);
 								}
 								else
 								{
-									if (value != 32 || cursor.bar != 39)
+									if (value != 32 || cursor.CurrentByte != 39)
 									{
 										break;
 									}
-									next = MimeBody.cq(next);
+									next = ByteCursor.Next(next);
 								}
 							}
-							if (next.bap)
+							if (next.IsAtEnd)
 							{
 								return null;
 							}
-							int wordLength = MimeBody.ct(next, cursor);
+							int wordLength = ByteCursor.Distance(next, cursor);
 							control.m_data = new byte[wordLength];
 							Buffer.BlockCopy(cursor.Buffer, cursor.Index, control.m_data, 0, wordLength);
-							while (next.bar == 13 || next.bar == 10 || next.bar == 9 || next.bar == 32)
+							while (next.CurrentByte == 13 || next.CurrentByte == 10 || next.CurrentByte == 9 || next.CurrentByte == 32)
 							{
-								byte previous = next.bar;
-								next = MimeBody.cq(next);
-								if (previous == 32 && next.bar == 32)
+								byte previous = next.CurrentByte;
+								next = ByteCursor.Next(next);
+								if (previous == 32 && next.CurrentByte == 32)
 								{
 									break;
 								}
@@ -1602,7 +1602,7 @@ namespace EAGetMail
 								binary.m_data = new byte[control.Parameter];
 								Buffer.BlockCopy(next.Buffer, next.Index, binary.m_data, 0, binary.m_data.Length);
 								list.Add(binary);
-								next = MimeBody.cr(next, control.Parameter);
+								next = ByteCursor.Advance(next, control.Parameter);
 							}
 						}
 					}

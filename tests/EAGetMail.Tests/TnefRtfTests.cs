@@ -20,6 +20,19 @@ namespace EAGetMail.Tests
             Assert.True(html.IndexOf("world") < html.IndexOf("Second paragraph"));
         }
 
+        [Fact]
+        public void RtfToHtmlExtractsEncapsulatedHtmlAndUnderlines()
+        {
+            string encapsulated = "{\\rtf1\\ansi\\ansicpg1252\\fromhtml1 \\deff0{\\fonttbl{\\f0\\fswiss Arial;}}\r\n" +
+                "{\\*\\htmltag19 <html>}{\\*\\htmltag34 <body>}\r\n\\htmlrtf {\\htmlrtf0 {\\*\\htmltag64 <p>}Kept text{\\*\\htmltag72 </p>}" +
+                "\\htmlrtf RTFONLY\\htmlrtf0 \r\n{\\*\\htmltag58 </body>}{\\*\\htmltag27 </html>}}";
+            Assert.Equal("<html><body><p>Kept text</p></body></html>", Mail.RTFToHTML(Encoding.ASCII.GetBytes(encapsulated)).Trim());
+
+            string html = Mail.RTFToHTML(Encoding.ASCII.GetBytes("{\\rtf1\\ansi{\\fonttbl{\\f0\\fswiss Arial;}}\\f0 Plain \\ul under\\ulnone  after\\par}"));
+            Assert.Matches("text-decoration: underline;\" >under</span>", html);
+            Assert.Matches("text-decoration: none;\" > after", html);
+        }
+
         // TNEF attribute: level, id | type << 16, length, data, checksum
         private static void Attribute(BinaryWriter w, byte level, int id, int type, byte[] data)
         {
@@ -136,6 +149,13 @@ namespace EAGetMail.Tests
 
             Mail converted = mail.TNEFToMail(Winmail());
             Assert.Equal("notes.txt", converted.Attachments[0].Name);
+
+            byte[] rtf = Encoding.ASCII.GetBytes("{\\rtf1\\ansi{\\fonttbl{\\f0\\fswiss Arial;}}\\f0 Logo {\\pict\\pngblip\\picw1\\pich1 89504e47}\\par}");
+            Mail pictured = WinmailMail(Tnef(w => Attribute(w, 1, 0x9003, 6, MapiProps(0x1009, RtfCompressed(0x414C454D, rtf.Length, rtf)))), "b@example.org");
+            pictured.DecodeTNEF();
+            Attachment image = Assert.Single(pictured.Attachments);
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4e, 0x47 }, image.Content);
+            Assert.Contains("<img src=\"cid:" + image.ContentID + "\"", pictured.HtmlBody);
         }
 
         [Fact]

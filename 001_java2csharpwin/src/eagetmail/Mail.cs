@@ -2055,6 +2055,8 @@ namespace EAGetMail
 				{
 					RtfToHtmlConverter r = new RtfToHtmlConverter();
 					strHtmlBody = r.ConvertToHtml(attachment.Content);
+					otherAttachments.AddRange(r.Attachments);
+					bNeedRelated = bNeedRelated || r.Attachments.Length > 0;
 				}
 				else if( String.Compare(attachment.Name,0,"Read Receipt.txt",0,"Read Receipt.txt".Length,true) == 0 )
 				{

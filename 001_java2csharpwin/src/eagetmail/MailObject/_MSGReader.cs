@@ -1123,6 +1123,7 @@ namespace EAGetMail
                 RtfToHtmlConverter transferEncoding = new RtfToHtmlConverter();
 
                 htmlBody = transferEncoding.ConvertToHtml(attachData);
+                attachments.AddRange(transferEncoding.Attachments);
                 String filename = MimeCodec.EncodeFileName(attachName, "utf-8", HeaderEncodingType.EncodingAuto);
 
                 if (attachData.Length == 0)
