@@ -249,6 +249,7 @@ namespace EAGetMail.Tests
             Assert.True(projects.Subscribed);
             Assert.True(client.ExistFolder(projects));
             Assert.Equal(new string[] { "Archived" }, Array.ConvertAll(projects.SubFolders, f => f.Name));
+            Assert.Equal("Archived", Assert.Single(client.GetImap4FoldersByRoot("Projects", client.Imap4Folders)).Name);
             client.SelectFolder(projects);
             Assert.NotEqual("", client.GetImap4FolderUID(projects));
             client.UnsubscribeFolder(projects);

@@ -243,6 +243,8 @@ namespace EAGetMail
                 }
             }
 
+            BuildFolderTree();
+
             BuildFolderTree(
                 allFolders,
                 rootFolders,
@@ -290,6 +292,103 @@ namespace EAGetMail
 
                 BuildFolderTree(src, folder.subFolderList, path);
             }
+        }
+
+        private void BuildFolderTree()
+        {
+            Imap4Folder[] folders = new Imap4Folder[allFolders.Count];
+            for (int i = 0; i < allFolders.Count; i++)
+            {
+                folders[i] = allFolders[i] as Imap4Folder;
+            }
+
+            for (int i = 0; i < folders.Length; i++)
+            {
+                AddMissingParentFolders(folders[i]);
+            }
+        }
+
+        private void AddMissingParentFolders(Imap4Folder folder)
+        {
+            string[] parts = SplitFolderPath(folder.FullPath);
+
+            if (parts.Length == 0)
+            {
+                return;
+            }
+
+            for (int i = 0; i < parts.Length - 1; i++)
+            {
+                string parentPath = string.Join(m_delimiter.ToString(), parts, 0, i + 1);
+                Imap4Folder parent = FindFolderByPath(parentPath);
+
+                if (parent == null)
+                {
+                    parent = new Imap4Folder(parentPath);
+                    parent.m_delimiter = m_delimiter;
+                    parent.m_imap4flags = "\\NoSelect";
+                    parent.NoSelect = true;
+
+                    int pos = parentPath.LastIndexOf(m_delimiter);
+
+                    string name = parentPath;
+
+                    if (pos != -1 && pos != parentPath.Length - 1)
+                    {
+                        name = parentPath.Substring(pos + 1);
+                    }
+
+                    parent.m_name = name;
+
+                    allFolders.Add(parent);
+                }
+            }
+        }
+
+        private Imap4Folder FindFolderByPath(string path)
+        {
+            for (int i = 0; i < allFolders.Count; i++)
+            {
+                Imap4Folder folder = allFolders[i] as Imap4Folder;
+                if (string.Compare(path, folder.FullPath, true) == 0)
+                {
+                    return folder;
+                }
+            }
+
+            return null;
+        }
+
+        private string[] SplitFolderPath(string path)
+        {
+            ArrayList parts = new ArrayList();
+            int start = 0;
+
+            int pos = -1;
+            string part;
+
+            while ((pos = path.IndexOf(m_delimiter, start)) != -1)
+            {
+                part = path.Substring(start, pos - start);
+                parts.Add(part);
+                start = pos + 1;
+            }
+
+            string last;
+            if (start < path.Length)
+            {
+                last = path.Substring(start);
+                parts.Add(last);
+            }
+
+            string[] result = new string[parts.Count];
+
+            for (int i = 0; i < result.Length; i++)
+            {
+                result[i] = parts[i] as string;
+            }
+
+            return result;
         }
 
         /// <summary>
