@@ -10,6 +10,9 @@ namespace EAGetMail
         private GetMailInfosOptionType m_options = GetMailInfosOptionType.All;
         private string m_senderContains = "";
         private string m_subjectContains = "";
+        private string m_toContains = "";
+        private string m_ccContains = "";
+        private string m_toOrCcContains = "";
         private string m_seqRange = "";
         private string m_uidRange = "";
         private DateRangeType m_dateRange;
@@ -48,6 +51,33 @@ namespace EAGetMail
         {
             get { return m_subjectContains; }
             set { m_subjectContains = value; m_valueChanged = true; }
+        }
+
+        /// <summary>
+        /// Only mails whose To contains this text (Exchange WebDAV).
+        /// </summary>
+        public string ToContains
+        {
+            get { return m_toContains; }
+            set { m_toContains = value; m_valueChanged = true; }
+        }
+
+        /// <summary>
+        /// Only mails whose Cc contains this text (Exchange WebDAV).
+        /// </summary>
+        public string CcContains
+        {
+            get { return m_ccContains; }
+            set { m_ccContains = value; m_valueChanged = true; }
+        }
+
+        /// <summary>
+        /// Only mails whose To or Cc contains this text (Exchange WebDAV).
+        /// </summary>
+        public string ToOrCcContains
+        {
+            get { return m_toOrCcContains; }
+            set { m_toOrCcContains = value; m_valueChanged = true; }
         }
 
         /// <summary>

@@ -756,7 +756,74 @@ namespace EAGetMail
                     for (int i = 0; i < count; i++)
                     {
                         HeaderItem key = (headers[i] as HeaderItem);
-                        request.Headers.Add(key.HeaderKey, key.HeaderValue);
+                        if (string.Compare(key.HeaderKey, "range", true) == 0)
+                        {
+                            string range = getMailInfosParam.SeqRange;
+
+                            int colon = range.IndexOf(':');
+
+                            if (colon != -1)
+                            {
+                                int value = 0;
+
+                                string startText = range.Substring(0, colon);
+
+                                try
+                                {
+                                    value = int.Parse(startText);
+                                }
+                                catch (System.Exception)
+                                {
+                                    value = 1;
+                                }
+
+                                int start = value;
+
+                                if (start > 0)
+                                {
+                                    start--;
+                                }
+
+                                int end = start;
+
+                                value = 0;
+
+                                string endText = range.Substring(colon + 1);
+
+                                try
+                                {
+                                    value = int.Parse(endText);
+
+                                    value--;
+
+                                    if (value >= start)
+                                    {
+                                        end = value;
+                                    }
+                                    else
+                                    {
+                                        end = -1;
+                                    }
+                                }
+                                catch (System.Exception)
+                                {
+                                    end = -1;
+                                }
+
+                                if (end > 0)
+                                {
+                                    request.AddRange("rows", start, end);
+                                }
+                                else if (start > 0)
+                                {
+                                    request.AddRange("rows", start);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            request.Headers.Add(key.HeaderKey, key.HeaderValue);
+                        }
                     }
                 }
 

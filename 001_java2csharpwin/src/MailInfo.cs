@@ -20,6 +20,8 @@ namespace EAGetMail
         protected internal string m_imap4flags = "()";
         protected internal string m_changeKey = "";
         private string m_enve = "";
+        private MailFlagsType m_flags;
+        private CategoryCollection m_categories = new CategoryCollection();
 
 
         /// <summary>
@@ -170,6 +172,33 @@ namespace EAGetMail
                 m_enve = value;
             }
         }
+
+		/// <summary>
+		/// Flags of the email (Seen, Draft, Answered, Forwarded, Flagged) for Exchange EWS Account.
+		/// </summary>
+		public MailFlagsType Flags
+		{
+			get
+			{
+				return m_flags;
+			}
+
+			set
+			{
+				m_flags = value;
+			}
+		}
+
+		/// <summary>
+		/// Categories of the email for Exchange EWS Account, with GetMailInfosOptionType.GetCategories.
+		/// </summary>
+		public CategoryCollection Categories
+		{
+			get
+			{
+				return m_categories;
+			}
+		}
 
 		/// <summary>
 		/// ENTRYID properties in MAPI Tag: PR_ENTRYID(0x0FFF).

@@ -9,12 +9,12 @@ namespace EAGetMail
         //Retrieves a MIME mail or MIME header with EWS
         private byte[] FetchMessageContent(MailInfo oInfo, bool headerOnly)
         {
-            this.headerMode = headerOnly;
+            this.headersOnly = headerOnly;
             MailServer server = m_server.Copy();
 
             //retrieves email source via EWS
-            string item = String.Format("<t:ItemId Id=\"{0}\" ChangeKey=\"{1}\" />", oInfo.UIDL, oInfo.ChangeKey);
-            string url = GetExchangeWebServiceUrl(server);
+            string item = String.Format("<t:ItemId Id=\"{0}\" ChangeKey=\"{1}\" />", oInfo.UIDL, oInfo.m_changeKey);
+            string url = BuildServiceUrl(server);
             string soapMessage = "<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:t=\"http://schemas.microsoft.com/exchange/services/2006/types\">";
 
             soapMessage += "<s:Header><t:RequestServerVersion Version=\"Exchange2007_SP1\"/></s:Header>";
@@ -43,8 +43,8 @@ namespace EAGetMail
             byte[] data = System.Text.Encoding.UTF8.GetBytes(soapMessage);
             
             //send soap command and returns soapsource
-            string soapsource = PostSoapRequest(url, server.User, server.Password, data, ((headerOnly == true) ? FolderLoadMode.GetMailHeader : FolderLoadMode.RetrMail), oInfo, null);
-            this.headerMode = false;
+            string soapsource = PostRequest(url, server.User, server.Password, data, ((headerOnly == true) ? RequestKind.ms_exchange_2007 : RequestKind.ms_webdav_dasl), oInfo, null);
+            this.headersOnly = false;
 
             XmlDocument xdoc = new XmlDocument();
             xdoc.LoadXml(soapsource);
@@ -88,11 +88,11 @@ namespace EAGetMail
 
                 byte[] MIMEBytes = Convert.FromBase64String(base64MIME);
 
-                if (receivingDataStreamHandler != null)
+                if (dataStreamHandler != null)
                 {
                     bool bCancel = false;
                     int nMailSize = MIMEBytes.Length;
-                    receivingDataStreamHandler(this, oInfo, nMailSize, nMailSize, ref bCancel);
+                    dataStreamHandler(this, oInfo, nMailSize, nMailSize, ref bCancel);
                     oInfo.Size = nMailSize;
                     if (bCancel)
                     {
@@ -120,7 +120,7 @@ namespace EAGetMail
 
                     if (String.Compare(name, "Subject", true) == 0)
                     {
-                        value = MimeEncoder.EncodeFileName(value, "utf-8", HeaderEncodingType.EncodingAuto);
+                        value = MimeCodec.EncodeFileName(value, "utf-8", HeaderEncodingType.EncodingAuto);
                     }
 
                     headers.Add(name, value);
@@ -169,7 +169,7 @@ namespace EAGetMail
 
                     count = nodeList.Count;
 
-                    AddressCollection oTo = new AddressCollection();
+                    MailAddressList oTo = new MailAddressList();
 
                     int j = 0;
 
@@ -216,7 +216,7 @@ namespace EAGetMail
 
                     count = nodeList.Count;
 
-                    AddressCollection oCc = new AddressCollection();
+                    MailAddressList oCc = new MailAddressList();
 
                     int j = 0;
 
@@ -267,7 +267,7 @@ namespace EAGetMail
                     {
                         mime_header = "Subject";
                         mime_name = nodeChild.InnerText;
-                        mime_name = MimeEncoder.EncodeFileName(mime_name, "utf-8", HeaderEncodingType.EncodingAuto);
+                        mime_name = MimeCodec.EncodeFileName(mime_name, "utf-8", HeaderEncodingType.EncodingAuto);
                         headers.Add(mime_header, mime_name);
                     }
 
@@ -331,8 +331,8 @@ namespace EAGetMail
         {
             MailServer server = m_server.Copy();
 
-            string url = this.GetExchangeOwaUrl(server);
-            string folderHref = this.folderPath;
+            string url = this.BuildOwaUrl(server);
+            string folderHref = this.folderName;
 
             //WebDav data
             string mailbox = "<?xml version=\"1.0\"?><D:searchrequest xmlns:D=\"DAV:\"><D:sql>SELECT \"DAV:href\", \"DAV:displayname\", \"urn:schemas:httpmail:read\", \"http://schemas.microsoft.com/mapi/proptag/x0e080003\" ";
@@ -473,7 +473,7 @@ namespace EAGetMail
                     }
                 }
 
-                this.mailInfoList.Add(oInfo);
+                this.mailInfos.Add(oInfo);
             }
 
         }
@@ -529,7 +529,7 @@ namespace EAGetMail
             byte[] data = System.Text.Encoding.UTF8.GetBytes(soapMessage);
 
             //Send EWS command
-            string soapsource = PostSoapRequest(url, server.User, server.Password, data);
+            string soapsource = SendSoapRequest(url, server.User, server.Password, data);
 
             XmlDocument xdoc = new XmlDocument();
             xdoc.LoadXml(soapsource);
@@ -616,7 +616,7 @@ namespace EAGetMail
                 MailInfo oInfo = new MailInfo();
 
                 oInfo.UIDL = id;
-                oInfo.ChangeKey = changeKey;
+                oInfo.m_changeKey = changeKey;
                 oInfo.Size = size;
                 oInfo.Index = i + 1;
 
@@ -660,7 +660,7 @@ namespace EAGetMail
 
                 //normal message, not a post item
                 oInfo.PostItem = false;
-                oInfo.EWSPublicFolder = this.isPublicFolder;
+                oInfo.EWSPublicFolder = this.ewsPublicFolder;
 
                 if ((this.getMailInfosParam.GetMailInfosOptions & GetMailInfosOptionType.GetCategories) == GetMailInfosOptionType.GetCategories)
                 {
@@ -772,7 +772,7 @@ namespace EAGetMail
                 }
 
                 //add message info
-                mailInfoList.Add(oInfo);
+                mailInfos.Add(oInfo);
 
             }
 
@@ -814,7 +814,7 @@ namespace EAGetMail
                 MailInfo oInfo = new MailInfo();
 
                 oInfo.UIDL = id;
-                oInfo.ChangeKey = changeKey;
+                oInfo.m_changeKey = changeKey;
                 oInfo.Size = size;
                 oInfo.Index = i + 1;
 
@@ -825,7 +825,7 @@ namespace EAGetMail
 
                 //post item
                 oInfo.PostItem = true;
-                oInfo.EWSPublicFolder = this.isPublicFolder;
+                oInfo.EWSPublicFolder = this.ewsPublicFolder;
 
                 if ((this.getMailInfosParam.GetMailInfosOptions & GetMailInfosOptionType.PR_ENTRYID) == GetMailInfosOptionType.PR_ENTRYID)
                 {
@@ -874,7 +874,7 @@ namespace EAGetMail
                     }
                 }
 
-                mailInfoList.Add(oInfo);
+                mailInfos.Add(oInfo);
 
             }
 

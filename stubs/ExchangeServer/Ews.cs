@@ -178,6 +178,8 @@ namespace ExchangeServer
             if (op.SelectSingleNode("m:SortOrder/t:FieldOrder[@Order='Ascending']", ns) != null)
                 items.Sort((a, b) => a.Received.CompareTo(b.Received));
 
+            bool categories = op.SelectSingleNode("m:ItemShape/t:AdditionalProperties/t:FieldURI[@FieldURI='item:Categories']", ns) != null;
+            XmlNodeList extended = op.SelectNodes("m:ItemShape/t:AdditionalProperties/t:ExtendedFieldURI[@PropertyType='Integer']", ns);
             XmlElement page = (XmlElement)op.SelectSingleNode("m:IndexedPageItemView", ns);
             int offset = page == null ? 0 : int.Parse(page.GetAttribute("Offset"));
             int max = page == null ? items.Count : int.Parse(page.GetAttribute("MaxEntriesReturned"));
@@ -187,7 +189,17 @@ namespace ExchangeServer
             {
                 Item item = items[i];
                 sb.Append("<t:Message>" + ItemIdXml(item) + "<t:Size>" + item.Mime.Length + "</t:Size><t:IsRead>" +
-                    (item.IsRead ? "true" : "false") + "</t:IsRead></t:Message>");
+                    (item.IsRead ? "true" : "false") + "</t:IsRead><t:IsDraft>" + (item.IsDraft ? "true" : "false") + "</t:IsDraft>");
+                if (categories && item.Categories.Count > 0)
+                    sb.Append("<t:Categories><t:String>" + string.Join("</t:String><t:String>", item.Categories.ConvertAll(SecurityElement.Escape)) + "</t:String></t:Categories>");
+                foreach (XmlElement uri in extended)
+                {
+                    int value;
+                    if (item.Properties.TryGetValue(Convert.ToInt32(uri.GetAttribute("PropertyTag"), 16), out value))
+                        sb.Append("<t:ExtendedProperty><t:ExtendedFieldURI PropertyTag=\"" + uri.GetAttribute("PropertyTag") +
+                            "\" PropertyType=\"Integer\"/><t:Value>" + value + "</t:Value></t:ExtendedProperty>");
+                }
+                sb.Append("</t:Message>");
             }
             return string.Format("<m:RootFolder IndexedPagingOffset=\"{0}\" TotalItemsInView=\"{1}\" IncludesLastItemInRange=\"{2}\"><t:Items>{3}</t:Items></m:RootFolder>",
                 end, items.Count, end >= items.Count ? "true" : "false", sb);
@@ -277,6 +289,7 @@ namespace ExchangeServer
         {
             Folder folder = ResolveFolder(op.SelectSingleNode("m:SavedItemFolderId", ns));
             Item item = new Item(Convert.FromBase64String(op.SelectSingleNode("m:Items/t:Message/t:MimeContent", ns).InnerText));
+            item.IsDraft = true;
             box.Add(folder, item);
             return "<m:Items><t:Message>" + ItemIdXml(item) + "</t:Message></m:Items>";
         }

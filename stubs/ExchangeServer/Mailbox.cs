@@ -37,7 +37,8 @@ namespace ExchangeServer
         }
     }
 
-    /// <summary>A message: its MIME content, read flag, date received and ids.</summary>
+    /// <summary>A message: its MIME content, read and draft flags, categories, MAPI integer
+    /// properties (such as 0x1090, the flag status), date received and ids.</summary>
     public class Item
     {
         public string Id = Folder.NewId();
@@ -45,12 +46,22 @@ namespace ExchangeServer
         public string FileName;
         public byte[] Mime;
         public bool IsRead;
+        public bool IsDraft;
+        public List<string> Categories = new List<string>();
+        public Dictionary<int, int> Properties = new Dictionary<int, int>();
         public DateTime Received = DateTime.UtcNow;
 
+        /// <summary>As Exchange does when a mail is put in: Keywords gives its categories,
+        /// X-Message-Flag its flag status (2, flagged).</summary>
         public Item(byte[] mime)
         {
             Mime = mime;
             FileName = Id + ".EML";
+            foreach (string keyword in Header("Keywords").Split(','))
+                if (keyword.Trim().Length > 0)
+                    Categories.Add(keyword.Trim());
+            if (Header("X-Message-Flag").Length > 0)
+                Properties[0x1090] = 2;
         }
 
         /// <summary>The value of a header of the MIME content, unfolded and decoded; "" when absent.</summary>
@@ -110,6 +121,7 @@ namespace ExchangeServer
         {
             Item copy = new Item(Mime);
             copy.IsRead = IsRead;
+            copy.IsDraft = IsDraft;
             copy.Received = Received;
             return copy;
         }

@@ -52,7 +52,7 @@ namespace ExchangeServer
 
             switch (request.HttpMethod)
             {
-                case "SEARCH": Program.Reply(response, 207, "text/xml", Search(ReadSql(body))); break;
+                case "SEARCH": Search(ReadSql(body), request.Headers["Range"], response); break;
                 case "PROPFIND": Program.Reply(response, 207, "text/xml", item != null ? ItemProps(item) : Multistatus + FolderResponse(folder) + "</a:multistatus>"); break;
                 case "PROPPATCH":
                     item.IsRead = Regex.IsMatch(Encoding.UTF8.GetString(body), "<[a-z]+:read>1<");
@@ -141,8 +141,9 @@ namespace ExchangeServer
 
         // SELECT ... FROM SCOPE('hierarchical traversal of "url"') lists the folders below url;
         // SELECT "DAV:visiblecount" FROM "url" GROUP BY "DAV:isfolder" counts the messages of url;
-        // SELECT ... FROM "url" WHERE a AND b ... [ORDER BY ...] lists the messages of url.
-        private string Search(string sql)
+        // SELECT ... FROM "url" WHERE a AND b ... [ORDER BY ...] lists the messages of url, and with
+        // "Range: rows=first-[last]" (0-based) only those rows, answered 206 with Content-Range.
+        private void Search(string sql, string range, HttpListenerResponse response)
         {
             StringBuilder sb = new StringBuilder(Multistatus);
             Match scope = Regex.Match(sql, "hierarchical traversal of \"([^\"]*)\"");
@@ -153,28 +154,46 @@ namespace ExchangeServer
                 if (Resolve(new Uri(scope.Groups[1].Value).AbsolutePath, out folder, out none))
                     foreach (Folder child in folder.Children)
                         sb.Append(FolderResponse(child));
-                return sb + "</a:multistatus>";
+                Program.Reply(response, 207, "text/xml", sb + "</a:multistatus>");
+                return;
             }
 
             Match from = Regex.Match(sql, "FROM \"([^\"]*)\"");
             if (!Resolve(new Uri(from.Groups[1].Value).AbsolutePath, out folder, out none) || none != null)
-                return sb + "</a:multistatus>";
+            {
+                Program.Reply(response, 207, "text/xml", sb + "</a:multistatus>");
+                return;
+            }
             if (sql.Contains("GROUP BY \"DAV:isfolder\""))
-                return sb + "<a:response><a:propstat><a:status>HTTP/1.1 200 OK</a:status><a:prop><a:visiblecount>" + folder.Items.Count +
-                    "</a:visiblecount></a:prop></a:propstat></a:response></a:multistatus>";
+            {
+                Program.Reply(response, 207, "text/xml", sb + "<a:response><a:propstat><a:status>HTTP/1.1 200 OK</a:status><a:prop><a:visiblecount>" + folder.Items.Count +
+                    "</a:visiblecount></a:prop></a:propstat></a:response></a:multistatus>");
+                return;
+            }
             List<Item> items = folder.Items.FindAll(i => Matches(sql, i));
             if (sql.Contains("ORDER BY \"urn:schemas:httpmail:datereceived\" ASC"))
                 items.Sort((a, b) => a.Received.CompareTo(b.Received));
+            int status = 207;
+            Match rows = Regex.Match(range ?? "", "^rows=(\\d+)-(\\d*)$");
+            if (rows.Success)
+            {
+                int total = items.Count;
+                int first = Math.Min(int.Parse(rows.Groups[1].Value), total);
+                int last = rows.Groups[2].Value.Length > 0 ? Math.Min(int.Parse(rows.Groups[2].Value), total - 1) : total - 1;
+                items = items.GetRange(first, Math.Max(0, last - first + 1));
+                response.AddHeader("Content-Range", "rows " + first + "-" + last + "; total=" + total);
+                status = 206;
+            }
             foreach (Item item in items)
             {
                 sb.Append("<a:response><a:href>" + SecurityElement.Escape(ItemUrl(folder, item)) + "</a:href><a:propstat><a:status>HTTP/1.1 200 OK</a:status><a:prop>" +
                     "<a:href>" + SecurityElement.Escape(ItemUrl(folder, item)) + "</a:href><a:displayname>" + SecurityElement.Escape(item.FileName) + "</a:displayname>" +
                     "<d:read>" + (item.IsRead ? 1 : 0) + "</d:read><e:x0e080003>" + item.Mime.Length + "</e:x0e080003></a:prop></a:propstat></a:response>");
             }
-            return sb + "</a:multistatus>";
+            Program.Reply(response, status, "text/xml", sb + "</a:multistatus>");
         }
 
-        // The WHERE conditions the client builds, joined by AND.
+        // The WHERE conditions the client builds, joined by AND; a LIKE condition may be a group of ORs.
         private static bool Matches(string sql, Item item)
         {
             int where = sql.IndexOf(" WHERE ");
@@ -195,9 +214,15 @@ namespace ExchangeServer
                     if (item.IsRead != (m.Groups[1].Value == "true"))
                         return false;
                 }
-                else if ((m = Regex.Match(c, "^\"urn:schemas:httpmail:(from|subject)\" LIKE '%(.*)%'$")).Success)
+                else if (Regex.IsMatch(c, "^\\(?\"urn:schemas:httpmail:(from|subject|to|cc)\" LIKE "))
                 {
-                    if (item.Header(m.Groups[1].Value).IndexOf(m.Groups[2].Value.Replace("''", "'"), StringComparison.OrdinalIgnoreCase) == -1)
+                    bool any = false;
+                    foreach (string like in Regex.Split(c.Trim('(', ')'), "\\s+OR\\s+"))
+                    {
+                        m = Regex.Match(like, "^\"urn:schemas:httpmail:(from|subject|to|cc)\" LIKE '%(.*)%'$");
+                        any |= m.Success && item.Header(m.Groups[1].Value).IndexOf(m.Groups[2].Value.Replace("''", "'"), StringComparison.OrdinalIgnoreCase) != -1;
+                    }
+                    if (!any)
                         return false;
                 }
                 else if ((m = Regex.Match(c, "^\"urn:schemas:httpmail:datereceived\" (>=|<) CAST\\(\"([^\"]+)\" as \"dateTime.tz\"\\)$")).Success)

@@ -88,6 +88,53 @@ namespace EAGetMail.Tests
             }
         }
 
+        [Fact]
+        public void EwsListingGivesFlagsAndCategories()
+        {
+            byte[] tagged = Encoding.ASCII.GetBytes("From: ann@example.org\r\nTo: bob@example.org\r\nSubject: tagged\r\n" +
+                "Keywords: Red, Project X\r\nX-Message-Flag: Follow up\r\n\r\nbody\r\n");
+            using (ExchangeStandIn exchange = new ExchangeStandIn(false, tagged, Mail("plain", "bob@example.org")))
+            {
+                MailClient client = exchange.Connect(ServerProtocol.ExchangeEWS);
+                client.MarkAsRead(client.GetMailInfos()[1], true);
+                client.Append(Find(client, "Inbox"), Mail("draft", "carl@example.org"));
+                client.GetMailInfosParam.GetMailInfosOptions = GetMailInfosOptionType.All | GetMailInfosOptionType.GetCategories;
+                MailInfo[] infos = client.GetMailInfos();
+                Assert.Equal(3, infos.Length);
+                Assert.Equal(2, infos[0].Categories.Count);
+                Assert.Equal("Red", infos[0].Categories[0].Name);
+                Assert.Equal("Project X", infos[0].Categories[1].Name);
+                Assert.Equal(0, infos[1].Categories.Count);
+                Assert.Equal(new MailFlagsType[] { MailFlagsType.Flagged, MailFlagsType.Seen, MailFlagsType.Draft }, Array.ConvertAll(infos, i => i.Flags));
+                client.Quit();
+            }
+        }
+
+        [Fact]
+        public void WebDavSelectsByToCcAndSeqRange()
+        {
+            byte[] toCarl = Encoding.ASCII.GetBytes("From: ann@example.org\r\nTo: carl@example.org\r\nSubject: to carl\r\n\r\nx\r\n");
+            byte[] ccCarl = Encoding.ASCII.GetBytes("From: ann@example.org\r\nTo: bob@example.org\r\nCc: carl@example.org\r\nSubject: cc carl\r\n\r\nx\r\n");
+            using (ExchangeStandIn exchange = new ExchangeStandIn(false, toCarl, ccCarl, Mail("other", "dora@example.org")))
+            {
+                MailClient client = exchange.Connect(ServerProtocol.ExchangeWebDAV);
+                GetMailInfosParamType p = client.GetMailInfosParam;
+                Func<string[]> subjects = () => Array.ConvertAll(client.GetMailInfos(), i => client.GetMail(i).Subject);
+                p.ToContains = "carl";
+                Assert.Equal(new string[] { "to carl" }, subjects());
+                p.ToContains = "";
+                p.CcContains = "carl";
+                Assert.Equal(new string[] { "cc carl" }, subjects());
+                p.CcContains = "";
+                p.ToOrCcContains = "carl";
+                Assert.Equal(new string[] { "to carl", "cc carl" }, subjects());
+                p.ToOrCcContains = "";
+                p.SeqRange = "2:3";
+                Assert.Equal(new string[] { "cc carl", "other" }, subjects());
+                client.Quit();
+            }
+        }
+
         [Theory]
         [InlineData(ServerProtocol.ExchangeEWS)]
         [InlineData(ServerProtocol.ExchangeWebDAV)]

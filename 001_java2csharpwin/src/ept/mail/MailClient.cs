@@ -389,7 +389,7 @@ public sealed partial class MailClient {
 			}
 			else if( m_server.Protocol == ServerProtocol.ExchangeWebDAV )
 			{
-                LoadMailList();
+                LoadMessageList();
 			}
 			else
 			{

@@ -418,7 +418,7 @@ namespace EAGetMail
             int offset = 0;
             int max = 500;
 
-            while (LoadMailInfoPage(authServer, host, strRestriction, parentFolder, offset, max))
+            while (FetchMessageListPage(authServer, host, strRestriction, parentFolder, offset, max))
             {
                 offset = mailInfos.Count;
             }
