@@ -189,25 +189,31 @@ namespace EAGetMail.Tests
             Assert.Contains("<p>Html body</p>", Encoding.ASCII.GetString(atts[1].Content));
         }
 
-        [Fact]
-        public void MeetingRequestBecomesICalendarWithOneLinePerAttendee()
+        private static string MeetingCalendar(string messageClass, string to)
         {
             byte[] winmail = Tnef(w =>
             {
-                Attribute(w, 1, 0x8008, 1, Encoding.ASCII.GetBytes("IPM.Schedule.Meeting.Request\0"));
+                Attribute(w, 1, 0x8008, 1, Encoding.ASCII.GetBytes(messageClass + "\0"));
                 Attribute(w, 1, 0x9003, 6, MapiProps(0x10003, new byte[] { 4, 0, 0, 0x82 }, 0x0070, "Planning"));
             });
-            Mail mail = WinmailMail(winmail, "\"Bob Builder\" <bob@example.org>, Carol <carol@example.org>");
+            Mail mail = WinmailMail(winmail, to);
             mail.DecodeTNEF();
-
-            string calendar = null;
             foreach (Attachment att in mail.Attachments)
                 if (att.ContentType.StartsWith("text/calendar"))
-                    calendar = Encoding.UTF8.GetString(att.Content);
-            Assert.NotNull(calendar);
+                    return Encoding.UTF8.GetString(att.Content);
+            return null;
+        }
+
+        [Fact]
+        public void MeetingRequestAndReplyBecomeICalendarWithOneLinePerAttendee()
+        {
+            string calendar = MeetingCalendar("IPM.Schedule.Meeting.Request", "\"Bob Builder\" <bob@example.org>, Carol <carol@example.org>");
             Assert.Contains("\r\nATTENDEE;ROLE=REQ-PARTICIPANT;PARTSTAT=NEEDS-ACTION;RSVP=TRUE;CN=Bob Builde\r\n r:MAILTO:bob@example.org\r\n", calendar);
             Assert.Contains("\r\nATTENDEE;ROLE=REQ-PARTICIPANT;PARTSTAT=NEEDS-ACTION;RSVP=TRUE;CN=Carol:MAIL\r\n TO:carol@example.org\r\nDESCRIPTION:", calendar);
             Assert.DoesNotContain("\\n", calendar);
+
+            calendar = MeetingCalendar("IPM.Schedule.Meeting.Resp.Pos", "bob@example.org");
+            Assert.Contains("\r\nATTENDEE;PARTSTAT=ACCEPTED;CN=a@example.org:MAILTO:a@example.org\r\nDESCRIPTION:", calendar);
         }
 
         [Fact]
