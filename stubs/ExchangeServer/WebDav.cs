@@ -52,7 +52,10 @@ namespace ExchangeServer
 
             switch (request.HttpMethod)
             {
-                case "SEARCH": Search(ReadSql(body), request.Headers["Range"], response); break;
+                case "SEARCH":
+                    string found = Search(ReadSql(body), request.Headers["Range"], response);
+                    Program.Reply(response, response.Headers["Content-Range"] != null ? 206 : 207, "text/xml", found);
+                    break;
                 case "PROPFIND": Program.Reply(response, 207, "text/xml", item != null ? ItemProps(item) : Multistatus + FolderResponse(folder) + "</a:multistatus>"); break;
                 case "PROPPATCH":
                     item.IsRead = Regex.IsMatch(Encoding.UTF8.GetString(body), "<[a-z]+:read>1<");
@@ -143,7 +146,7 @@ namespace ExchangeServer
         // SELECT "DAV:visiblecount" FROM "url" GROUP BY "DAV:isfolder" counts the messages of url;
         // SELECT ... FROM "url" WHERE a AND b ... [ORDER BY ...] lists the messages of url, and with
         // "Range: rows=first-[last]" (0-based) only those rows, answered 206 with Content-Range.
-        private void Search(string sql, string range, HttpListenerResponse response)
+        private string Search(string sql, string range, HttpListenerResponse response)
         {
             StringBuilder sb = new StringBuilder(Multistatus);
             Match scope = Regex.Match(sql, "hierarchical traversal of \"([^\"]*)\"");
@@ -154,26 +157,18 @@ namespace ExchangeServer
                 if (Resolve(new Uri(scope.Groups[1].Value).AbsolutePath, out folder, out none))
                     foreach (Folder child in folder.Children)
                         sb.Append(FolderResponse(child));
-                Program.Reply(response, 207, "text/xml", sb + "</a:multistatus>");
-                return;
+                return sb + "</a:multistatus>";
             }
 
             Match from = Regex.Match(sql, "FROM \"([^\"]*)\"");
             if (!Resolve(new Uri(from.Groups[1].Value).AbsolutePath, out folder, out none) || none != null)
-            {
-                Program.Reply(response, 207, "text/xml", sb + "</a:multistatus>");
-                return;
-            }
+                return sb + "</a:multistatus>";
             if (sql.Contains("GROUP BY \"DAV:isfolder\""))
-            {
-                Program.Reply(response, 207, "text/xml", sb + "<a:response><a:propstat><a:status>HTTP/1.1 200 OK</a:status><a:prop><a:visiblecount>" + folder.Items.Count +
-                    "</a:visiblecount></a:prop></a:propstat></a:response></a:multistatus>");
-                return;
-            }
+                return sb + "<a:response><a:propstat><a:status>HTTP/1.1 200 OK</a:status><a:prop><a:visiblecount>" + folder.Items.Count +
+                    "</a:visiblecount></a:prop></a:propstat></a:response></a:multistatus>";
             List<Item> items = folder.Items.FindAll(i => Matches(sql, i));
             if (sql.Contains("ORDER BY \"urn:schemas:httpmail:datereceived\" ASC"))
                 items.Sort((a, b) => a.Received.CompareTo(b.Received));
-            int status = 207;
             Match rows = Regex.Match(range ?? "", "^rows=(\\d+)-(\\d*)$");
             if (rows.Success)
             {
@@ -182,7 +177,6 @@ namespace ExchangeServer
                 int last = rows.Groups[2].Value.Length > 0 ? Math.Min(int.Parse(rows.Groups[2].Value), total - 1) : total - 1;
                 items = items.GetRange(first, Math.Max(0, last - first + 1));
                 response.AddHeader("Content-Range", "rows " + first + "-" + last + "; total=" + total);
-                status = 206;
             }
             foreach (Item item in items)
             {
@@ -190,7 +184,7 @@ namespace ExchangeServer
                     "<a:href>" + SecurityElement.Escape(ItemUrl(folder, item)) + "</a:href><a:displayname>" + SecurityElement.Escape(item.FileName) + "</a:displayname>" +
                     "<d:read>" + (item.IsRead ? 1 : 0) + "</d:read><e:x0e080003>" + item.Mime.Length + "</e:x0e080003></a:prop></a:propstat></a:response>");
             }
-            Program.Reply(response, status, "text/xml", sb + "</a:multistatus>");
+            return sb + "</a:multistatus>";
         }
 
         // The WHERE conditions the client builds, joined by AND; a LIKE condition may be a group of ORs.
