@@ -42,7 +42,7 @@ namespace EAGetMailExample
             string folder = args.Length > 4 ? args[4] : "inbox";
             Directory.CreateDirectory(folder);
 
-            MailClient client = new MailClient("TryIt");
+            MailClient client = new MailClient(TrialCode.Placeholder());
             client.Connect(server);
             MailInfo[] infos = client.GetMailInfos();
             Console.WriteLine("{0} mail(s)", infos.Length);

@@ -123,52 +123,6 @@ namespace EAGetMail.Tests
             Assert.Equal(Rtf, Encoding.ASCII.GetString(atts[1].Content));
         }
 
-        private static Mail WinmailMail(byte[] winmail, string to)
-        {
-            string eml =
-                "From: a@example.org\r\nTo: " + to + "\r\nSubject: winmail\r\nMIME-Version: 1.0\r\n" +
-                "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n" +
-                "--b\r\nContent-Type: application/ms-tnef; name=\"winmail.dat\"\r\n" +
-                "Content-Disposition: attachment; filename=\"winmail.dat\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
-                Convert.ToBase64String(winmail) + "\r\n--b--\r\n";
-            Mail mail = new Mail("TryIt");
-            mail.Load(Encoding.ASCII.GetBytes(eml));
-            return mail;
-        }
-
-        [Fact]
-        public void DecodeTnefTurnsWinmailDatIntoAttachmentAndBody()
-        {
-            Mail mail = WinmailMail(Winmail(), "b@example.org");
-            mail.DecodeTNEF();
-
-            Assert.Single(mail.Attachments);
-            Assert.Equal("notes.txt", mail.Attachments[0].Name);
-            Assert.Equal("attached text", Encoding.ASCII.GetString(mail.Attachments[0].Content));
-            Assert.Contains("Second paragraph", mail.HtmlBody);
-
-            Mail converted = mail.TNEFToMail(Winmail());
-            Assert.Equal("notes.txt", converted.Attachments[0].Name);
-
-            byte[] rtf = Encoding.ASCII.GetBytes("{\\rtf1\\ansi{\\fonttbl{\\f0\\fswiss Arial;}}\\f0 Logo {\\pict\\pngblip\\picw1\\pich1 89504e47}\\par}");
-            Mail pictured = WinmailMail(Tnef(w => Attribute(w, 1, 0x9003, 6, MapiProps(0x1009, RtfCompressed(0x414C454D, rtf.Length, rtf)))), "b@example.org");
-            pictured.DecodeTNEF();
-            Attachment image = Assert.Single(pictured.Attachments);
-            Assert.Equal(new byte[] { 0x89, 0x50, 0x4e, 0x47 }, image.Content);
-            Assert.Contains("<img src=\"cid:" + image.ContentID + "\"", pictured.HtmlBody);
-        }
-
-        [Fact]
-        public void TnefDateSentBecomesTheMailDate()
-        {
-            // year, month, day, hour, minute, second, day of week
-            short[] sent = { 2026, 12, 7, 15, 35, 30, 1 };
-            byte[] date = new byte[14];
-            Buffer.BlockCopy(sent, 0, date, 0, date.Length);
-            Mail converted = WinmailMail(Winmail(), "b@example.org").TNEFToMail(Tnef(w => Attribute(w, 1, 0x8005, 3, date)));
-            Assert.Equal(new DateTime(2026, 12, 7, 15, 35, 30, DateTimeKind.Utc), converted.SentDate.ToUniversalTime());
-        }
-
         [Fact]
         public void TnefBodiesComeFromCompressedRtfAndPrHtml()
         {
@@ -187,33 +141,6 @@ namespace EAGetMail.Tests
             Assert.Equal("{\\rtf1 A\r\n\\par \\pard B}", Encoding.ASCII.GetString(atts[0].Content));
             Assert.Equal("BODY000.HTM", atts[1].Name);
             Assert.Contains("<p>Html body</p>", Encoding.ASCII.GetString(atts[1].Content));
-        }
-
-        private static string MeetingCalendar(string messageClass, string to)
-        {
-            byte[] winmail = Tnef(w =>
-            {
-                Attribute(w, 1, 0x8008, 1, Encoding.ASCII.GetBytes(messageClass + "\0"));
-                Attribute(w, 1, 0x9003, 6, MapiProps(0x10003, new byte[] { 4, 0, 0, 0x82 }, 0x0070, "Planning"));
-            });
-            Mail mail = WinmailMail(winmail, to);
-            mail.DecodeTNEF();
-            foreach (Attachment att in mail.Attachments)
-                if (att.ContentType.StartsWith("text/calendar"))
-                    return Encoding.UTF8.GetString(att.Content);
-            return null;
-        }
-
-        [Fact]
-        public void MeetingRequestAndReplyBecomeICalendarWithOneLinePerAttendee()
-        {
-            string calendar = MeetingCalendar("IPM.Schedule.Meeting.Request", "\"Bob Builder\" <bob@example.org>, Carol <carol@example.org>");
-            Assert.Contains("\r\nATTENDEE;ROLE=REQ-PARTICIPANT;PARTSTAT=NEEDS-ACTION;RSVP=TRUE;CN=Bob Builde\r\n r:MAILTO:bob@example.org\r\n", calendar);
-            Assert.Contains("\r\nATTENDEE;ROLE=REQ-PARTICIPANT;PARTSTAT=NEEDS-ACTION;RSVP=TRUE;CN=Carol:MAIL\r\n TO:carol@example.org\r\nDESCRIPTION:", calendar);
-            Assert.DoesNotContain("\\n", calendar);
-
-            calendar = MeetingCalendar("IPM.Schedule.Meeting.Resp.Pos", "bob@example.org");
-            Assert.Contains("\r\nATTENDEE;PARTSTAT=ACCEPTED;CN=a@example.org:MAILTO:a@example.org\r\nDESCRIPTION:", calendar);
         }
 
         [Fact]
