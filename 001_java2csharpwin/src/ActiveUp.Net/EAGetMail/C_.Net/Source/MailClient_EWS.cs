@@ -765,7 +765,7 @@ namespace EAGetMail
 
             XmlNode root = doc.DocumentElement;
 
-            XmlNode node = root.SelectSingleNode(BuildResponsePath("CreateFolder", "m:ResponseCode"), xmlns);
+            XmlNode node = root.SelectSingleNode(BuildResponsePath("GetFolder", "m:ResponseCode"), xmlns);
             string code = "NoError";
 
             if (node != null)
@@ -776,7 +776,7 @@ namespace EAGetMail
 
             if (String.Compare(code, 0, "NoError", 0, "NoError".Length, true) != 0)
             {
-                node = root.SelectSingleNode(BuildResponsePath("CreateFolder", "m:MessageText"), xmlns);
+                node = root.SelectSingleNode(BuildResponsePath("GetFolder", "m:MessageText"), xmlns);
 
                 string message = "Server Error";
                 if (node != null)
