@@ -46,7 +46,10 @@ namespace EAGetMail
 					acceptAllCertificates = new RemoteCertificateValidationCallback( MailClient.AllowAnyCertificate );
 				}
 
-				System.Net.ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(svc, acceptAllCertificates);
+				if ( svc == null )
+				{
+					System.Net.ServicePointManager.ServerCertificateValidationCallback = acceptAllCertificates;
+				}
 
 				string m_user = szUser;
 				string m_pwd = szPassword;
