@@ -325,7 +325,7 @@ namespace EAGetMail
             }
             else if (resp[3] == 0x04)
             {
-                pkt_len = 7;
+                pkt_len = 17;
             }
             else
             {
