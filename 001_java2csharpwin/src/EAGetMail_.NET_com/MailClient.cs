@@ -332,6 +332,7 @@ namespace EAGetMail
                     idleResult = null;
                     throw error;
                 }
+                idleResult = null;
                 throw new InvalidOperationException();
             }
 
