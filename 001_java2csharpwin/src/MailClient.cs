@@ -758,6 +758,8 @@ namespace EAGetMail
                     Marshal.FreeHGlobal(ptrBuffer);
                     ptrBuffer = IntPtr.Zero;
                 }
+                connectionReady = false;
+                throw;
             }
             return null;
         }
