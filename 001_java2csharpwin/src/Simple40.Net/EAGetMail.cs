@@ -528,6 +528,11 @@ namespace EAGetMail
 
                     byte[] m_Unit8Array = new byte[len];
                     System.Buffer.BlockCopy(buffer.Buffer, buffer.Index, m_Unit8Array, 0, len);
+                    for (int k = 0; k < len; k++)
+                    {
+                        if (m_Unit8Array[k] == (byte)',')
+                            m_Unit8Array[k] = (byte)'/';
+                    }
                     string sname = System.Text.Encoding.UTF7.GetString(m_Unit8Array,0,m_Unit8Array.Length);
                     sb.Append(sname);
 
@@ -813,7 +818,7 @@ namespace EAGetMail
             else
             {
                 string strTag = string.Format("A{0}", NextCommandNumber().ToString("d4"));
-                m_previousCommand = string.Format("{0} LOGIN {1} {2}\r\n", strTag, server.User, server.Password);
+                m_previousCommand = string.Format("{0} LOGIN {1} {2}\r\n", strTag, QuoteImapString(server.User), QuoteImapString(server.Password));
                 Send(m_previousCommand);
                 ReadResponse(strTag, ref tag, ref resp);
 
@@ -822,6 +827,11 @@ namespace EAGetMail
                     throw new MailServerException("0", resp);
                 }
             }
+        }
+
+        private static string QuoteImapString(string s)
+        {
+            return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         }
 
         private void LoginApopOrCramMd5( MailServer server, Exception e,Exception e1)
