@@ -449,6 +449,7 @@ namespace EAGetMail
 
         protected internal static byte[] ComputeCryptoHash(uint dwAlgId, byte[] data, byte[] data1)
         {
+            if (dwAlgId == 0 || dwAlgId == 0x00008003)
             try
             {
                 MD5CryptoServiceProvider xmd5 = new MD5CryptoServiceProvider();
@@ -712,13 +713,13 @@ namespace EAGetMail
                     }
                 }
 
-                byte[] newMessage = new byte[sb.Length + cbDecoded];
+                byte[] header = Encoding.Default.GetBytes(sb.ToString());
+                byte[] newMessage = new byte[header.Length + cbDecoded];
                 if (sb.Length > 0)
                 {
-                    byte[] header = Encoding.Default.GetBytes(sb.ToString());
                     Buffer.BlockCopy(header, 0, newMessage, 0, header.Length);
                 }
-                Marshal.Copy(origSigningBlob, newMessage, sb.Length, (int)cbDecoded);
+                Marshal.Copy(origSigningBlob, newMessage, header.Length, (int)cbDecoded);
                 oMail.Load(newMessage);
 
                 Certificate cert = new Certificate();
@@ -920,13 +921,13 @@ namespace EAGetMail
                     }
                 }
 
-                byte[] newMessage = new byte[sb.Length + cbDecoded];
+                byte[] header = Encoding.Default.GetBytes(sb.ToString());
+                byte[] newMessage = new byte[header.Length + cbDecoded];
                 if (sb.Length > 0)
                 {
-                    byte[] header = Encoding.Default.GetBytes(sb.ToString());
                     Buffer.BlockCopy(header, 0, newMessage, 0, header.Length);
                 }
-                Marshal.Copy(origSigningBlob, newMessage, sb.Length, (int)cbDecoded);
+                Marshal.Copy(origSigningBlob, newMessage, header.Length, (int)cbDecoded);
                 oMail.Load(newMessage);
 
                 Certificate cert = new Certificate();
@@ -1192,13 +1193,13 @@ namespace EAGetMail
                     }
                 }
 
-                byte[] newMessage = new byte[sb.Length + m_pos];
+                byte[] header = Encoding.Default.GetBytes(sb.ToString());
+                byte[] newMessage = new byte[header.Length + m_pos];
                 if (sb.Length > 0)
                 {
-                    byte[] header = Encoding.Default.GetBytes(sb.ToString());
                     Buffer.BlockCopy(header, 0, newMessage, 0, header.Length);
                 }
-                Buffer.BlockCopy(buffer, 0, newMessage, (int)sb.Length, (int)m_pos);
+                Buffer.BlockCopy(buffer, 0, newMessage, header.Length, (int)m_pos);
 
                 m_pos = 0;
                 buf_size = 0;
@@ -1346,13 +1347,13 @@ namespace EAGetMail
                     }
                 }
 
-                byte[] newMessage = new byte[sb.Length + cbDe];
+                byte[] header = Encoding.Default.GetBytes(sb.ToString());
+                byte[] newMessage = new byte[header.Length + cbDe];
                 if (sb.Length > 0)
                 {
-                    byte[] header = Encoding.Default.GetBytes(sb.ToString());
                     Buffer.BlockCopy(header, 0, newMessage, 0, header.Length);
                 }
-                Marshal.Copy(pbDe, newMessage, sb.Length, (int)cbDe);
+                Marshal.Copy(pbDe, newMessage, header.Length, (int)cbDe);
 
                 if (pbDe != IntPtr.Zero)
                 {
