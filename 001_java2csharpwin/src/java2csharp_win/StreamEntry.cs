@@ -278,6 +278,8 @@ namespace EAGetMail
 
             int recordCount = (data.Length - headerSize)/16;
 
+            m_properties = new PropertyCollection();
+
             for (int i = 0; i < recordCount; i++)
             {
                 byte[] recordBytes = new byte[16];
