@@ -260,7 +260,6 @@ namespace EAGetMail
      
 			    if( SysTime.Second != 0 )
 			    {
-				    SysTime = SysTime.AddMinutes(7);
 				    SysTime = SysTime.AddSeconds(60 - SysTime.Second);
 			    }
 
@@ -297,7 +296,6 @@ namespace EAGetMail
 
 			    if( SysTime.Second != 0 )
 			    {
-				    SysTime = SysTime.AddMinutes(7);
 				    SysTime = SysTime.AddSeconds(60 - SysTime.Second);
 			    }
 
@@ -328,7 +326,6 @@ namespace EAGetMail
 
                 if (SysTime.Second != 0)
                 {
-                    SysTime = SysTime.AddMinutes(7);
                     SysTime = SysTime.AddSeconds(60 - SysTime.Second);
                 }
 
@@ -967,7 +964,7 @@ namespace EAGetMail
 
             }
 
-            return FoldContentLine(retline);
+            return FoldContentLine(retline).Replace("\\,", ",");
         }
 
         public byte[] GetRtfBody()
