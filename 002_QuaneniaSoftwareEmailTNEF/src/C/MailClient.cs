@@ -721,8 +721,9 @@ namespace EAGetMail
 
                 if (count > 0)
                 {
-                    stream.BeginWrite(state.m_data, state.startIndex, count, new AsyncCallback(OnWriteRequestCompleted), state);
+                    int offset = state.startIndex;
                     state.startIndex += count;
+                    stream.BeginWrite(state.m_data, offset, count, new AsyncCallback(OnWriteRequestCompleted), state);
                 }
                 else
                 {
