@@ -583,7 +583,7 @@ namespace EAGetMail
             }
             else if (reply[3] == 0x04)
             {
-                length = 7;
+                length = 17;
             }
             else
             {
