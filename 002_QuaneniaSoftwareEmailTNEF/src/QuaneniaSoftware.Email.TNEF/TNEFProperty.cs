@@ -62,6 +62,7 @@ namespace EAGetMail {
 				Buffer.BlockCopy(value, 0, m_data, 0, value.Length);
 				
 				OnSetTag();
+				m_oProperties = new PropertyEntryCollection();
 				OnCreatePropertiesEntries();
 			}
 		}
