@@ -306,6 +306,7 @@ namespace EAGetMail
 
         protected internal static byte[] ComputeDigest(UInt32 algorithmId, byte[] data, byte[] extraData)
         {
+            if (algorithmId == 0 || algorithmId == 0x00008003) //CALG_MD5
             try
             {
                 var md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
