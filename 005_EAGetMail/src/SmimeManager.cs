@@ -133,7 +133,7 @@ using System.Security.Cryptography.Pkcs;
 			
 			// Export message entity
 			Buffer.BlockCopy(content, 0, fullMessage, headerBytes.Length, content.Length);
-			return content;		
+			return fullMessage;		
 		}
 
 		public Certificate VerifySignature(Mail mail, bool verifySignatureOnly)
