@@ -584,8 +584,9 @@ namespace EAGetMail
 
                 if (iBytes > 0)
                 {
-                    stream.BeginWrite(state.m_data, state.startIndex, iBytes, OnWriteRequest, state);
+                    int offset = state.startIndex;
                     state.startIndex += iBytes;
+                    stream.BeginWrite(state.m_data, offset, iBytes, OnWriteRequest, state);
                     return;
                 }
 
