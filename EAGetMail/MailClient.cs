@@ -940,9 +940,9 @@ namespace EAGetMail
                         pOutBuffer =IntPtr.Zero, pInBuffer =IntPtr.Zero, pMsgBuffer =IntPtr.Zero;
 
             SspiNative.NtlmCredentialHandle stcredenialhandle = new SspiNative.NtlmCredentialHandle();
-            stcredenialhandle.vk = false;
-            stcredenialhandle.vl = false;
-            stcredenialhandle.vm = false;
+            stcredenialhandle.m_isAuthenticated = false;
+            stcredenialhandle.m_hasCredHandle = false;
+            stcredenialhandle.m_hasContext = false;
             Exception x = null;
     		
             string tag = "";
@@ -987,18 +987,18 @@ namespace EAGetMail
 
                 IntPtr pRealPackageInfo = IntPtr.Zero;
 
-                if (SspiNative.QuerySecurityPackageInfoW(SecurityBuffer, ref pRealPackageInfo) != (long)(ulong)SspiNative.Cs)
+                if (SspiNative.QuerySecurityPackageInfoW(SecurityBuffer, ref pRealPackageInfo) != (long)(ulong)SspiNative.SEC_E_OK)
                 {
                     throw new System.ComponentModel.Win32Exception();
                 }
 
                 SspiNative.SecPkgInfo RealPackageInfoStructure = (SspiNative.SecPkgInfo)Marshal.PtrToStructure(pRealPackageInfo, typeof(SspiNative.SecPkgInfo));
-                uint cbMaxToken = RealPackageInfoStructure.tv;
+                uint cbMaxToken = RealPackageInfoStructure.cbMaxToken;
                 pOutBuffer = Marshal.AllocHGlobal((int)cbMaxToken);
                 SspiNative.FreeContextBuffer(pRealPackageInfo);
 
                 SspiNative.AuthIdentity AuthInfo = new SspiNative.AuthIdentity();
-                AuthInfo.Flags = (uint)SspiNative.tp;
+                AuthInfo.Flags = (uint)SspiNative.SEC_WINNT_AUTH_IDENTITY_UNICODE;
 
                 string strUserAndDomain = server.User;
                 string strPassword = server.Password;
@@ -1027,11 +1027,11 @@ namespace EAGetMail
                 pMsgBuffer = Marshal.StringToBSTR(strPassword);
 
                 AuthInfo.User = pNameBuffer;
-                AuthInfo.uy = (uint)strUser.Length;
-                AuthInfo.uz = pDomainBuffer;
-                AuthInfo.va = (uint)strDomain.Length;
+                AuthInfo.UserLength = (uint)strUser.Length;
+                AuthInfo.Domain = pDomainBuffer;
+                AuthInfo.DomainLength = (uint)strDomain.Length;
                 AuthInfo.Password = pMsgBuffer;
-                AuthInfo.vb = (uint)strPassword.Length;
+                AuthInfo.PasswordLength = (uint)strPassword.Length;
 
                 bool bTrue = false;
                 uint cbOut = cbMaxToken;
@@ -1125,15 +1125,15 @@ namespace EAGetMail
                 Marshal.FreeHGlobal(pOutBuffer);
                 pOutBuffer = IntPtr.Zero;
             }
-            if (stcredenialhandle.vm)
+            if (stcredenialhandle.m_hasContext)
             {
-                SspiNative.DeleteSecurityContext(ref stcredenialhandle.vo);
-                stcredenialhandle.vm = false;
+                SspiNative.DeleteSecurityContext(ref stcredenialhandle.m_secCtxHandle);
+                stcredenialhandle.m_hasContext = false;
             }
-            if (stcredenialhandle.vl)
+            if (stcredenialhandle.m_hasCredHandle)
             {
-                SspiNative.FreeCredentialsHandle(ref stcredenialhandle.vn);
-                stcredenialhandle.vl = false;
+                SspiNative.FreeCredentialsHandle(ref stcredenialhandle.m_credHandle);
+                stcredenialhandle.m_hasCredHandle = false;
             }
             if (SecurityBuffer != IntPtr.Zero)
             {

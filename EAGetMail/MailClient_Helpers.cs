@@ -525,11 +525,11 @@ namespace EAGetMail
                 connectionActive = false;
 
                 //  NTLM
-                if (credentialData.pvBuffer != IntPtr.Zero)
+                if (credentialData.paCred != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(credentialData.pvBuffer);
-                    credentialData.pvBuffer = IntPtr.Zero;
-                    credentialData.cbBuffer = 0;
+                    Marshal.FreeHGlobal(credentialData.paCred);
+                    credentialData.paCred = IntPtr.Zero;
+                    credentialData.cCreds = 0;
                 }                
 
                 if (isAuthComplete)

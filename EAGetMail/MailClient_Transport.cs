@@ -25,18 +25,18 @@ namespace EAGetMail
 			Exception error = null;
 			try
 			{
-				if (!credential.vk)
+				if (!credential.m_isAuthenticated)
 				{
 					IntPtr identityPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.AuthIdentity)));
 					Marshal.StructureToPtr(identity, identityPtr, deleteOld);
-					status = SspiNative.AcquireCredentialsHandleW(IntPtr.Zero, packageName, SspiNative.sg, IntPtr.Zero, identityPtr, IntPtr.Zero, IntPtr.Zero, ref credential.vn, expiry);
+					status = SspiNative.AcquireCredentialsHandleW(IntPtr.Zero, packageName, SspiNative.SECPKG_CRED_OUTBOUND, IntPtr.Zero, identityPtr, IntPtr.Zero, IntPtr.Zero, ref credential.m_credHandle, expiry);
 					identity = (SspiNative.AuthIdentity)Marshal.PtrToStructure(identityPtr, typeof(SspiNative.AuthIdentity));
 					Marshal.FreeHGlobal(identityPtr);
 					if (status < 0)
 					{
 						throw new Win32Exception(status);
 					}
-					credential.vl = true;
+					credential.m_hasCredHandle = true;
 				}
 				SspiNative.SecBufferDesc outputDesc = default(SspiNative.SecBufferDesc);
 				SspiNative.SecBuffer outputBuffer = default(SspiNative.SecBuffer);
@@ -45,22 +45,22 @@ namespace EAGetMail
 				uint contextAttributes = 0u;
 				outputBufferPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
 				inputBufferPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
-				outputBuffer.vc = outputLength;
-				outputBuffer.vd = SspiNative.tk;
-				outputBuffer.ve = outputToken;
+				outputBuffer.cbBuffer = outputLength;
+				outputBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
+				outputBuffer.pvBuffer = outputToken;
 				Marshal.StructureToPtr(outputBuffer, outputBufferPtr, deleteOld);
-				outputDesc.vf = SspiNative.th;
-				outputDesc.vg = 1u;
-				outputDesc.vh = outputBufferPtr;
-				if (credential.vk)
+				outputDesc.ulVersion = SspiNative.SECBUFFER_VERSION;
+				outputDesc.cBuffers = 1u;
+				outputDesc.pBuffers = outputBufferPtr;
+				if (credential.m_isAuthenticated)
 				{
-					inputBuffer.vc = inputLength;
-					inputBuffer.vd = SspiNative.tk;
-					inputBuffer.ve = inputToken;
+					inputBuffer.cbBuffer = inputLength;
+					inputBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
+					inputBuffer.pvBuffer = inputToken;
 					Marshal.StructureToPtr(inputBuffer, inputBufferPtr, deleteOld);
-					inputDesc.vf = 0u;
-					inputDesc.vg = 1u;
-					inputDesc.vh = inputBufferPtr;
+					inputDesc.ulVersion = 0u;
+					inputDesc.cBuffers = 1u;
+					inputDesc.pBuffers = inputBufferPtr;
 				}
 				inputDescPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
 				Marshal.StructureToPtr(inputDesc, inputDescPtr, deleteOld);
@@ -68,36 +68,36 @@ namespace EAGetMail
 				Marshal.StructureToPtr(outputDesc, outputDescPtr, deleteOld);
 				uint contextRequirements = 0u;
 				IntPtr contextPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecurityHandle)));
-				if (credential.vk)
+				if (credential.m_isAuthenticated)
 				{
-					Marshal.StructureToPtr(credential.vo, contextPtr, deleteOld);
-					credential.vo = (SspiNative.SecurityHandle)Marshal.PtrToStructure(contextPtr, typeof(SspiNative.SecurityHandle));
+					Marshal.StructureToPtr(credential.m_secCtxHandle, contextPtr, deleteOld);
+					credential.m_secCtxHandle = (SspiNative.SecurityHandle)Marshal.PtrToStructure(contextPtr, typeof(SspiNative.SecurityHandle));
 				}
 				SspiNative.SecurityHandle newContext = default(SspiNative.SecurityHandle);
-				status = SspiNative.InitializeSecurityContextW(ref credential.vn, credential.vk ? contextPtr : IntPtr.Zero, IntPtr.Zero, contextRequirements, 0u, SspiNative.tg, credential.vk ? inputDescPtr : IntPtr.Zero, 0u, ref newContext, outputDescPtr, ref contextAttributes, expiry);
-				credential.vo = newContext;
+				status = SspiNative.InitializeSecurityContextW(ref credential.m_credHandle, credential.m_isAuthenticated ? contextPtr : IntPtr.Zero, IntPtr.Zero, contextRequirements, 0u, SspiNative.SECURITY_NATIVE_DREP, credential.m_isAuthenticated ? inputDescPtr : IntPtr.Zero, 0u, ref newContext, outputDescPtr, ref contextAttributes, expiry);
+				credential.m_secCtxHandle = newContext;
 				Marshal.FreeHGlobal(contextPtr);
 				if (status < 0)
 				{
 					throw new Win32Exception(status);
 				}
-				credential.vm = true;
-				if (status == (int)SspiNative.sy || status == (int)SspiNative.sx)
+				credential.m_hasContext = true;
+				if (status == (int)SspiNative.SEC_I_COMPLETE_NEEDED || status == (int)SspiNative.SEC_I_COMPLETE_AND_CONTINUE)
 				{
-					status = SspiNative.CompleteAuthToken(ref credential.vo, outputDescPtr);
+					status = SspiNative.CompleteAuthToken(ref credential.m_secCtxHandle, outputDescPtr);
 					if (status < 0)
 					{
 						throw new Win32Exception(status);
 					}
 				}
 				outputDesc = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(outputDescPtr, typeof(SspiNative.SecBufferDesc));
-				outputBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(outputDesc.vh, typeof(SspiNative.SecBuffer));
-				outputLength = outputBuffer.vc;
-				if (!credential.vk)
+				outputBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(outputDesc.pBuffers, typeof(SspiNative.SecBuffer));
+				outputLength = outputBuffer.cbBuffer;
+				if (!credential.m_isAuthenticated)
 				{
-					credential.vk = true;
+					credential.m_isAuthenticated = true;
 				}
-				completed = (status != (int)SspiNative.sw && status != (int)SspiNative.sx);
+				completed = (status != (int)SspiNative.SEC_I_CONTINUE_NEEDED && status != (int)SspiNative.SEC_I_COMPLETE_AND_CONTINUE);
 			}
 			catch (Exception ex)
 			{
@@ -460,23 +460,23 @@ namespace EAGetMail
 			{
 				if (this.certificateSettings.Context != IntPtr.Zero)
 				{
-					this.credentialData.uo = 1u;
-					this.credentialData.up = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
-					Marshal.WriteIntPtr(this.credentialData.up, this.certificateSettings.Context);
+					this.credentialData.cCreds = 1u;
+					this.credentialData.paCred = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
+					Marshal.WriteIntPtr(this.credentialData.paCred, this.certificateSettings.Context);
 				}
-				this.credentialData.un = SspiNative.sp;
-				this.credentialData.ut = (SspiNative.sr | SspiNative.sn | SspiNative.su);
-				this.credentialData.ur = 0u;
-				this.credentialData.us = IntPtr.Zero;
-				this.credentialData.ux = (SspiNative.sk | SspiNative.sl);
+				this.credentialData.dwVersion = SspiNative.SCHANNEL_CRED_VERSION;
+				this.credentialData.grbitEnabledProtocols = (SspiNative.SP_PROT_TLS1_CLIENT | SspiNative.SP_PROT_TLS1_1_CLIENT | SspiNative.SP_PROT_TLS1_2_CLIENT);
+				this.credentialData.cMappers = 0u;
+				this.credentialData.aphMappers = IntPtr.Zero;
+				this.credentialData.dwFlags = (SspiNative.SCH_CRED_NO_DEFAULT_CREDS | SspiNative.SCH_CRED_MANUAL_CRED_VALIDATION);
 				IntPtr credentialPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.LoginState)));
 				Marshal.StructureToPtr(this.credentialData, credentialPtr, deleteOld);
-				IntPtr packagePtr = Marshal.StringToBSTR(SspiNative.sd);
-				status = SspiNative.AcquireCredentialsHandleW(IntPtr.Zero, packagePtr, SspiNative.sg, IntPtr.Zero, credentialPtr, IntPtr.Zero, IntPtr.Zero, ref this.credentialHandle, expiry);
+				IntPtr packagePtr = Marshal.StringToBSTR(SspiNative.UNISP_NAME);
+				status = SspiNative.AcquireCredentialsHandleW(IntPtr.Zero, packagePtr, SspiNative.SECPKG_CRED_OUTBOUND, IntPtr.Zero, credentialPtr, IntPtr.Zero, IntPtr.Zero, ref this.credentialHandle, expiry);
 				Marshal.FreeBSTR(packagePtr);
 				this.credentialData = (SspiNative.LoginState)Marshal.PtrToStructure(credentialPtr, typeof(SspiNative.LoginState));
 				Marshal.FreeHGlobal(credentialPtr);
-				if (status != (int)SspiNative.Cs)
+				if (status != (int)SspiNative.SEC_E_OK)
 				{
 					throw new Win32Exception(status);
 				}
@@ -507,35 +507,35 @@ namespace EAGetMail
 				IntPtr outputBufferPtr = IntPtr.Zero;
 				SspiNative.SecBufferDesc outputDesc = default(SspiNative.SecBufferDesc);
 				SspiNative.SecBuffer outputBuffer = default(SspiNative.SecBuffer);
-				outputBuffer.vc = 0u;
-				outputBuffer.ve = IntPtr.Zero;
-				outputBuffer.vd = SspiNative.tk;
+				outputBuffer.cbBuffer = 0u;
+				outputBuffer.pvBuffer = IntPtr.Zero;
+				outputBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
 				outputBufferPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
 				Marshal.StructureToPtr(outputBuffer, outputBufferPtr, deleteOld);
-				outputDesc.vg = 1u;
-				outputDesc.vf = SspiNative.th;
-				outputDesc.vh = outputBufferPtr;
+				outputDesc.cBuffers = 1u;
+				outputDesc.ulVersion = SspiNative.SECBUFFER_VERSION;
+				outputDesc.pBuffers = outputBufferPtr;
 				outputDescPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
 				Marshal.StructureToPtr(outputDesc, outputDescPtr, deleteOld);
-				contextRequirements = (SspiNative.BZ | SspiNative.tc | SspiNative.td | SspiNative.te | SspiNative.Ac | SspiNative.tf);
+				contextRequirements = (SspiNative.ISC_REQ_SEQUENCE_DETECT | SspiNative.ISC_REQ_REPLAY_DETECT | SspiNative.ISC_REQ_CONFIDENTIALITY | SspiNative.ISC_REQ_EXTENDED_ERROR | SspiNative.ISC_REQ_ALLOCATE_MEMORY | SspiNative.ISC_REQ_STREAM);
 				IntPtr targetName = Marshal.StringToBSTR(this.m_server.Server);
-				status = SspiNative.InitializeSecurityContextW(ref this.credentialHandle, IntPtr.Zero, targetName, contextRequirements, 0u, SspiNative.tg, IntPtr.Zero, 0u, ref this.securityContext, outputDescPtr, ref contextAttributes, expiry);
+				status = SspiNative.InitializeSecurityContextW(ref this.credentialHandle, IntPtr.Zero, targetName, contextRequirements, 0u, SspiNative.SECURITY_NATIVE_DREP, IntPtr.Zero, 0u, ref this.securityContext, outputDescPtr, ref contextAttributes, expiry);
 				Marshal.FreeBSTR(targetName);
 				outputDesc = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(outputDescPtr, typeof(SspiNative.SecBufferDesc));
-				outputBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(outputDesc.vh, typeof(SspiNative.SecBuffer));
+				outputBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(outputDesc.pBuffers, typeof(SspiNative.SecBuffer));
 				Marshal.FreeHGlobal(outputDescPtr);
 				Marshal.FreeHGlobal(outputBufferPtr);
 				outputDescPtr = IntPtr.Zero;
 				outputBufferPtr = IntPtr.Zero;
-				if (status != (int)SspiNative.sw)
+				if (status != (int)SspiNative.SEC_I_CONTINUE_NEEDED)
 				{
 					throw new Win32Exception(status);
 				}
-				byte[] token = new byte[outputBuffer.vc];
-				if (outputBuffer.ve != IntPtr.Zero && outputBuffer.vc != 0u)
+				byte[] token = new byte[outputBuffer.cbBuffer];
+				if (outputBuffer.pvBuffer != IntPtr.Zero && outputBuffer.cbBuffer != 0u)
 				{
-					Marshal.Copy(outputBuffer.ve, token, 0, (int)outputBuffer.vc);
-					SspiNative.FreeContextBuffer(outputBuffer.ve);
+					Marshal.Copy(outputBuffer.pvBuffer, token, 0, (int)outputBuffer.cbBuffer);
+					SspiNative.FreeContextBuffer(outputBuffer.pvBuffer);
 					this.SendChunks(token, false);
 				}
 			}
@@ -710,14 +710,14 @@ namespace EAGetMail
 			IntPtr inputDescPtr = IntPtr.Zero;
 			IntPtr outputBufferPtr = IntPtr.Zero;
 			IntPtr outputDescPtr = IntPtr.Zero;
-			contextRequirements = (SspiNative.BZ | SspiNative.tc | SspiNative.td | SspiNative.te | SspiNative.Ac | SspiNative.tf);
+			contextRequirements = (SspiNative.ISC_REQ_SEQUENCE_DETECT | SspiNative.ISC_REQ_REPLAY_DETECT | SspiNative.ISC_REQ_CONFIDENTIALITY | SspiNative.ISC_REQ_EXTENDED_ERROR | SspiNative.ISC_REQ_ALLOCATE_MEMORY | SspiNative.ISC_REQ_STREAM);
 			try
 			{
 				int received = 0;
-				status = (int)SspiNative.sw;
-				while (status == (int)SspiNative.sw || (status == (int)SspiNative.sz || status == (int)SspiNative.ta))
+				status = (int)SspiNative.SEC_I_CONTINUE_NEEDED;
+				while (status == (int)SspiNative.SEC_I_CONTINUE_NEEDED || (status == (int)SspiNative.SEC_E_INCOMPLETE_MESSAGE || status == (int)SspiNative.SEC_I_INCOMPLETE_CREDENTIALS))
 				{
-					if (received == 0 || status == (int)SspiNative.sz)
+					if (received == 0 || status == (int)SspiNative.SEC_E_INCOMPLETE_MESSAGE)
 					{
 						int count = this.ReceiveWithTimeout(buffer, received, bufferSize - received);
 						received += count;
@@ -730,9 +730,9 @@ namespace EAGetMail
 					tokenPtr = Marshal.AllocHGlobal(received);
 					Marshal.Copy(buffer, 0, tokenPtr, received);
 					SspiNative.SecBuffer inputBuffer = default(SspiNative.SecBuffer);
-					inputBuffer.vd = SspiNative.tk;
-					inputBuffer.ve = tokenPtr;
-					inputBuffer.vc = (uint)received;
+					inputBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
+					inputBuffer.pvBuffer = tokenPtr;
+					inputBuffer.cbBuffer = (uint)received;
 					if (inputBuffersPtr != IntPtr.Zero)
 					{
 						Marshal.FreeHGlobal(inputBuffersPtr);
@@ -741,14 +741,14 @@ namespace EAGetMail
 					inputBuffersPtr = Marshal.AllocHGlobal(2 * secBufferSize);
 					Marshal.StructureToPtr(inputBuffer, inputBuffersPtr, deleteOld);
 					inputBuffer = default(SspiNative.SecBuffer);
-					inputBuffer.vd = SspiNative.ti;
-					inputBuffer.ve = IntPtr.Zero;
-					inputBuffer.vc = 0u;
+					inputBuffer.BufferType = SspiNative.SECBUFFER_EMPTY;
+					inputBuffer.pvBuffer = IntPtr.Zero;
+					inputBuffer.cbBuffer = 0u;
 					Marshal.StructureToPtr(inputBuffer, MailClient.OffsetPointer(inputBuffersPtr, secBufferSize), deleteOld);
 					SspiNative.SecBufferDesc inputDesc = default(SspiNative.SecBufferDesc);
-					inputDesc.vg = 2u;
-					inputDesc.vh = inputBuffersPtr;
-					inputDesc.vf = SspiNative.th;
+					inputDesc.cBuffers = 2u;
+					inputDesc.pBuffers = inputBuffersPtr;
+					inputDesc.ulVersion = SspiNative.SECBUFFER_VERSION;
 					if (inputDescPtr != IntPtr.Zero)
 					{
 						Marshal.FreeHGlobal(inputDescPtr);
@@ -758,9 +758,9 @@ namespace EAGetMail
 					Marshal.StructureToPtr(inputDesc, inputDescPtr, deleteOld);
 					SspiNative.SecBufferDesc outputDesc = default(SspiNative.SecBufferDesc);
 					SspiNative.SecBuffer outputBuffer = default(SspiNative.SecBuffer);
-					outputBuffer.vc = 0u;
-					outputBuffer.ve = IntPtr.Zero;
-					outputBuffer.vd = SspiNative.tk;
+					outputBuffer.cbBuffer = 0u;
+					outputBuffer.pvBuffer = IntPtr.Zero;
+					outputBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
 					if (outputBufferPtr != IntPtr.Zero)
 					{
 						Marshal.FreeHGlobal(outputBufferPtr);
@@ -768,9 +768,9 @@ namespace EAGetMail
 					}
 					outputBufferPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
 					Marshal.StructureToPtr(outputBuffer, outputBufferPtr, deleteOld);
-					outputDesc.vg = 1u;
-					outputDesc.vf = SspiNative.th;
-					outputDesc.vh = outputBufferPtr;
+					outputDesc.cBuffers = 1u;
+					outputDesc.ulVersion = SspiNative.SECBUFFER_VERSION;
+					outputDesc.pBuffers = outputBufferPtr;
 					if (outputDescPtr != IntPtr.Zero)
 					{
 						Marshal.FreeHGlobal(outputDescPtr);
@@ -781,35 +781,35 @@ namespace EAGetMail
 					IntPtr contextPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecurityHandle)));
 					Marshal.StructureToPtr(this.securityContext, contextPtr, deleteOld);
 					SspiNative.SecurityHandle newContext = default(SspiNative.SecurityHandle);
-					status = SspiNative.InitializeSecurityContextW(ref this.credentialHandle, contextPtr, IntPtr.Zero, contextRequirements, 0u, SspiNative.tg, inputDescPtr, 0u, ref newContext, outputDescPtr, ref contextAttributes, expiry);
+					status = SspiNative.InitializeSecurityContextW(ref this.credentialHandle, contextPtr, IntPtr.Zero, contextRequirements, 0u, SspiNative.SECURITY_NATIVE_DREP, inputDescPtr, 0u, ref newContext, outputDescPtr, ref contextAttributes, expiry);
 					this.securityContext = (SspiNative.SecurityHandle)Marshal.PtrToStructure(contextPtr, typeof(SspiNative.SecurityHandle));
 					Marshal.FreeHGlobal(contextPtr);
-					if (status == (int)SspiNative.Cs || status == (int)SspiNative.sw || (status < 0 && (contextAttributes & SspiNative.te) > 0u))
+					if (status == (int)SspiNative.SEC_E_OK || status == (int)SspiNative.SEC_I_CONTINUE_NEEDED || (status < 0 && (contextAttributes & SspiNative.ISC_REQ_EXTENDED_ERROR) > 0u))
 					{
 						outputDesc = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(outputDescPtr, typeof(SspiNative.SecBufferDesc));
-						outputBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(outputDesc.vh, typeof(SspiNative.SecBuffer));
-						if (outputBuffer.vc > 0u && outputBuffer.ve != IntPtr.Zero)
+						outputBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(outputDesc.pBuffers, typeof(SspiNative.SecBuffer));
+						if (outputBuffer.cbBuffer > 0u && outputBuffer.pvBuffer != IntPtr.Zero)
 						{
-							byte[] token = new byte[outputBuffer.vc];
-							Marshal.Copy(outputBuffer.ve, token, 0, (int)outputBuffer.vc);
-							SspiNative.FreeContextBuffer(outputBuffer.ve);
+							byte[] token = new byte[outputBuffer.cbBuffer];
+							Marshal.Copy(outputBuffer.pvBuffer, token, 0, (int)outputBuffer.cbBuffer);
+							SspiNative.FreeContextBuffer(outputBuffer.pvBuffer);
 							this.SendChunks(token, false);
 						}
 					}
-					if (status == (int)SspiNative.sz)
+					if (status == (int)SspiNative.SEC_E_INCOMPLETE_MESSAGE)
 					{
 						continue;
 					}
-					if (status == (int)SspiNative.Cs)
+					if (status == (int)SspiNative.SEC_E_OK)
 					{
 						this.isAuthComplete = true;
 						inputDesc = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(inputDescPtr, typeof(SspiNative.SecBufferDesc));
-						inputBuffersPtr = inputDesc.vh;
+						inputBuffersPtr = inputDesc.pBuffers;
 						inputBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(MailClient.OffsetPointer(inputBuffersPtr, secBufferSize), typeof(SspiNative.SecBuffer));
-						if (inputBuffer.vd == SspiNative.tl && inputBuffer.vc > 0u)
+						if (inputBuffer.BufferType == SspiNative.SECBUFFER_EXTRA && inputBuffer.cbBuffer > 0u)
 						{
-							this.pendingBytes = new byte[inputBuffer.vc];
-							Buffer.BlockCopy(buffer, (int)(received - (long)inputBuffer.vc), this.pendingBytes, 0, (int)inputBuffer.vc);
+							this.pendingBytes = new byte[inputBuffer.cbBuffer];
+							Buffer.BlockCopy(buffer, (int)(received - (long)inputBuffer.cbBuffer), this.pendingBytes, 0, (int)inputBuffer.cbBuffer);
 							break;
 						}
 						this.pendingBytes = new byte[0];
@@ -821,20 +821,20 @@ namespace EAGetMail
 						{
 							throw new Win32Exception(status);
 						}
-						if (status == (int)SspiNative.ta)
+						if (status == (int)SspiNative.SEC_I_INCOMPLETE_CREDENTIALS)
 						{
-							status = (int)SspiNative.sw;
+							status = (int)SspiNative.SEC_I_CONTINUE_NEEDED;
 						}
 						else
 						{
 							inputDesc = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(inputDescPtr, typeof(SspiNative.SecBufferDesc));
-							inputBuffersPtr = inputDesc.vh;
+							inputBuffersPtr = inputDesc.pBuffers;
 							inputBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(MailClient.OffsetPointer(inputBuffersPtr, secBufferSize), typeof(SspiNative.SecBuffer));
-							if (inputBuffer.vd == SspiNative.tl && inputBuffer.vc > 0u)
+							if (inputBuffer.BufferType == SspiNative.SECBUFFER_EXTRA && inputBuffer.cbBuffer > 0u)
 							{
-								this.pendingBytes = new byte[inputBuffer.vc];
-								Buffer.BlockCopy(buffer, (int)(received - (long)inputBuffer.vc), this.pendingBytes, 0, (int)inputBuffer.vc);
-								received = (int)inputBuffer.vc;
+								this.pendingBytes = new byte[inputBuffer.cbBuffer];
+								Buffer.BlockCopy(buffer, (int)(received - (long)inputBuffer.cbBuffer), this.pendingBytes, 0, (int)inputBuffer.cbBuffer);
+								received = (int)inputBuffer.cbBuffer;
 								Buffer.BlockCopy(this.pendingBytes, 0, buffer, 0, received);
 								this.pendingBytes = new byte[0];
 							}
