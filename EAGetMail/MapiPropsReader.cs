@@ -65,15 +65,14 @@ namespace EAGetMail
         TransmittableDisplayName = 0x3A20,
         TransportMessageHeaders = 0x007D,
 
-        Bb = 0x0037,
-        Bc = 0x3A02,
-        AC = 0x3A08,
-        CF = 0x3A2F,
-        C0 = 0x3A23,
-        D4 = 0x3A25,
-        AY = 0x3A5D,
-        A7 = 0x3A5C,
-        Bv = 0x3A41,
+        PidTagCallbackTelephoneNumber = 0x3A02,
+        PidTagBusinessTelephoneNumber = 0x3A08,
+        PidTagHome2TelephoneNumber = 0x3A2F,
+        PidTagPrimaryFaxNumber = 0x3A23,
+        PidTagHomeFaxNumber = 0x3A25,
+        PidTagHomeAddressStreet = 0x3A5D,
+        PidTagHomeAddressStateOrProvince = 0x3A5C,
+        PidTagWeddingAnniversary = 0x3A41,
     }
 
 

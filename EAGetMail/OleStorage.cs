@@ -28,10 +28,10 @@ namespace EAGetMail
             if (m_isEmbeddedMessage)
             {
                 /* 0x3001 -> PR_DISPLAY_NAME */
-                name = m_streams.GetStringByTag((PropertyTag)0x3001);
+                name = m_streams.GetStringByTag(PropertyTag.DisplayName);
                 if (name.Length == 0 && m_storages.Count > 0)
                 {
-                    name = m_storages[0].m_streams.GetStringByTag(PropertyTag.Bb);
+                    name = m_storages[0].m_streams.GetStringByTag(PropertyTag.Subject);
                 }
 
                 name = name + ".msg";
@@ -39,15 +39,15 @@ namespace EAGetMail
             else
             {
                 /* 0x3707 PR_ATTACH_LONG_FILENAME, 0x3704 PR_ATTACH_FILENAME, 0x3001 PR_DISPLAY_NAME */
-                name = m_streams.GetStringByTag((PropertyTag)0x3707);
+                name = m_streams.GetStringByTag(PropertyTag.AttachLongFilename);
                 if (name.Length == 0)
                 {
-                    name = m_streams.GetStringByTag((PropertyTag)0x3704);
+                    name = m_streams.GetStringByTag(PropertyTag.AttachFilename);
                 }
 
                 if (name.Length == 0)
                 {
-                    name = m_streams.GetStringByTag((PropertyTag)0x3001);
+                    name = m_streams.GetStringByTag(PropertyTag.DisplayName);
                 }
             }
 
@@ -135,7 +135,7 @@ namespace EAGetMail
                 return BuildEmbeddedMessage(root);
             }
 
-            content = m_streams.GetDataByTag((PropertyTag)0x3701); /* PR_ATTACH_DATA_OBJ */
+            content = m_streams.GetDataByTag(PropertyTag.AttachDataBinary); /* PR_ATTACH_DATA_OBJ */
 
             return content;
         }
@@ -145,7 +145,7 @@ namespace EAGetMail
             if (!m_isEmbeddedMessage)
             {
                 /* PR_ATTACH_CONTENT_ID */
-                return m_streams.GetStringByTag((PropertyTag)0x3712);
+                return m_streams.GetStringByTag(PropertyTag.AttachContentId);
             }
 
             return "";

@@ -1009,7 +1009,7 @@ namespace EAGetMail
 				bBusiness = true;
 			}
 
-			if(properties.GetBytes(PropertyTag.AY) != null)
+			if(properties.GetBytes(PropertyTag.PidTagHomeAddressStreet) != null)
 			{
 				bBusiness = true;
 			}
@@ -1019,7 +1019,7 @@ namespace EAGetMail
 				bBusiness = true;
 			}
 
-			if(properties.GetBytes(PropertyTag.A7) != null)
+			if(properties.GetBytes(PropertyTag.PidTagHomeAddressStateOrProvince) != null)
 			{
 				bBusiness = true;
 			}
@@ -1043,7 +1043,7 @@ namespace EAGetMail
 					s.Append(MimeCodec.EncodeQuotedPrintable(tmp));
 				}
 				s.Append(";;");
-				tmp = properties.GetString(PropertyTag.AY, 65001);
+				tmp = properties.GetString(PropertyTag.PidTagHomeAddressStreet, 65001);
 				if( tmp.Length > 0 )
 				{
 					s.Append(MimeCodec.EncodeQuotedPrintable(tmp));
@@ -1055,7 +1055,7 @@ namespace EAGetMail
 					s.Append(MimeCodec.EncodeQuotedPrintable(tmp));
 				}
 				s.Append(";");
-				tmp = properties.GetString(PropertyTag.A7, 65001);
+				tmp = properties.GetString(PropertyTag.PidTagHomeAddressStateOrProvince, 65001);
 				if( tmp.Length > 0 )
 				{
 					s.Append(MimeCodec.EncodeQuotedPrintable(tmp));
@@ -1152,7 +1152,7 @@ namespace EAGetMail
 
 			//Telephone number
 			string number;
-			number = properties.GetString(PropertyTag.Bc, 65001);
+			number = properties.GetString(PropertyTag.PidTagCallbackTelephoneNumber, 65001);
 			s.Append( string.Format("TEL;X-EVOLUTION-CALLBACK:{0}\r\n", number));
 			number = properties.GetString((PropertyTag)(PidTagPrimaryTelephoneNumber), 65001);
 			s.Append( string.Format("TEL;PREF:{0}\r\n", number));
@@ -1170,7 +1170,7 @@ namespace EAGetMail
 			s.Append( string.Format("TEL;X-EVOLUTION-TELEX:{0}\r\n", number));
 			number = properties.GetString((PropertyTag)(PidTagIsdnNumber), 65001);
 			s.Append( string.Format("TEL;ISDN:{0}\r\n", number));
-			number = properties.GetString(PropertyTag.CF, 65001);
+			number = properties.GetString(PropertyTag.PidTagHome2TelephoneNumber, 65001);
 			s.Append( string.Format("TEL;HOME:{0}\r\n", number));
 			number = properties.GetString((PropertyTag)(PidTagTtyTddPhoneNumber), 65001);
 			s.Append( string.Format("TEL;X-EVOLUTION-TTYTDD:{0}\r\n", number));
@@ -1180,15 +1180,15 @@ namespace EAGetMail
 			s.Append( string.Format("TEL;X-EVOLUTION-ASSISTANT:{0}\r\n", number));
 			number = properties.GetString((PropertyTag)(PidTagCompanyMainTelephoneNumber), 65001);
 			s.Append( string.Format("TEL;WORK:{0}\r\n", number));
-			number = properties.GetString(PropertyTag.AC, 65001);
+			number = properties.GetString(PropertyTag.PidTagBusinessTelephoneNumber, 65001);
 			s.Append( string.Format("TEL;WORK;VOICE:{0}\r\n", number));
 			number = properties.GetString((PropertyTag)(PidTagBusiness2TelephoneNumber), 65001);
 			s.Append( string.Format("TEL;WORK;VOICE:{0}\r\n", number));
-			number = properties.GetString(PropertyTag.C0, 65001);
+			number = properties.GetString(PropertyTag.PidTagPrimaryFaxNumber, 65001);
 			s.Append( string.Format("TEL;PREF;FAX:{0}\r\n", number));
 			number = properties.GetString((PropertyTag)(PidTagBusinessFaxNumber), 65001);
 			s.Append( string.Format("TEL;WORK;FAX:{0}\r\n", number));
-			number = properties.GetString(PropertyTag.D4, 65001);
+			number = properties.GetString(PropertyTag.PidTagHomeFaxNumber, 65001);
 			s.Append( string.Format("TEL;HOME;FAX:{0}\r\n", number));
 
 			//EMAIL #1
@@ -1250,7 +1250,7 @@ namespace EAGetMail
 				}
 			}
 			// anniversary
-			datefield = properties.GetInt64Value(PropertyTag.Bv);
+			datefield = properties.GetInt64Value(PropertyTag.PidTagWeddingAnniversary);
 			if( datefield != 0 )
 			{
 				try
@@ -1422,7 +1422,7 @@ namespace EAGetMail
 
 			this.organizerName = this.properties.GetString((PropertyTag)(PR_SENDER_NAME),m_CodePage);
 			this.organizerAddress = this.properties.GetString((PropertyTag)(PR_SENDER_EMAIL_ADDRESS),m_CodePage);
-			this.uid = this.properties.GetString(PropertyTag.Bb,m_CodePage);
+			this.uid = this.properties.GetString(PropertyTag.Subject,m_CodePage);
 			if (this.uid.Length == 0)
 			{
 				this.uid = this.properties.GetString((PropertyTag)(PR_CONVERSATION_TOPIC),m_CodePage);
