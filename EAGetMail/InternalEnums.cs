@@ -42,12 +42,10 @@ namespace EAGetMail
 
     internal enum MailPriority2
     {
-        Low = 1,
-        Normal = 2,
-        High = 3,
-        Urgent,
-        Critical,
-        Root = Normal,
-        Recipient = Urgent
+        NameId = 1,
+        Root = 2,
+        Attachment = 3,
+        Recipient,
+        EmbeddedMessage
     }    
 }

@@ -1168,7 +1168,7 @@ namespace EAGetMail
             for (int i = 0, j = root.Storages.Count; i < j; i++)
             {
                 OleStorage subFolder = root.Storages[i];
-                if (subFolder.StorageType == MailPriority2.High)
+                if (subFolder.StorageType == MailPriority2.Attachment)
                 {
                     String attachName = subFolder.GetFileName();
                     byte[] attachData = subFolder.GetContent(root);

@@ -13,7 +13,7 @@ namespace EAGetMail
         private SStorage.IStorage m_storage = null;
         private bool m_isEmbeddedMessage = false;
         private bool m_disposed = false;
-        private MailPriority2 m_type = (MailPriority2)2;
+        private MailPriority2 m_type = MailPriority2.Root;
 
         public void Dispose()
         {
@@ -323,20 +323,20 @@ namespace EAGetMail
 
                     if (String.Compare(name, 0, "__attach_version1.0_#", 0, ("__attach_version1.0_#").Length, true) == 0)
                     {
-                        type = MailPriority2.High;
+                        type = MailPriority2.Attachment;
                     }
                     else if (String.Compare(name, 0, "__recip_version1.0_#", 0, ("__recip_version1.0_#").Length, true) == 0)
                     {
-                        type = (MailPriority2)4;
+                        type = MailPriority2.Recipient;
                     }
                     else if (String.Compare(name, 0, "__substg1.0_3701000D", 0, ("__substg1.0_3701000D").Length, true) == 0)
                     {
-                        type = (MailPriority2)5;
+                        type = MailPriority2.EmbeddedMessage;
                         m_isEmbeddedMessage = true;
                     }
                     else if (String.Compare(name, 0, "__nameid_version1.0", 0, ("__nameid_version1.0").Length, true) == 0)
                     {
-                        type = MailPriority2.Low;
+                        type = MailPriority2.NameId;
                     }
 
                     switch (stats[0].type)

@@ -37,11 +37,11 @@ namespace EAGetMail
             {
                 switch (m_type)
                 {
-                    case (ErrorCode)2:
+                    case ErrorCode.PT_I2:
                         return BitConverter.ToInt16(m_data, 0);
-                    case ErrorCode.Timeout:
+                    case ErrorCode.PT_LONG:
                         return BitConverter.ToInt32(m_data, 0);
-                    case ErrorCode.Cancelled:
+                    case ErrorCode.PT_BOOLEAN:
                         return BitConverter.ToInt32(m_data, 0);
                     default:
                         return 0;

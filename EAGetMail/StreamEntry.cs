@@ -13,7 +13,7 @@ namespace EAGetMail
         private int m_size = 0;
         private PropertyCollection m_properties = new PropertyCollection();
         private ErrorCode m_valueType;
-        private MailPriority2 m_entryType = (MailPriority2)2;
+        private MailPriority2 m_entryType = MailPriority2.Root;
         private String m_name = "";
 
         public PropertyCollection Properties
@@ -80,11 +80,11 @@ namespace EAGetMail
             {
                 switch (m_valueType)
                 {
-                    case (ErrorCode)2:
+                    case ErrorCode.PT_I2:
                         return BitConverter.ToInt16(m_data, 0);
-                    case ErrorCode.Timeout:
+                    case ErrorCode.PT_LONG:
                         return BitConverter.ToInt32(m_data, 0);
-                    case ErrorCode.Cancelled:
+                    case ErrorCode.PT_BOOLEAN:
                         return BitConverter.ToInt32(m_data, 0);
                     default:
                         return 0;
@@ -94,15 +94,15 @@ namespace EAGetMail
             {
                 switch (m_valueType)
                 {
-                    case (ErrorCode)2:
+                    case ErrorCode.PT_I2:
                         byte[] shortBytes = BitConverter.GetBytes((short)value);
                         Buffer.BlockCopy(shortBytes, 0, m_data, 0, shortBytes.Length);
                         break;
-                    case ErrorCode.Timeout:
+                    case ErrorCode.PT_LONG:
                         byte[] intBytes = BitConverter.GetBytes(value);
                         Buffer.BlockCopy(intBytes, 0, m_data, 0, intBytes.Length);
                         break;
-                    case ErrorCode.Cancelled:
+                    case ErrorCode.PT_BOOLEAN:
                         byte[] otherBytes = BitConverter.GetBytes(value);
                         Buffer.BlockCopy(otherBytes, 0, m_data, 0, otherBytes.Length);
                         break;
@@ -116,11 +116,11 @@ namespace EAGetMail
             {
                 switch (m_valueType)
                 {
-                    case (ErrorCode)31:
+                    case ErrorCode.PT_UNICODE:
                         return Encoding.Unicode.GetString(m_data);
-                    case (ErrorCode)30:
+                    case ErrorCode.PT_STRING8:
                         return Encoding.UTF8.GetString(m_data);
-                    case (ErrorCode)258:
+                    case ErrorCode.PT_BINARY:
                         return Encoding.Unicode.GetString(m_data);
                     default:
                         return "";
@@ -130,10 +130,10 @@ namespace EAGetMail
             {
                 switch (m_valueType)
                 {
-                    case (ErrorCode)31:
+                    case ErrorCode.PT_UNICODE:
                         m_data = Encoding.Unicode.GetBytes(value);
                         break;
-                    case (ErrorCode)30:
+                    case ErrorCode.PT_STRING8:
                         m_data = Encoding.UTF8.GetBytes(value);
                         break;
                 }
@@ -188,7 +188,7 @@ namespace EAGetMail
                 }
                 catch (Exception)
                 {
-                    m_valueType = (ErrorCode)0;
+                    m_valueType = ErrorCode.PT_UNSPECIFIED;
                 }
 
                 try
@@ -210,11 +210,11 @@ namespace EAGetMail
             }
 
             int headerSize = 32;
-            if (m_entryType == (MailPriority2)4 || m_entryType == MailPriority2.High)
+            if (m_entryType == MailPriority2.Recipient || m_entryType == MailPriority2.Attachment)
             {
                 headerSize = 8;
             }
-            else if (m_entryType == (MailPriority2)5)
+            else if (m_entryType == MailPriority2.EmbeddedMessage)
             {
                 headerSize = 24;
             }
@@ -237,11 +237,11 @@ namespace EAGetMail
             }
 
             int headerSize = 32;
-            if (m_entryType == (MailPriority2)4 || m_entryType == MailPriority2.High)
+            if (m_entryType == MailPriority2.Recipient || m_entryType == MailPriority2.Attachment)
             {
                 headerSize = 8;
             }
-            else if (m_entryType == (MailPriority2)5)
+            else if (m_entryType == MailPriority2.EmbeddedMessage)
             {
                 headerSize = 24;
             }
@@ -265,11 +265,11 @@ namespace EAGetMail
             }
 
             int headerSize = 32;
-            if (m_entryType == (MailPriority2)4 || m_entryType == MailPriority2.High)
+            if (m_entryType == MailPriority2.Recipient || m_entryType == MailPriority2.Attachment)
             {
                 headerSize = 8;
             }
-            else if (m_entryType == (MailPriority2)5)
+            else if (m_entryType == MailPriority2.EmbeddedMessage)
             {
                 headerSize = 24;
             }
@@ -297,11 +297,11 @@ namespace EAGetMail
             }
 
             int headerSize = 32;
-            if (m_entryType == (MailPriority2)4 || m_entryType == MailPriority2.High)
+            if (m_entryType == MailPriority2.Recipient || m_entryType == MailPriority2.Attachment)
             {
                 headerSize = 8;
             }
-            else if (m_entryType == (MailPriority2)5)
+            else if (m_entryType == MailPriority2.EmbeddedMessage)
             {
                 headerSize = 24;
             }
