@@ -1972,15 +1972,15 @@ namespace EAGetMail
 			}
 		}
 		
-		private static Boolean AdjustLineEnd(ref TextBuffer line, int lineLength, ref int consumed, Boolean softBreak)
+		private static Boolean AdjustLineEnd(ref StringBuilder line, int lineLength, ref int consumed, Boolean softBreak)
 		{
-			if (line.vu() == 0)
+			if (line.Length == 0)
 			{
 				consumed = 0;
 				return true;
 			}
 
-			char last = line.wb(line.vu() - 1);
+			char last = line[line.Length - 1];
 			switch( last )
 			{
 			case ' ':
@@ -1989,62 +1989,62 @@ namespace EAGetMail
 
 				if(softBreak == false)
 				{
-					if(line.vu() <= (lineLength - 2))
+					if(line.Length <= (lineLength - 2))
 					{
 						string escape;
 
 						byte code = System.Convert.ToByte(last);
 						escape = string.Format("={0}", code.ToString("X2"));
 
-						consumed = line.vu();
-						line = line.vy(0, line.vu() - 1);
-						line.wa(escape);
+						consumed = line.Length;
+						line.Length = line.Length - 1;
+						line.Append(escape);
 						return true;
 					}
 		
-					line = line.vy(0, line.vu() - 1);
+					line.Length = line.Length - 1;
 					return false;
 				}
 
-				if(line.vu() <= (lineLength - 1))
+				if(line.Length <= (lineLength - 1))
 				{
-					consumed = line.vu();
+					consumed = line.Length;
 					return true;
 				}
 								
-				line = line.vy(0, line.vu() - 1);
+				line.Length = line.Length - 1;
 				return false;
 
 			case '=':
-				line = line.vy(0, line.vu() - 1);
+				line.Length = line.Length - 1;
 				return false;
 
 			default:
 				break;
 			}
 
-			if(line.vu() > 1)
+			if(line.Length > 1)
 			{
-				last = line.wb(line.vu() - 2);
+				last = line[line.Length - 2];
 
 				if(last == '=')
 				{
-					line = line.vy(0, line.vu() - 2);
+					line.Length = line.Length - 2;
 					return false;
 				}
 			}
 
 			if(softBreak == true)
 			{
-				if (line.vu() <= (lineLength - 1))
+				if (line.Length <= (lineLength - 1))
 				{
-					consumed = line.vu();
+					consumed = line.Length;
 					return true;
 				}
-				line = line.vy(0, line.vu() - 1);
+				line.Length = line.Length - 1;
 				return false;
 			}
-			consumed = line.vu();
+			consumed = line.Length;
 			return true;
 		}
 
@@ -2230,8 +2230,8 @@ namespace EAGetMail
 
 			int length = data.Length;
 			int index = 0;
-			TextBuffer buffer = new TextBuffer();
-			buffer.vx(length * 3);
+			StringBuilder buffer = new StringBuilder();
+			buffer.EnsureCapacity(length * 3);
 
 			while(index < length)
 			{
@@ -2242,16 +2242,16 @@ namespace EAGetMail
 				if(value == '=' || value > 126 || value < 32 || value == 59)
 				{
 					escape = string.Format("={0}", value.ToString("X2"));
-					buffer.wa(escape);
+					buffer.Append(escape);
 					
 					if(value == 10 && index < length-1)
 					{
-						buffer.wa("=\r\n");
+						buffer.Append("=\r\n");
 					}
 				}
 				else
 				{
-					buffer.wa(data[index]);
+					buffer.Append((char)data[index]);
 				}
 				index =  index + 1;
 			}
@@ -2270,8 +2270,8 @@ namespace EAGetMail
 			
 			int count = data.Length;
 			int index = 0;
-			TextBuffer encoded = new TextBuffer();
-			encoded.vx(count * 3);
+			StringBuilder encoded = new StringBuilder();
+			encoded.EnsureCapacity(count * 3);
 			
 			string escape;
 			byte value;
@@ -2283,7 +2283,7 @@ namespace EAGetMail
 				if(value == '=' || value > 126 || (value < 32 && value!=13 && value != 10 && value != 9 && value!=32))
 				{
 					escape = string.Format("={0}", value.ToString("X2"));
-					encoded.wa(escape);
+					encoded.Append(escape);
 				}
 				else
 				{
@@ -2293,56 +2293,56 @@ namespace EAGetMail
 						{
 							if(data[index + 1] == 46)
 							{
-								encoded.wa(data[index]);
+								encoded.Append((char)data[index]);
 								index += 1;
 								escape = string.Format("={0}", data[index].ToString("X2"));
-								encoded.wa(escape);
+								encoded.Append(escape);
 								continue;
 							}
 
-							encoded.wa(data[index]);
+							encoded.Append((char)data[index]);
 							continue;
 						}
 					}
-					encoded.wa(data[index]);
+					encoded.Append((char)data[index]);
 				}
 			}
 
-			TextBuffer line = new TextBuffer();
-			TextBuffer output = new TextBuffer();
-			line.vx(lineLength + breaker.Length + 1);
-			int remaining = encoded.vu();
+			StringBuilder line = new StringBuilder();
+			StringBuilder output = new StringBuilder();
+			line.EnsureCapacity(lineLength + breaker.Length + 1);
+			int remaining = encoded.Length;
 			int position = 0;
 			int available = remaining;
 			int breakLength = breaker.Length;
 
 			while(remaining > 0)
 			{
-				line.vv();
+				line.Clear();
 
-				available = encoded.vu() - position;
+				available = encoded.Length - position;
 
 				int take = (remaining >= (lineLength + breakLength)) ? (lineLength + breakLength) : available;
 
-				if(encoded.wc(position) == 46)
+				if(encoded[position] == 46)
 				{
-					encoded.vv(position, 1);
-					encoded.vw(position, "=2E");
+					encoded.Remove(position, 1);
+					encoded.Insert(position, "=2E");
 					remaining = remaining + 2;
 				}
 				else
 				{
-					line.wa(encoded.vz(position, take));
+					line.Append(encoded.ToString(position, take));
 				
-					if(line.vu() < lineLength + breakLength)
+					if(line.Length < lineLength + breakLength)
 					{
-						output.wa(encoded.vz(position));
-						line.vv();
+						output.Append(encoded.ToString(position, encoded.Length - position));
+						line.Clear();
 					}
 
-					if(line.vu() == 0)
+					if(line.Length == 0)
 					{
-						output.wa(breaker);
+						output.Append(breaker);
 						break;
 					}
 
@@ -2352,59 +2352,59 @@ namespace EAGetMail
 					{
 						line.ToString();
 						
-						int crIndex = line.vs('\r');
+						int crIndex = line.ToString().IndexOf('\r');
 						
 						if(crIndex == -1)
 						{
-							if(line.vu() == (breakLength + lineLength))
+							if(line.Length == (breakLength + lineLength))
 							{
-								line = line.vy(0,line.vu() - breakLength);
+								line.Length = line.Length - breakLength;
 							}
 
-							int spaceIndex = line.vt(' ');
+							int spaceIndex = line.ToString().LastIndexOf(' ');
 
 							if(spaceIndex == -1)
 							{
 								if(AdjustLineEnd(ref line, lineLength, ref take, true) == false)
 									continue;
 
-								output.wa(line.vz(0));
-								output.wa("=");
-								output.wa(breaker);
+								output.Append(line.ToString());
+								output.Append("=");
+								output.Append(breaker);
 								remaining = remaining - take;
 								position = position + take;
 								break;
 							}
 
-							line = line.vy(0, spaceIndex + 1);
+							line.Length = spaceIndex + 1;
 
-							if(line.vu() >= lineLength)
+							if(line.Length >= lineLength)
 							{
-								line = line.vy(0, line.vu() - 1);
+								line.Length = line.Length - 1;
 								continue;
 							}
 
-							output.wa(line.vz(0));
-							output.wa("=");
-							output.wa(breaker);
-							remaining = remaining - line.vu();
-							position = position + line.vu();
+							output.Append(line.ToString());
+							output.Append("=");
+							output.Append(breaker);
+							remaining = remaining - line.Length;
+							position = position + line.Length;
 							break;
 						}
 						
 						if(crIndex == 0)
 						{
-							output.wa(breaker);
+							output.Append(breaker);
 							remaining = remaining - breaker.Length;
 							position = position + breaker.Length;
 							break;
 						}
 
-						line = line.vy(0, crIndex);
+						line.Length = crIndex;
 						if(AdjustLineEnd(ref line, lineLength, ref take, false) == true)
 						{
-							output.wa(line.vz(0));
-							output.wa(breaker);
+							output.Append(line.ToString());
+							output.Append(breaker);
 							remaining = remaining - (take + breaker.Length);
 							position = position + (take + breaker.Length);
 							break;
@@ -2414,10 +2414,10 @@ namespace EAGetMail
 				}
 			}
 
-			line.vv();
-			encoded.vv();
+			line.Clear();
+			encoded.Clear();
 
-			return output.vz(0);
+			return output.ToString();
 		}
 		
 		public static string GetDefaultHeaderCharset()
