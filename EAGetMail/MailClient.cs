@@ -987,7 +987,7 @@ namespace EAGetMail
 
                 IntPtr pRealPackageInfo = IntPtr.Zero;
 
-                if (SspiNative.QuerySecurityPackageInfoW(SecurityBuffer, ref pRealPackageInfo) != (long)(ulong)SspiNative.SEC_E_OK)
+                if (SspiNative.QuerySecurityPackageInfoW(SecurityBuffer, ref pRealPackageInfo) != SspiNative.SEC_E_OK)
                 {
                     throw new System.ComponentModel.Win32Exception();
                 }

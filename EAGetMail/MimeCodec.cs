@@ -2350,8 +2350,6 @@ namespace EAGetMail
 
 					do
 					{
-						line.ToString();
-						
 						int crIndex = line.ToString().IndexOf('\r');
 						
 						if(crIndex == -1)
