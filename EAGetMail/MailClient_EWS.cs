@@ -797,7 +797,7 @@ namespace EAGetMail
             folder.m_uid = uid;
         }
 
-        Imap4Folder CreateFolder2(Imap4Folder parent, string foldername)
+        Imap4Folder CreateWebDavFolder(Imap4Folder parent, string foldername)
         {
 
             string host = BuildOwaUrl(m_server);

@@ -13,7 +13,7 @@ namespace EAGetMail
 {
     public sealed partial class MailClient
     {
-        private Imap4Folder CreateFolder3(Imap4Folder folder, string displayName)
+        private Imap4Folder CreateEwsFolder(Imap4Folder folder, string displayName)
         {
             MailServer oServer = m_server.Copy();
             string strUrl = BuildServiceUrl(oServer);
@@ -124,7 +124,7 @@ namespace EAGetMail
             return new_folder;
         }
 
-        private void DeleteFolder2(Imap4Folder folder)
+        private void DeleteWebDavFolder(Imap4Folder folder)
         {
             string strUrl = folder.m_uid;
 
@@ -362,7 +362,7 @@ namespace EAGetMail
             folder.m_uid = strUrl;
         }
 
-        private void RenameFolder2(Imap4Folder folder, string displayName)
+        private void RenameEwsFolder(Imap4Folder folder, string displayName)
         {
             MailServer oServer = m_server.Copy();
 

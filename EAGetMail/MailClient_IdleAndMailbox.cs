@@ -790,7 +790,7 @@ namespace EAGetMail
             }
             if(m_server.Protocol == ServerProtocol.ExchangeEWS)
             {
-                this.RenameFolder2(folder,newName);
+                this.RenameEwsFolder(folder,newName);
                 return;
             }
             if(m_server.Protocol == ServerProtocol.ExchangeWebDAV)
@@ -858,11 +858,11 @@ namespace EAGetMail
 
             if(m_server.Protocol == ServerProtocol.ExchangeEWS)
             {
-                return this.CreateFolder3(root, folderName);
+                return this.CreateEwsFolder(root, folderName);
             }
             else if(m_server.Protocol == ServerProtocol.ExchangeWebDAV)
             {
-                return this.CreateFolder2(root, folderName);
+                return this.CreateWebDavFolder(root, folderName);
             }
 
 
@@ -946,7 +946,7 @@ namespace EAGetMail
             }
             if(m_server.Protocol == ServerProtocol.ExchangeWebDAV )
             {
-                this.DeleteFolder2(folder);
+                this.DeleteWebDavFolder(folder);
                 return;
             }
 
