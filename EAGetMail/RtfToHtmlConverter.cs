@@ -149,7 +149,7 @@ namespace EAGetMail
 					int length = this.m_data.Length;
 					for (int i = 0; i < length; i++)
 					{
-						if (this.m_data[i] >= 48 && this.m_data[i] <= 57)
+						if ((this.m_data[i] >= 48 && this.m_data[i] <= 57) || this.m_data[i] == 45)
 						{
 							this.keyword = Encoding.ASCII.GetString(this.m_data, 0, i);
 							try
@@ -544,7 +544,7 @@ namespace EAGetMail
 		{
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("<span style=\"");
-			stringBuilder.Append(string.Format("font-family: {0}; ", style.Font.FaceName.Length != 0 ? style.Font.FaceName : style.Font.FamilyName));
+			stringBuilder.Append(string.Format("font-family: {0}; ", EncodeHtml(style.Font.FaceName.Length != 0 ? style.Font.FaceName : style.Font.FamilyName)));
 			stringBuilder.Append(string.Format("font-size: {0}pt; ", style.FontSize));
 			stringBuilder.Append(string.Format("color: {0};", style.Color));
 			stringBuilder.Append(string.Format("font-weight: {0};", style.IsBold ? "bold" : "normal"));
@@ -930,7 +930,7 @@ namespace EAGetMail
 				return dataNode.m_data;
 			}
 			string hex = Encoding.UTF8.GetString(dataNode.m_data, 0, dataNode.m_data.Length);
-			hex = hex.Replace("\r\n", "");
+			hex = hex.Replace("\r\n", "").Replace("\n", "").Replace("\r", "").Replace("\t", "");
 			hex = hex.Replace(" ", "");
 			return HexToBytes(hex);
 		}
@@ -948,6 +948,11 @@ namespace EAGetMail
 			}
 
 			return array;
+		}
+
+		private static string EncodeHtml(string text)
+		{
+			return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
 		}
 
 		private string GetPictureExtension(RtfNodeList list)
@@ -1199,7 +1204,7 @@ namespace EAGetMail
 							string name = node.Name;
 							if (string.Compare(name, 0, "'", 0, "'".Length, true) == 0)
 							{
-								stringBuilder.Append(this.DecodeHexChars(list, ref i));
+								stringBuilder.Append(EncodeHtml(this.DecodeHexChars(list, ref i)));
 							}
 							else
 							{
@@ -1208,7 +1213,7 @@ namespace EAGetMail
 							break;
 						}
 					case RtfNodeKind.Text:
-						stringBuilder.Append(node.GetText(this.codePage));
+						stringBuilder.Append(EncodeHtml(node.GetText(this.codePage)));
 						break;
 					case RtfNodeKind.Group:
 						stringBuilder.Append(this.ConvertGroupToHtml(node.children));
@@ -1229,7 +1234,7 @@ namespace EAGetMail
 			stringBuilder.Append("<meta http-equiv=\"content-type\" content=\"text/html; charset=utf-8\" />\r\n");
 			stringBuilder.Append("</head>\r\n");
 			FontInfo font = this.defaultFont;
-			stringBuilder.Append(string.Format("<body style=\"font-family: {0};font-size:12pt;\" >", font.FaceName.Length != 0 ? font.FaceName : font.FamilyName));
+			stringBuilder.Append(string.Format("<body style=\"font-family: {0};font-size:12pt;\" >", EncodeHtml(font.FaceName.Length != 0 ? font.FaceName : font.FamilyName)));
 			stringBuilder.Append(this.ConvertGroupToHtml(this.root.children));
 			stringBuilder.Append(this.pendingDivClose);
 			stringBuilder.Append("</body>\r\n</html>\r\n");
@@ -1274,7 +1279,7 @@ namespace EAGetMail
 				try
 				{
 					int charCode = node.Parameter;
-					char value = Convert.ToChar(charCode);
+					char value = Convert.ToChar(charCode < 0 ? charCode + 65536 : charCode);
 					text += value;
 				}
 				catch (Exception)
@@ -1320,6 +1325,7 @@ namespace EAGetMail
 					rest = name.Substring(3);
 					break;
 				}
+				index = i;
 			}
 			if (stringBuilder.Length > 0)
 			{
@@ -1566,7 +1572,7 @@ namespace EAGetMail
 								{
 									next = ByteCursor.Next(next);
 								}
-								else if (value == 45 && next.Index == cursor.Index + 1)
+								else if (value == 45 && next.Index > cursor.Index && char.IsLetter((char)next.Buffer[next.Index - 1]))
 								{
 									next = ByteCursor.Next(next);
 								}

@@ -196,11 +196,16 @@ namespace EAGetMail
             }
         }       
         
+        private static string EncodeHtml(string text)
+        {
+            return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+        }
+
         private string GetSpanStyle(RtfTextStyle info)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("<span style=\"");
-            sb.Append(string.Format("font-family: {0}; ", (info.Font.FontName.Length == 0) ? info.Font.FontFamily : info.Font.FontName));
+            sb.Append(string.Format("font-family: {0}; ", EncodeHtml((info.Font.FontName.Length == 0) ? info.Font.FontFamily : info.Font.FontName)));
             sb.Append(string.Format("font-size: {0}pt; ", info.FontSize));
             sb.Append(string.Format("color: {0};", info.Color));
             sb.Append(string.Format("font-weight: {0};", (info.Bold ? "bold" : "normal")));
@@ -208,7 +213,7 @@ namespace EAGetMail
             
             if(!info.Strikeout)
             sb.Append(string.Format("text-decoration: {0};", (info.Underline ? "underline" : "none")));
-            
+            else
             sb.Append(string.Format("text-decoration: {0};", (info.Strikeout ? "line-through" : "none")));
             sb.Append("\" >");            
             return sb.ToString();
@@ -623,7 +628,7 @@ namespace EAGetMail
                                         
                     if (String.Compare(sText, 0, "'", 0, "'".Length, true) == 0)
                     {
-                        sb.Append(DecodeHexChars(items, ref i));
+                        sb.Append(EncodeHtml(DecodeHexChars(items, ref i)));
                         continue;
                     }
 
@@ -632,7 +637,7 @@ namespace EAGetMail
                 else
                 if (fi.Type == RtfNodeType.Text)
                 {
-                    sb.Append(fi.GetText(defCharset));                    
+                    sb.Append(EncodeHtml(fi.GetText(defCharset)));                    
                 }                
                 else
                 if (fi.Type == RtfNodeType.Group)
@@ -657,7 +662,7 @@ namespace EAGetMail
             sb.Append("</head>\r\n");
 
             RtfFont font = defFont;
-            sb.Append(string.Format("<body style=\"font-family: {0};font-size:12pt;\" >", (font.FontName.Length == 0) ? font.FontFamily : font.FontName));
+            sb.Append(string.Format("<body style=\"font-family: {0};font-size:12pt;\" >", EncodeHtml((font.FontName.Length == 0) ? font.FontFamily : font.FontName)));
             sb.Append(ConvertGroup(token.Children));
             sb.Append(outputDiv);
             sb.Append("</body>\r\n</html>\r\n");
@@ -705,7 +710,7 @@ namespace EAGetMail
                 char c;
                 try
                 {
-                    c = Convert.ToChar(fi.Param);
+                    c = Convert.ToChar(fi.Param < 0 ? fi.Param + 65536 : fi.Param);
                 }
                 catch (Exception)
                 {
@@ -1024,7 +1029,7 @@ namespace EAGetMail
                             }
                             
                             if (c == (byte)'-'
-                                    && lex2.Index == lex3.Index + 1
+                                    && lex2.Index > lex3.Index && char.IsLetter((char)lex2.Buffer[lex2.Index - 1])
                                     )
                             {
                                 lex2 = ByteCursor.Next(lex2);
@@ -1043,7 +1048,7 @@ namespace EAGetMail
                         fi.m_data = new byte[v2];
                         Buffer.BlockCopy(lex3.Buffer, lex3.Index, fi.m_data, 0, v2);
 
-                        while ((lex2.CurrentByte == 13 || lex2.CurrentByte == 10 || lex2.CurrentByte == 9 || lex2.CurrentByte == 32))
+                        while (!fi.IsQuoted && (lex2.CurrentByte == 13 || lex2.CurrentByte == 10 || lex2.CurrentByte == 9 || lex2.CurrentByte == 32))
                         {
                             byte b = lex2.CurrentByte;
                             lex2 = ByteCursor.Next(lex2);
@@ -1113,7 +1118,7 @@ namespace EAGetMail
         RtfFont defFont = new RtfFont();
         static string[,] defCharsetMap = new string[31, 2] {	{"fcharset0", "1252"},
 															{"fcharset1", "0"},
-															{"fcharset2", "42"},
+															{"fcharset2", "0"},
 															{"fcharset77", "10000"},
 															{"fcharset78", "10001"},
 															{"fcharset79", "10003"},
@@ -1258,13 +1263,13 @@ namespace EAGetMail
                     for (i = 0; i < m_data.Length; i++)
                     {
                         if (m_data[i] >= '0' && m_data[i] <= '9'
-                            )
+                            || m_data[i] == '-')
                         {
                             m_tag = Encoding.ASCII.GetString(m_data, 0, i);
                             string sInt = Encoding.ASCII.GetString(m_data, i, m_data.Length - i);
                             sInt = sInt.Trim(";".ToCharArray());
 
-                            m_param = Int32.Parse(sInt);
+                            Int32.TryParse(sInt, out m_param);
                             break;
                         }
                     }

@@ -18,6 +18,12 @@ namespace EAGetMail.Tests
             Assert.Contains("Second paragraph", html);
             Assert.Matches("font-weight: bold;[^>]*>bold</span>", html);
             Assert.True(html.IndexOf("world") < html.IndexOf("Second paragraph"));
+
+            // text and face names are escaped, a negative parameter stays with its word, hex escapes are read once
+            html = Mail.RTFToHTML(Encoding.ASCII.GetBytes("{\\rtf1\\ansi{\\fonttbl{\\f0\\fswiss A\"><b>;}}\\f0\\fi-360 x<b>&{\\'e9\\'e8}y\\par}"));
+            Assert.DoesNotContain("<b>", html);
+            Assert.Contains(">x&lt;b&gt;&amp;\u00e9\u00e8</span>y", html);
+            Assert.Contains("<img src=\"cid:", Mail.RTFToHTML(Encoding.ASCII.GetBytes("{\\rtf1\\ansi{\\pict\\pngblip 8950\n4e47}}")));
         }
 
         [Fact]
@@ -27,6 +33,7 @@ namespace EAGetMail.Tests
                 "{\\*\\htmltag19 <html>}{\\*\\htmltag34 <body>}\r\n\\htmlrtf {\\htmlrtf0 {\\*\\htmltag64 <p>}Kept text{\\*\\htmltag72 </p>}" +
                 "\\htmlrtf RTFONLY\\htmlrtf0 \r\n{\\*\\htmltag58 </body>}{\\*\\htmltag27 </html>}}";
             Assert.Equal("<html><body><p>Kept text</p></body></html>", Mail.RTFToHTML(Encoding.ASCII.GetBytes(encapsulated)).Trim());
+            Assert.Equal("<p>a\u9019b</p>", Mail.RTFToHTML(Encoding.ASCII.GetBytes("{\\rtf1\\ansi\\fromhtml1 {\\*\\htmltag64 <p>}a\\u-28647 b{\\*\\htmltag72 </p>}}")).Trim());
 
             string html = Mail.RTFToHTML(Encoding.ASCII.GetBytes("{\\rtf1\\ansi{\\fonttbl{\\f0\\fswiss Arial;}}\\f0 Plain \\ul under\\ulnone  after\\par}"));
             Assert.Matches("text-decoration: underline;\" >under</span>", html);
