@@ -1099,7 +1099,8 @@ namespace EAGetMail
 					}
 					else if(value == 13 || value == 10)
 					{
-						cursor = ByteCursor.Next(cursor);
+						if(value == 13 && cursor.PeekByte() == 10)
+							cursor = ByteCursor.Next(cursor);
 
 						if(cursor.PeekByte() == 0)
 						{
@@ -1290,7 +1291,7 @@ namespace EAGetMail
 				}
 				else
 				{
-					short code = System.Convert.ToInt16(ch);
+					int code = System.Convert.ToInt32(ch);
 					result.Append(code.ToString("x4"));
 				}
 				index += 1;
@@ -1576,7 +1577,7 @@ namespace EAGetMail
 				return value == '=' || value > 126 || ((value < 32) && (value != 13) && (value != 10) && (value != 9) && (value != ' '));
 
 			if(state == ParseState.Header)
-				return value == '=' || value > 126 || (value < 32);
+				return value == '=' || value > 126 || (value < 32) || value == '?';
 
 			return value == '=' || value > 126 || ((value < 32) && (value != 9) && (value != ' '));
 		}
@@ -1717,19 +1718,20 @@ namespace EAGetMail
 
 			char[] breakChars = new char[7]{' ', '-', ';', '.', ',', '?', '!'};
 			Encoding encoding = System.Text.Encoding.Default;
+			string text = encoding.GetString(data);
 			int index = 0;
 
-			while(index < data.Length)
+			while(index < text.Length)
 			{
-				if(data.Length - index < lineLength)
+				if(text.Length - index < lineLength)
 				{
 
-					result.Append(encoding.GetString(data, index, data.Length - index));
+					result.Append(text.Substring(index));
 					break;
 				}
 
 				int chunkLength = lineLength;
-				string chunk = encoding.GetString(data,index,chunkLength);
+				string chunk = text.Substring(index,chunkLength);
 				int position = -1;
 
 				while((position = chunk.IndexOf("\n")) != -1)
@@ -1741,9 +1743,9 @@ namespace EAGetMail
 
 				if(chunk.Length >= lineLength)
 				{
-					if ((index + chunk.Length + 1) < data.Length)
+					if ((index + chunk.Length) < text.Length)
 					{
-						if (data[index + chunk.Length + 1] == 0x0d || data[index + chunk.Length + 1] == 0x0a)
+						if (text[index + chunk.Length] == 0x0d || text[index + chunk.Length] == 0x0a)
 						{
 							result.Append(chunk);
 
@@ -2280,7 +2282,7 @@ namespace EAGetMail
 				escape = "";
 				value = data[index];
 
-				if(value == '=' || value > 126 || (value < 32 && value!=13 && value != 10 && value != 9 && value!=32))
+				if(NeedsEncoding(value, state))
 				{
 					escape = string.Format("={0}", value.ToString("X2"));
 					encoded.Append(escape);

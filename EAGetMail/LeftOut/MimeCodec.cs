@@ -667,7 +667,10 @@ namespace EAGetMail
 					}
 					else if (value == 13 || value == 10)
 					{
-						cursor = ByteCursor.cr(cursor);
+						if (value == 13 && cursor.cq() == 10)
+						{
+							cursor = ByteCursor.cr(cursor);
+						}
 						if (cursor.cq() == 0)
 						{
 							break;
@@ -845,7 +848,7 @@ namespace EAGetMail
 				}
 				else
 				{
-					short code = System.Convert.ToInt16(ch);
+					int code = System.Convert.ToInt32(ch);
 					result.Append(code.ToString("x4"));
 				}
 				i++;
@@ -1090,7 +1093,7 @@ namespace EAGetMail
 			}
 			if (mode == QpEncodeMode.EncodingQuotedPrintableHeader)
 			{
-				return value == 61 || value > 126 || value < 32;
+				return value == 61 || value > 126 || value < 32 || value == 63;
 			}
 			return value == 61 || value > 126 || (value < 32 && value != 9 && value != 32);
 		}
@@ -1247,16 +1250,17 @@ namespace EAGetMail
 			}
 			char[] breakChars = new char[] {' ', '-', ';', '.', ',', '?', '!'};
 			Encoding encoding = Encoding.Default;
+			string text = encoding.GetString(data);
 			int pos = 0;
-			while (pos < data.Length)
+			while (pos < text.Length)
 			{
-				if (data.Length - pos < lineLength)
+				if (text.Length - pos < lineLength)
 				{
-					result.Append(encoding.GetString(data, pos, data.Length - pos));
+					result.Append(text.Substring(pos));
 					break;
 				}
 				int size = lineLength;
-				string chunk = encoding.GetString(data, pos, size);
+				string chunk = text.Substring(pos, size);
 				int index = -1;
 				while ((index = chunk.IndexOf("\n")) != -1)
 				{
@@ -1266,9 +1270,9 @@ namespace EAGetMail
 				}
 				if (chunk.Length >= lineLength)
 				{
-					if (pos + chunk.Length + 1 < data.Length)
+					if (pos + chunk.Length < text.Length)
 					{
-						if (data[pos + chunk.Length + 1] == 13 || data[pos + chunk.Length + 1] == 10)
+						if (text[pos + chunk.Length] == 13 || text[pos + chunk.Length] == 10)
 						{
 							result.Append(chunk);
 							pos += chunk.Length;
@@ -1772,7 +1776,7 @@ namespace EAGetMail
 			{
 				string escaped = "";
 				byte value = data[i];
-				if (value == 61 || value > 126 || (value < 32 && value != 13 && value != 10 && value != 9 && value != 32))
+				if (NeedsQuotedPrintableEscape(value, mode))
 				{
 					escaped = string.Format("={0}", value.ToString("X2"));
 					buffer.wn(escaped);

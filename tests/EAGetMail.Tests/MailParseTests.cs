@@ -12,6 +12,7 @@ namespace EAGetMail.Tests
         {
             Assert.Equal("=?utf-8?B?w6TDtsO8LnR4dA==?=", Mail.EncodeFileName("äöü.txt", "utf-8", HeaderEncodingType.EncodingBase64));
             Assert.Equal("plain.txt", Mail.EncodeFileName("plain.txt", "utf-8", HeaderEncodingType.EncodingAuto));
+            Assert.Equal("=?utf-8?Q?a=3Fb_=C3=A9.txt?=", Mail.EncodeFileName("a?b \u00e9.txt", "utf-8", HeaderEncodingType.EncodingQuotedPrintable));
             Assert.Equal("aGVsbG8=", Encoding.ASCII.GetString(Mail.EncodeBase64(Encoding.ASCII.GetBytes("hello"), 76, "\r\n")));
             Assert.Equal("=?utf-8?B?w6TDtsO8?=", Mail.EncodeBase64Header("äöü"));
             Assert.Equal("application/pdf", Mail.GetContentTypebyFileName("report.PDF"));
