@@ -1767,7 +1767,7 @@ namespace EAGetMail
 			StringBuilder alt_body = new StringBuilder();
 			alt_body.Append("Content-Type: multipart/alternative;\r\n\tboundary=\"");
 			alt_body.Append(boundary);
-			alt_body.Append("\r\n\r\n");
+			alt_body.Append("\"\r\n\r\n");
 			alt_body.Append("--");
 			alt_body.Append(boundary);
 			alt_body.Append("\r\n");
@@ -1795,7 +1795,7 @@ namespace EAGetMail
 				
 				rel_body.Append("Content-Type: multipart/related;\r\n\tboundary=\"");
 				rel_body.Append(boundary);
-				rel_body.Append("\r\n\r\n");
+				rel_body.Append("\"\r\n\r\n");
 				rel_body.Append("--");
 				rel_body.Append(boundary);
 				rel_body.Append("\r\n");
@@ -1832,7 +1832,7 @@ namespace EAGetMail
 
 				htmlbody.Append("Content-Type: multipart/mixed;\r\n\tboundary=\"");
 				htmlbody.Append(boundary);
-				htmlbody.Append("\r\n\r\n");
+				htmlbody.Append("\"\r\n\r\n");
 				htmlbody.Append("--");
 				htmlbody.Append(boundary);
 				htmlbody.Append("\r\n");
@@ -2121,7 +2121,7 @@ namespace EAGetMail
 			StringBuilder alt_body = new StringBuilder();
 			alt_body.Append("Content-Type: multipart/alternative;\r\n\tboundary=\"");
 			alt_body.Append(boundary);
-			alt_body.Append("\r\n\r\n");
+			alt_body.Append("\"\r\n\r\n");
 			alt_body.Append("--");
 			alt_body.Append(boundary);
 			alt_body.Append("\r\n");
@@ -2167,7 +2167,7 @@ namespace EAGetMail
 				
 				rel_body.Append("Content-Type: multipart/related;\r\n\tboundary=\"");
 				rel_body.Append(boundary);
-				rel_body.Append("\r\n\r\n");
+				rel_body.Append("\"\r\n\r\n");
 				rel_body.Append("--");
 				rel_body.Append(boundary);
 				rel_body.Append("\r\n");
@@ -2203,7 +2203,7 @@ namespace EAGetMail
 
 				rfc822.Append("Content-Type: multipart/mixed;\r\n\tboundary=\"");
 				rfc822.Append(boundary);
-				rfc822.Append("\r\n\r\n");
+				rfc822.Append("\"\r\n\r\n");
 				rfc822.Append("--");
 				rfc822.Append(boundary);
 				rfc822.Append("\r\n");
@@ -2435,6 +2435,7 @@ namespace EAGetMail
 		public void Load(string fileName, bool lateLoadBody )
 		{
 			p_from = null;
+			replyto = null;
 
             l_attachments.Clear();
 			headers.Clear();
