@@ -344,18 +344,18 @@ namespace EAGetMail
             string resp = SendRequest(folder.UID, "MOVE", "text/xml", m_server.User, m_server.Password, null, headers);
 
             string strNewFullPath = "";
-            n = folder.m_fullpath.LastIndexOf("/");
+            n = folder.m_fullpath.LastIndexOfAny(("/\\").ToCharArray());
 
             if (n != -1)
             {
                 strNewFullPath += folder.m_fullpath.Substring(0, n + 1);
             }
 
-            strNewFullPath += strNewFolderName;
+            strNewFullPath += displayName;
 
             folder.m_fullpath = strNewFullPath;
-            folder.m_name = strNewFolderName;
-            folder.m_serverpath = strNewFullPath;
+            folder.m_name = displayName;
+            folder.m_serverpath = strNewFullPath.Replace('\\', '/');
 
             strUrl = strUrl.TrimEnd(("/").ToCharArray());
             strUrl += "/";
@@ -427,7 +427,7 @@ namespace EAGetMail
             }
 
             string strNewFullPath = "";
-            int n = folder.m_fullpath.LastIndexOf("/");
+            int n = folder.m_fullpath.LastIndexOfAny(("/\\").ToCharArray());
             if (n != -1)
             {
                 strNewFullPath += folder.m_fullpath.Substring(0, n + 1);
@@ -436,7 +436,7 @@ namespace EAGetMail
 
             folder.m_fullpath = strNewFullPath;
             folder.m_name = displayName;
-            folder.m_serverpath = strNewFullPath;
+            folder.m_serverpath = strNewFullPath.Replace('\\', '/');
         }
 
         private string BuildResponsePath(string strOp, string fieldName)

@@ -398,20 +398,20 @@ namespace EAGetMail
 
             string fullPath = "";
 
-            index = folder.m_fullpath.LastIndexOf("/");
+            index = folder.m_fullpath.LastIndexOfAny("/\\".ToCharArray());
 
             if (index != -1)
             {
                 fullPath += folder.m_fullpath.Substring(0, index + 1);
             }
 
-            fullPath += encodedName;
+            fullPath += newName;
 
             folder.m_fullpath = fullPath;
 
-            folder.m_name = encodedName;
+            folder.m_name = newName;
 
-            folder.m_serverpath = fullPath;
+            folder.m_serverpath = fullPath.Replace('\\', '/');
 
             destination = destination.TrimEnd("/".ToCharArray());
 
@@ -504,7 +504,7 @@ namespace EAGetMail
 
             string fullPath = "";
 
-            int index = folder.m_fullpath.LastIndexOf("/");
+            int index = folder.m_fullpath.LastIndexOfAny("/\\".ToCharArray());
 
             if (index != -1)
             {
@@ -517,7 +517,7 @@ namespace EAGetMail
 
             folder.m_name = newName;
 
-            folder.m_serverpath = fullPath;
+            folder.m_serverpath = fullPath.Replace('\\', '/');
         }
         #endregion
 
