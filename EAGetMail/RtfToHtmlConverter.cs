@@ -930,7 +930,7 @@ namespace EAGetMail
 				return dataNode.m_data;
 			}
 			string hex = Encoding.UTF8.GetString(dataNode.m_data, 0, dataNode.m_data.Length);
-			hex = hex.Replace("\r\n", "").Replace("\n", "").Replace("\r", "").Replace("\t", "");
+			hex = hex.Replace("\r", "").Replace("\n", "").Replace("\t", "");
 			hex = hex.Replace(" ", "");
 			return HexToBytes(hex);
 		}
